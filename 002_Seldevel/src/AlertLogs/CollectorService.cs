@@ -1,0 +1,192 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Seldevel.Controller;
+using Seldevel.Persistence;
+using Seldevel.Settings;
+
+namespace AlertLogs
+{
+    public partial class CollectorService : Remoting.RemotableService, Seldevel.Controller.IPingServer, Seldevel.Controller.IPingServerSettings, IDisposable
+    {
+        public async Task<long> GetFrameCountAsync(string sessionId, CancellationToken ct)
+        {
+            return await akB.A(sessionId, ct);
+        }
+        
+        private async Task<Collector> FindCollectorAsync(string key)
+        {
+            Collector collector;
+            if (!aLd.TryGetValue(key, out collector))
+            {
+                // Slow path: the key was not in the map, so take a per-key gate (one semaphore per
+                // key, created once and shared) and look again while holding it, so the lookup
+                // waits for any work that holds the same gate.
+                System.Threading.SemaphoreSlim gate = aLI.GetOrAdd(key, _ => new System.Threading.SemaphoreSlim(1, 1));
+                await gate.WaitAsync();
+                try
+                {
+                    // A miss here leaves collector null, and the method returns null.
+                    aLd.TryGetValue(key, out collector);
+                }
+                finally
+                {
+                    gate.Release();
+                }
+            }
+            // A collector in Sentinel mode counts as absent, so callers get null just as for an
+            // unknown key.
+            if ((collector != null) && (collector.aeu == Seldevel.Controller.CollectorMode.Sentinel))
+            {
+                return null;
+            }
+            return collector;
+        }
+        
+        private async System.Threading.Tasks.Task CloseCollectorAsync(string key, bool throwWhenMissing = false)
+        {
+            // aLc is tried first and aLD only if aLc has no entry; a key found in both closes only
+            // the aLc collector.
+            if (aLc.TryGetValue(key, out Collector collector))
+            {
+                await collector.CloseAsync(false);
+            }
+            else
+            {
+                if (aLD.TryGetValue(key, out Collector otherCollector))
+                {
+                    await otherCollector.CloseAsync(false);
+                }
+                else
+                {
+                    // By default a missing key is ignored, so closing twice does nothing; only
+                    // callers that pass true get an exception.
+                    if (throwWhenMissing)
+                    {
+                        throw new System.Exception(baa.ErrorMessages.Qh());
+                    }
+                }
+            }
+        }
+        
+        private async System.Threading.Tasks.Task PauseRunningCollectorsAsync()
+        {
+            // The values are copied to a list first, so the loop does not walk the live collection
+            // while awaiting each pause.
+            foreach (Collector collector in System.Linq.Enumerable.ToList(aLc.Values))
+            {
+                // Only Running collectors are paused; null entries and collectors in any other
+                // status are skipped.
+                if (collector != null && collector.K() == Seldevel.Controller.CollectorStatus.Running)
+                {
+                    await collector.PauseAsync();
+                }
+            }
+        }
+        
+        private async System.Threading.Tasks.Task<string> ResolveSessionKeyAsync(string key)
+        {
+            if (!IsPersistenceInitialized())
+            {
+                throw new System.Exception(baa.ErrorMessages.Qi());
+            }
+            
+            Collector collector;
+            if (aLd.TryGetValue(key, out collector))
+            {
+                // A live collector for this key is handled through A before the store lookup, so
+                // the store is queried after that step.
+                await A(collector.C(), false);
+            }
+            
+            return await akB.a(key);
+        }
+        
+        private async System.Threading.Tasks.Task<Seldevel.Persistence.ISessionSnapshot> GetSessionSnapshotAsync(string sessionId)
+        {
+            return await akB.D(sessionId);
+        }
+        
+        private async System.Threading.Tasks.Task<Seldevel.Persistence.ISessionSnapshot[]> GetAllSessionSnapshotsAsync()
+        {
+            return await i();
+        }
+        
+        public async System.Threading.Tasks.Task<Seldevel.Persistence.ISessionSnapshot[]> i()
+        {
+            if (!IsPersistenceInitialized())
+            {
+                throw new System.Exception(baa.ErrorMessages.QI());
+            }
+            
+            // Null snapshots from the store are dropped before states are filled in.
+            Seldevel.Persistence.ISessionSnapshot[] snapshots = (await akB.A()).Where(s => s != null).ToArray();
+            foreach (Seldevel.Persistence.ISessionSnapshot snapshot in snapshots)
+            {
+                // Live status wins: Running maps to Active, Paused to Pause, and any other live
+                // status falls through to the persisted mode.
+                SessionState state = SessionState.Unknown;
+                
+                // Check live state if active
+                Collector collector;
+                if (aLd.TryGetValue(snapshot.SessionID, out collector))
+                {
+                    if (collector.K() == Seldevel.Controller.CollectorStatus.Running)
+                    {
+                        state = SessionState.Active;
+                    }
+                    else if (collector.K() == Seldevel.Controller.CollectorStatus.Paused)
+                    {
+                        state = SessionState.Pause;
+                    }
+                }
+                
+                // Fallback to persisted mode if not in live map
+                if (state == SessionState.Unknown)
+                {
+                    // Without a live Running or Paused collector, an AdHoc session reads as
+                    // Recording and every other mode as Recorded.
+                    state = (snapshot.PersistenceMode == Seldevel.Persistence.SessionPersistenceMode.AdHoc) ? SessionState.Recording : SessionState.Recorded;
+                }
+                
+                snapshot.State = state;
+            }
+            
+            return snapshots;
+        }
+        
+        private async System.Threading.Tasks.Task<bool> CheckStoreAsync()
+        {
+            return await akB.a();
+        }
+        
+        private async System.Threading.Tasks.Task RemoveSessionAsync(int sessionId, bool usePersistence)
+        {
+            if (!IsPersistenceInitialized())
+            {
+                throw new System.Exception(baa.ErrorMessages.QI());
+            }
+            
+            if (usePersistence)
+            {
+                await akB.A(sessionId);
+            }
+            else
+            {
+                // This task is not awaited, so the method returns before removal finishes and any
+                // failure is not seen by the caller.
+                System.Threading.Tasks.Task.Run(async () => await akB.A(sessionId));
+            }
+        }
+        
+        private async System.Threading.Tasks.Task SaveSettingsAsync(MetaUI.MetaSettings settings)
+        {
+            ServerSettings serverSettings = new ServerSettings();
+            // The settings are written into a new ServerSettings object and saved before k() runs.
+            settings.Save(serverSettings);
+            d().SaveServerSettings(serverSettings);
+            await k();
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Configuration
+{
+    /// <summary>
+    /// Window entries ordered by timestamp.
+    /// </summary>
+    internal class SampleEntryCollection : c.SortedCollectionBase<DateTime, SampleEntry>
+    {
+    }
+}

@@ -1,0 +1,85 @@
+using Seldevel.Common;
+using Seldevel.Settings;
+using System;
+using System.Reflection;
+using System.Threading.Tasks;
+
+namespace Seldevel.Alerts.Conditions
+{
+  [ObfuscationAttribute(ApplyToMembers = true)]
+  public class LatencySampleCountCondition : AlertCondition
+  {
+    private int samplesToExamine;
+    private int samplesOver;
+    private float overMS;
+
+    public override string TypeID => baa.ErrorMessages.Pm();
+
+    public override string TypeName => baa.ErrorMessages.PN();
+
+    [Setting((object) 10)]
+    public int SamplesToExamine
+    {
+      get => this.samplesToExamine;
+      set => this.samplesToExamine = value;
+    }
+
+    [Setting((object) 5)]
+    public int SamplesOver
+    {
+      get => this.samplesOver;
+      set => this.samplesOver = value;
+    }
+
+    [Setting((object) 100.0f)]
+    public float OverMS
+    {
+      get => this.overMS;
+      set => this.overMS = value;
+    }
+
+    /// <summary>
+    /// Engages when, among the newest SamplesToExamine counted samples, at least SamplesOver exceed
+    /// OverMS. Defaults: 5 of 10 over 100 ms.
+    /// </summary>
+    public override async Task NewSampleAsync(float sample, DateTime timeStamp)
+    {
+      DateTime engageWindow = timeStamp;
+      TimeSpan timeSpan = this.Collector.N();
+      // The load range spans one interval more than the samples needed, clamped to where data
+      // starts. With 10 samples at 5 s intervals it reaches 55 s back.
+      DateTime dateTime1 = engageWindow - TimeSpan.FromSeconds((double) (this.SamplesToExamine + 1) * timeSpan.TotalSeconds);
+      if (dateTime1 < (await this.Collector.GetDataTemporalsAsync()).Start)
+      {
+        IDateTimeRange dataTemporalsAsync = await this.Collector.GetDataTemporalsAsync();
+        dateTime1 = dataTemporalsAsync.Start;
+      }
+      DateTime loadStart = dateTime1;
+      await this.Collector.EnsureSampleRangeLoadedAsync(loadStart, engageWindow, this.SamplesToExamine, -1);
+      using (await this.Collector.L().A(baa.ErrorMessages.qs(), (object) timeStamp))
+      {
+        int count = 0;
+        int overCount = 0;
+        c.SampleRecord record = null;
+        for (int index = this.Collector.L().D().Count - 1; index >= 0; --index)
+        {
+          record = this.Collector.L().D().c()[index];
+          float latency = record.A(this.Host);
+          // Only readings above -1 or matching the special float check count toward the sample
+          // total, so empty readings do not use up the count.
+          if (latency > -1f || c.FloatChecks.A(latency))
+            ++count;
+          if (latency > this.OverMS || c.FloatChecks.A(latency))
+            ++overCount;
+          if (count >= this.SamplesToExamine)
+            break;
+        }
+        // When the scan ran past the load range start, the collector is given the earliest record
+        // time the scan reached.
+        if (record != null && record.d() < loadStart)
+          this.Collector.b(record.d());
+        this.CurrentConditionState = overCount >= this.SamplesOver ? d.ConditionState.Engaged : d.ConditionState.NotEngaged;
+      }
+    }
+  }
+}

@@ -1,0 +1,307 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using AlertLogs;
+using App.Exceptions;
+using C;
+using c;
+using MagHubShared.Messaging.Messages.SentinelMessages;
+using Seldevel.Model;
+using Seldevel.Utils;
+
+namespace Seldevel.Controller
+{
+    public partial class MagHubService : IDisposable
+    {
+        public async Task<long> MagnetoMessageDataHandlerAsync(Collector collector, object msg, bool topLevel)
+        {
+            var results = 0L;
+
+            // A closed collector short-circuits before any batch is begun and reports 1, so the
+            // caller counts the message as handled even though nothing was applied.
+            if (collector.K() == CollectorStatus.Closed) return 1L;
+
+            // Only the top-level call opens a batch. Nested calls for the parts of a
+            // BatchUpdateMessage pass false, so the batch is opened and closed once and closed
+            // with the combined count.
+            if (topLevel) beginBatchHandling();
+            try
+            {
+                try
+                {
+                    if (msg is HostMessageData hostMessage)
+                    {
+                        // Setup that takes longer than 150 ms is logged for the existing-host and
+                        // new-host paths alike.
+                        var stopwatch = Stopwatch.StartNew();
+
+                        var existingHost = collector.l().GetHostByHostID(hostMessage.HostID);
+                        var hostAddress = IPAddress.Parse(hostMessage.IPAddress);
+
+                        if (existingHost != null)
+                        {
+                            // The host ID is copied in only while a() is still 0, and only in
+                            // Magneto mode.
+                            if (existingHost.a() == 0 && collector.aeu == CollectorMode.Magneto)
+                            {
+                                existingHost.A((long) hostMessage.HostID);
+                                if (existingHost.HostID != 1)
+                                {
+                                    Console.WriteLine(
+                                        $"{collector.B()} assigning {existingHost.HostID} to {existingHost}");
+                                }
+                            }
+
+                            // The address is re-resolved only for host ID 1, and only when the
+                            // known host does not already match the reported address.
+                            if (hostMessage.HostID == 1 && !existingHost.A(hostAddress))
+                            {
+                                await collector.A(hostAddress, ResolveOptions.A(collector.b(), false));
+                            }
+
+                            await collector.l().SetAliasNameAsync(existingHost, hostMessage.Alias);
+                            await collector.l().SetDnsHostNameAsync(existingHost, hostMessage.Hostname);
+
+                            // The object ID and host ID are overwritten from every message, so the
+                            // latest message wins.
+                            existingHost.a(hostMessage.ObjectID);
+                            existingHost.HostID = hostMessage.HostID;
+
+                            stopwatch.Stop();
+                            if (stopwatch.Elapsed.TotalMilliseconds > 150)
+                            {
+                                Console.WriteLine(
+                                    $"{collector.B()} Existing host setup time for {hostMessage.HostID}: {stopwatch.Elapsed.TotalMilliseconds}");
+                            }
+                        }
+                        else
+                        {
+                            var newHost = new Category(hostMessage.HostID, hostMessage.Hostname, hostAddress, hostMessage.Alias);
+                            newHost.a(hostMessage.ObjectID);
+                            newHost.A((long) hostMessage.HostID);
+                            collector.l().AddHostWithKnownID(newHost);
+                            stopwatch.Stop();
+                            if (stopwatch.Elapsed.TotalMilliseconds > 150)
+                            {
+                                Console.WriteLine(
+                                    $"{collector.B()} New host setup time for {hostMessage.HostID}: {stopwatch.Elapsed.TotalMilliseconds}");
+                            }
+                        }
+
+                        results++;
+                    }
+                    else if (msg is RouteMessageData routeMessage)
+                    {
+                        var hosts = routeMessage.HostIDs.Select(collector.l().GetHostByHostID).ToArray();
+                        var route = new RouteRecord(hosts);
+                        route.a(routeMessage.ObjectID);
+                        route.a(true);
+                        route.A(routeMessage.ObjectID);
+
+                        // The awaited disposable is held for the whole block, so the route store
+                        // is changed only inside it.
+                        using (await collector.L().A("AssignNewRoute"))
+                        {
+                            collector.L().c().B(route);
+                        }
+
+                        var batchy = getBatchForCollector(collector);
+                        batchy.hasRouteChange = true;
+                        results++;
+                    }
+                    else if (msg is SampleSetMessageData sampleSetMessage)
+                    {
+                        RouteRecord route;
+                        using (await collector.L().A("LookForRoutesThatExist"))
+                        {
+                            route = collector.L().c().B(sampleSetMessage.RouteID);
+                            if (route == null)
+                            {
+                                // When the route is not in the local store, h() is asked for it.
+                                // If it is still missing, the exception is caught below and
+                                // nothing is counted for this message.
+                                route = await collector.h().A(collector.L(), collector.l(), sampleSetMessage.RouteID);
+                                if (route == null)
+                                    throw new Exception(
+                                        $"Route with object ID {sampleSetMessage.RouteID} cannot be found. Most recent NetworkSet version: {collector.h().G()}");
+                            }
+                        }
+
+                        // Intervals over ten minutes are divided by 10,000. For example,
+                        // 600,000,000 becomes 60,000 ms, which is one minute.
+                        var traceInterval = TimeSpan.FromMilliseconds(sampleSetMessage.TraceInterval);
+                        if (traceInterval.TotalMinutes > 10.0)
+                            traceInterval = TimeSpan.FromMilliseconds(sampleSetMessage.TraceInterval / 10000);
+
+                        // Latencies are raw bytes with four per float, so 12 bytes give 3 floats.
+                        // The count is compared with the number of hosts on the route before
+                        // copying.
+                        var floatArray = new float[sampleSetMessage.Latencies.Length / 4];
+                        var messageNotSameSizeAsExpected = floatArray.Length != route.C().Count();
+
+                        Buffer.BlockCopy(sampleSetMessage.Latencies, 0, floatArray, 0, sampleSetMessage.Latencies.Length);
+
+                        // On a size mismatch, only the last reported value is kept, in the last
+                        // slot. Every earlier slot gets FloatChecks.Lr, so the array length
+                        // matches the route again.
+                        if (messageNotSameSizeAsExpected)
+                        {
+                            //Could not fix, but protected from index out of bound exception. Scenario where HostIDs get mixed up. 
+                            var lastValue = floatArray[floatArray.Length - 1];
+                            var arraySize = route.C().Count();
+                            floatArray = new float[arraySize];
+                            for (var i = 0; i < arraySize; i++)
+                                if (i == arraySize - 1)
+                                    floatArray[i] = lastValue;
+                                else
+                                    floatArray[i] = FloatChecks.Lr;
+                        }
+
+                        var sampleSet = new SampleRecord(sampleSetMessage.IsStartTrace,
+                            sampleSetMessage.SampleSetDateTime.FromUnixTime(), traceInterval, route);
+                        sampleSet.a(true);
+                        sampleSet.a(sampleSetMessage.SampleSetDateTime);
+
+                        // Sample sets older than one second are logged only for the client names
+                        // listed below. For all others, the check has no effect.
+                        if (DateTime.UtcNow - sampleSet.d() > TimeSpan.FromSeconds(1.0))
+                        {
+                            switch (collector.B())
+                            {
+                                case "iMac Pro 2018":
+                                case "iMac Pro":
+                                case "Mac Pro":
+                                case "MBP 2018":
+                                case "MBP_LA":
+                                case "MacBook Pro":
+                                case "iMac 27 5K 2012":
+                                    Console.WriteLine(
+                                        $"{collector.B()} has an old sample set of {sampleSet.d()}");
+                                    break;
+                            }
+                        }
+
+                        var index = 0;
+                        // Values are assigned in the enumeration order of route.C(). After the
+                        // resize above, the array length equals that count, so the index stays in
+                        // range.
+                        foreach (var pair in route.C())
+                        {
+                            sampleSet.e()[pair.Key] = floatArray[index];
+                            index++;
+                        }
+
+                        using (await collector.L().A("AssignNewSampleSet"))
+                        {
+                            var flag = collector.L().D().A(sampleSet);
+                            // A refused sample set leaves early without counting. The finally
+                            // block still closes a top-level batch, using the count so far.
+                            if (!flag) return results;
+                        }
+
+                        await collector.G().A(sampleSet.d());
+
+                        var batch = getBatchForCollector(collector);
+                        batch.mostRecentSampleSet = sampleSet;
+                        // Every host on the route is stamped with this sample set's time in the
+                        // current batch.
+                        foreach (var pair in sampleSet.B().C())
+                            batch.hostsWithData[pair.Value] = sampleSet.d();
+
+                        results++;
+                    }
+                    else if (msg is CommentMessageData commentMessage)
+                    {
+                        var comment = new CommentRecord();
+                        comment.A(commentMessage.CommentValue);
+                        comment.A(commentMessage.DateTime.FromUnixTime());
+                        comment.a(commentMessage.ObjectID);
+                        comment.A(commentMessage.CommentID);
+
+                        await collector.UpdateCommentAsync(comment,
+                            commentMessage.Deleted ? CommentAction.Remove : CommentAction.Upsert);
+                        results++;
+                    }
+                    else if (msg is ExceptionBundleMessageData bundleMessage)
+                    {
+                        // The count is increased before the bundle JSON is parsed, so a bundle
+                        // that fails to parse is still counted.
+                        results++;
+                        var error = BundledException.A(bundleMessage.ExceptionBundleJson, null);
+                        error.Data[ScreenResources.ErrorExceptionBundleID] = bundleMessage.ObjectID;
+                        collector.A(error);
+                    }
+                    else if (msg is BatchUpdateMessage batchMessage)
+                    {
+                        // The order matters: hosts first, then routes, which resolve their host
+                        // IDs, then sample sets, which look up their route, then comments and
+                        // error bundles.
+                        if (batchMessage.HostUpdates != null)
+                            foreach (var message2 in batchMessage.HostUpdates)
+                                results += await MagnetoMessageDataHandlerAsync(collector, message2, false);
+
+                        if (batchMessage.NewRoutes != null)
+                            foreach (var message3 in batchMessage.NewRoutes)
+                                results += await MagnetoMessageDataHandlerAsync(collector, message3, false);
+
+                        if (batchMessage.NewSampleSets != null)
+                            foreach (var message4 in batchMessage.NewSampleSets)
+                                results += await MagnetoMessageDataHandlerAsync(collector, message4, false);
+
+                        if (batchMessage.CommentUpdates != null)
+                            foreach (var message5 in batchMessage.CommentUpdates)
+                                results += await MagnetoMessageDataHandlerAsync(collector, message5, false);
+
+                        if (batchMessage.ExceptionBundles != null)
+                            foreach (var message6 in batchMessage.ExceptionBundles)
+                                results += await MagnetoMessageDataHandlerAsync(collector, message6, false);
+                    }
+                    else
+                    {
+                        throw new ArgumentException("Unknown NetworkMessage type " + msg.GetType());
+                    }
+                }
+                catch (Exception)
+                {
+                    var data = new Dictionary<string, object>
+                    {
+                        {"SentinelClientID", collector.B()}
+                    };
+                }
+            }
+            finally
+            {
+                try
+                {
+                    // Failures while closing the batch are only written to the console, so the
+                    // count is still returned.
+                    if (topLevel)
+                        await endBatchHandlingAsync(results);
+                }
+                catch (Exception value)
+                {
+                    Console.WriteLine(" <<<- iMac Pro 2018 batch handing exception:  " + value.Message);
+                }
+            }
+
+            return results;
+        }
+
+        public async Task SentinelClientStateChangedAsync(string sessionId)
+        {
+            // With no handler registered, the state change is ignored.
+            if (messageHandlerAsync != null)
+                await messageHandlerAsync(sessionId);
+        }
+
+        public async Task ProtectedSessionStateChangedAsync()
+        {
+            // With no handler registered, the connection event is ignored.
+            if (sentinelConnectionEstablishedHandlersAsync != null)
+                await sentinelConnectionEstablishedHandlersAsync(_sentinelClient);
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Net.Http;
+using A;
+using Foundation;
+using Security;
+
+namespace Updates
+{
+    public class TrustAllHttpClientFactory : HttpClientFactoryBase
+    {
+        public HttpClient CreateClient(string logPrefix)
+        {
+
+                NSUrlSessionHandler handler;
+                var nsHandler = new NSUrlSessionHandler();
+                handler = nsHandler;
+
+                return new HttpClient(handler, true);
+        }
+
+        internal static bool AcceptAnyTrust(NSUrlSessionHandler sender, SecTrust trust)
+        {
+            return true;
+        }
+    }
+}
