@@ -143,8 +143,8 @@ namespace Configuration
 
         public SockAddrIn6Compact(IPAddress address)
         {
-            // Sets family 2, the IPv4 value, even though this struct holds IPv6 addresses.
-            this.Family = 2; //         Address family
+            // The IPv6 family value, as in SockAddrIn6.
+            this.Family = 0x1E; // 30, address family
             this.PortBytes = new byte[2];
             this.FlowInfo = default;
             this.AddressBytes = address.GetAddressBytes();

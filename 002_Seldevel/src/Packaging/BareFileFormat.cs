@@ -288,7 +288,7 @@ namespace Packaging
                 string relativePath = rootUri.MakeRelativeUri(fileUri).ToString();
                 byte[] content = File.ReadAllBytes(file);
                 string signature = RSAPublicKeyUtil.Sign(content, PrivateKey, null);
-                relativePath.Replace(ErrorMessages.bd(), ErrorMessages.bb());
+                relativePath = relativePath.Replace(ErrorMessages.bd(), ErrorMessages.bb());
                 lines.Add(relativePath + ErrorMessages.bh() + signature);
             }
             File.WriteAllLines(signatureFile, lines.ToArray());

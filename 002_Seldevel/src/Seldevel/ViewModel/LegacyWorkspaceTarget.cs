@@ -204,7 +204,7 @@ namespace Seldevel.ViewModel
         /// </summary>
         public string GetSessionIDFromUniqueIDHash()
         {
-            return global::A.c.B(this.UniqueID).ToString();
+            return Configuration.Fnv1aHash.ComputeHash(this.UniqueID).ToString();
         }
     }
 }

@@ -1,0 +1,9 @@
+namespace PacketScheduling
+{
+    /// <summary>
+    /// A native socket address layout.
+    /// </summary>
+    public interface IEndpointAddress
+    {
+    }
+}

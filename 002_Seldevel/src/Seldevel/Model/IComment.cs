@@ -1,0 +1,6 @@
+namespace Seldevel.Model
+{
+    public interface IComment
+    {
+    }
+}
