@@ -29,4 +29,11 @@ internal class ErrorMessages
     internal static string IO() { return "ErrorMessages.IO"; }
     internal static string Io() { return "ErrorMessages.Io"; }
     internal static string GW() { return "ErrorMessages.GW"; }
+    internal static string Pl() { return "ErrorMessages.Pl"; }
+    internal static string PM() { return "ErrorMessages.PM"; }
+    internal static string Pm() { return "ErrorMessages.Pm"; }
+    internal static string PN() { return "ErrorMessages.PN"; }
+    internal static string qr() { return "ErrorMessages.qr"; }
+    internal static string qS() { return "ErrorMessages.qS"; }
+    internal static string qs() { return "ErrorMessages.qs"; }
 }

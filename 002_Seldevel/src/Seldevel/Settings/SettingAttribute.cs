@@ -9,6 +9,11 @@ namespace Seldevel.Settings
     [AttributeUsage(AttributeTargets.Property)]
     public class SettingAttribute : Attribute
     {
+        public SettingAttribute(object defaultValue)
+        {
+            this.DefaultValue = defaultValue;
+        }
+
         public SettingAttribute(string defaultValue, ProductOS os, bool isSecret)
         {
             this.DefaultValue = defaultValue;

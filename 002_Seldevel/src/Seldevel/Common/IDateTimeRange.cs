@@ -1,0 +1,9 @@
+using System;
+
+namespace Seldevel.Common
+{
+    public interface IDateTimeRange
+    {
+        DateTime Start { get; }
+    }
+}

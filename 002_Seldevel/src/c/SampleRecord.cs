@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using AlertLogs;
+
+namespace c
+{
+    /// <summary>
+    /// One sample set: the latency of every hop of a route from one trace pass.
+    /// </summary>
+    public class SampleRecord
+    {
+        private readonly bool isStartTrace;
+        private readonly DateTime dateTime;
+        private readonly TimeSpan traceInterval;
+        private readonly RouteRecord route;
+        private readonly IDictionary<int, float> latencies = new SortedDictionary<int, float>();
+        private long objectID;
+        private bool isSynced;
+
+        public SampleRecord(bool isStartTrace, DateTime dateTime, TimeSpan traceInterval, RouteRecord route)
+        {
+            this.isStartTrace = isStartTrace;
+            this.dateTime = dateTime;
+            this.traceInterval = traceInterval;
+            this.route = route;
+        }
+
+        public DateTime d() { return this.GetDateTime(); }
+
+        public bool c() { return this.IsStartTrace(); }
+
+        public TimeSpan E() { return this.GetTraceInterval(); }
+
+        public RouteRecord B() { return this.GetRoute(); }
+
+        public IDictionary<int, float> e() { return this.GetLatencies(); }
+
+        /// <summary>
+        /// The latency of a host of the route, or FloatChecks.Lr when the host has no reading here.
+        /// </summary>
+        public float A(Category host)
+        {
+            foreach (KeyValuePair<int, Category> hop in this.route.C())
+            {
+                if (hop.Value == host && this.latencies.TryGetValue(hop.Key, out float latency)) return latency;
+            }
+            return FloatChecks.Lr;
+        }
+
+        public void a(bool value) { this.isSynced = value; }
+
+        public void a(long value) { this.objectID = value; }
+
+        public long GetObjectID() { return this.objectID; }
+
+        public DateTime GetDateTime() { return this.dateTime; }
+
+        public bool IsStartTrace() { return this.isStartTrace; }
+
+        public IDictionary<int, float> GetLatencies() { return this.latencies; }
+
+        public RouteRecord GetRoute() { return this.route; }
+
+        public TimeSpan GetTraceInterval() { return this.traceInterval; }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace c
+{
+    /// <summary>
+    /// A collector's sample sets in time order.
+    /// </summary>
+    public class SampleSeries : SortedCollectionBase<DateTime, SampleRecord>
+    {
+        /// <summary>
+        /// Refuses a sample set whose time is already in the series.
+        /// </summary>
+        public bool A(SampleRecord record)
+        {
+            if (this.A(record.d()) >= 0) return false;
+            this.Add(record.d(), record);
+            return true;
+        }
+    }
+}

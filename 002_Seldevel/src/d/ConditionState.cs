@@ -1,0 +1,8 @@
+namespace d
+{
+    public enum ConditionState
+    {
+        NotEngaged,
+        Engaged,
+    }
+}
