@@ -36,4 +36,11 @@ internal class ErrorMessages
     internal static string qr() { return "ErrorMessages.qr"; }
     internal static string qS() { return "ErrorMessages.qS"; }
     internal static string qs() { return "ErrorMessages.qs"; }
+    internal static string cs() { return "ErrorMessages.cs"; }
+    internal static string cT() { return "ErrorMessages.cT"; }
+    internal static string ct() { return "ErrorMessages.ct"; }
+    internal static string cU() { return "ErrorMessages.cU"; }
+    internal static string cu() { return "ErrorMessages.cu"; }
+    internal static string cV() { return "ErrorMessages.cV"; }
+    internal static string cv() { return "ErrorMessages.cv"; }
 }

@@ -16,13 +16,14 @@ namespace Seldevel.Tests
         private static readonly DateTime T0 = new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc);
         private readonly AlertSystem alerts = new AlertSystem();
         private readonly Collector collector;
-        private readonly Category target = new Category(1, "localhost", IPAddress.Loopback, null);
+        private readonly Category target;
         private readonly RouteRecord route;
         private int fed;
 
         public AlertConditionTests()
         {
-            this.collector = new Collector("7", 7, TimeSpan.FromSeconds(5), this.alerts);
+            this.collector = new Collector("7", 7, IPAddress.Loopback, TimeSpan.FromSeconds(5), this.alerts, null);
+            this.target = this.collector.TargetHost;
             this.route = new RouteRecord(new[] { this.target });
         }
 

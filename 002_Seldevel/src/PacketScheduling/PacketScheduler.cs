@@ -318,7 +318,7 @@ namespace PacketScheduling
                 }
             }
 
-            packetGenerator ??= throw new ArgumentException(ErrorMessages.ct() + generatorId + ErrorMessages.cU());
+            packetGenerator = packetGenerator ?? throw new ArgumentException(ErrorMessages.ct() + generatorId + ErrorMessages.cU());
             // Called on every lookup, not just on creation.
             packetGenerator.EnsureStarted();
             return packetGenerator;

@@ -1,35 +1,54 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
+using AlertLogs;
+using PacketScheduling;
 using Seldevel.Alerts;
 using Seldevel.Common;
+using Seldevel.PacketGenerator;
 
 namespace Seldevel.Controller
 {
     /// <summary>
-    /// The live trace of one session: its sample sets, routes and status.
+    /// The live trace of one session: every trace interval it sends one probe per hop through the
+    /// packet scheduler and turns the answers into a route and a sample set.
     /// </summary>
     public class Collector
     {
+        internal const int MaxHops = 30;
         private readonly string id;
         private readonly TimeSpan traceInterval;
+        private readonly IPAddress targetAddress;
+        private readonly PacketScheduler scheduler;
         private readonly CollectorData data = new CollectorData();
         private readonly CollectorOptions options = new CollectorOptions();
+        private readonly CollectorHosts hosts = new CollectorHosts();
         private readonly CollectorTimeline timeline;
+        private readonly Dictionary<DateTime, Dictionary<int, PacketInformation>> passes = new Dictionary<DateTime, Dictionary<int, PacketInformation>>();
+        private readonly CancellationTokenSource closing = new CancellationTokenSource();
         private CollectorStatus status = CollectorStatus.Running;
         private DateTime earliestScanned = DateTime.MaxValue;
 
-        internal Collector(string id, long? sessionID, TimeSpan traceInterval, AlertSystem alertSystem)
+        internal Collector(string id, long? sessionID, IPAddress targetAddress, TimeSpan traceInterval, AlertSystem alertSystem, PacketScheduler scheduler)
         {
             this.id = id;
             this.SessionID = sessionID;
+            this.targetAddress = targetAddress;
             this.traceInterval = traceInterval;
             this.AlertSystem = alertSystem;
+            this.scheduler = scheduler;
             this.timeline = new CollectorTimeline(this);
+            this.TargetHost = this.hosts.GetOrAdd(targetAddress);
         }
 
         internal AlertSystem AlertSystem { get; }
 
         public long? SessionID { get; }
+
+        public Category TargetHost { get; }
 
         public CollectorStatus Status => this.status;
 
@@ -67,6 +86,102 @@ namespace Seldevel.Controller
         public void b(DateTime earliest)
         {
             if (earliest < this.earliestScanned) this.earliestScanned = earliest;
+        }
+
+        /// <summary>
+        /// Registers with the scheduler and traces every interval until closed.
+        /// </summary>
+        internal void Start()
+        {
+            this.scheduler.RegisterCollector(this.id, new CollectorHandler(this.OnResponseAsync, error => { }));
+            _ = Task.Run(this.TraceLoopAsync);
+        }
+
+        public Task PauseAsync()
+        {
+            if (this.status == CollectorStatus.Running) this.status = CollectorStatus.Paused;
+            return Task.CompletedTask;
+        }
+
+        public Task CloseAsync(bool flag)
+        {
+            if (this.status == CollectorStatus.Closed) return Task.CompletedTask;
+            this.status = CollectorStatus.Closed;
+            this.closing.Cancel();
+            this.scheduler?.CancelSend(this.id);
+            this.scheduler?.UnregisterCollector(this.id);
+            return Task.CompletedTask;
+        }
+
+        private async Task TraceLoopAsync()
+        {
+            while (!this.closing.IsCancellationRequested)
+            {
+                if (this.status == CollectorStatus.Running) this.SendTracePass();
+                try
+                {
+                    await Task.Delay(this.traceInterval, this.closing.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                }
+            }
+        }
+
+        private void SendTracePass()
+        {
+            DateTime traceTime = DateTime.UtcNow;
+            PacketInformation[] packets = Enumerable.Range(1, MaxHops).Select(hop => new PacketInformation
+            {
+                CollectorID = this.id,
+                TraceDateTime = traceTime,
+                Hop = (ushort)hop,
+                PacketTypeID = IcmpPacketGenerator.TypeID,
+                GeneratorSettings = this.options,
+                TargetAddress = this.targetAddress,
+            }).ToArray();
+            lock (this.passes) this.passes[traceTime] = new Dictionary<int, PacketInformation>();
+            this.scheduler.ScheduleSend(new ScheduledSend(this.id, A.MonotonicClock.A(), packets, this.traceInterval, this.scheduler));
+        }
+
+        /// <summary>
+        /// A pass is complete once every hop up to the target (or up to MaxHops) has answered or
+        /// timed out; deeper probes still queued are dropped once the target answers.
+        /// </summary>
+        private async Task OnResponseAsync(PacketInformation packet)
+        {
+            Dictionary<int, PacketInformation> pass;
+            int lastHop;
+            lock (this.passes)
+            {
+                if (!this.passes.TryGetValue(packet.TraceDateTime, out pass)) return;
+                pass[packet.Hop] = packet;
+                lastHop = pass.Values.Where(answer => this.targetAddress.Equals(answer.ResponseAddress)).Select(answer => (int)answer.Hop).DefaultIfEmpty(MaxHops).Min();
+                if (Enumerable.Range(1, lastHop).Any(hop => !pass.ContainsKey(hop))) lastHop = 0;
+                else this.passes.Remove(packet.TraceDateTime);
+            }
+            if (this.targetAddress.Equals(packet.ResponseAddress)) this.scheduler.RemoveMatchingPackets(this.id, packet.TraceDateTime, packet.Hop);
+            if (lastHop > 0) await this.RecordAsync(packet.TraceDateTime, Enumerable.Range(1, lastHop).Select(hop => pass[hop]).ToArray());
+        }
+
+        private async Task RecordAsync(DateTime traceTime, PacketInformation[] answers)
+        {
+            Category[] route = answers.Select(answer => this.hosts.GetOrAdd(answer.ResponseAddress ?? IPAddress.Any)).ToArray();
+            c.SampleRecord record;
+            using (await this.data.A("AssignNewSampleSet", traceTime))
+            {
+                c.RouteRecord routeRecord = this.data.c().Latest;
+                if (routeRecord == null || !routeRecord.GetHosts().SequenceEqual(route))
+                {
+                    routeRecord = new c.RouteRecord(route);
+                    routeRecord.a((long)this.data.c().Count + 1);
+                    this.data.c().B(routeRecord);
+                }
+                record = new c.SampleRecord(this.data.D().Count == 0, traceTime, this.traceInterval, routeRecord);
+                foreach (PacketInformation answer in answers) record.e()[answer.Hop] = answer.Latency;
+                if (!this.data.D().A(record)) return;
+            }
+            await this.timeline.A(record.d());
         }
     }
 }

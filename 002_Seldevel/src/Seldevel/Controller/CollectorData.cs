@@ -11,6 +11,7 @@ namespace Seldevel.Controller
     {
         private readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1);
         private readonly c.SampleSeries series = new c.SampleSeries();
+        private readonly RouteStore routes = new RouteStore();
 
         /// <summary>
         /// Takes the lock until the result is disposed; the name and arguments only label the holder.
@@ -24,6 +25,11 @@ namespace Seldevel.Controller
         public c.SampleSeries D()
         {
             return this.series;
+        }
+
+        public RouteStore c()
+        {
+            return this.routes;
         }
 
         private sealed class Release : IDisposable

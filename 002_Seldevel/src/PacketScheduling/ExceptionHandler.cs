@@ -1,0 +1,6 @@
+using System;
+
+namespace PacketScheduling
+{
+    public delegate void ExceptionHandler(Exception exception, bool isFatal);
+}

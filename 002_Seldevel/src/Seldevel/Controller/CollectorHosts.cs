@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using AlertLogs;
+
+namespace Seldevel.Controller
+{
+    /// <summary>
+    /// The hosts a collector has seen; host ID 1 is the target.
+    /// </summary>
+    public class CollectorHosts
+    {
+        private readonly List<Category> hosts = new List<Category>();
+
+        internal Category GetOrAdd(IPAddress address)
+        {
+            lock (this.hosts)
+            {
+                Category host = this.hosts.FirstOrDefault(known => known.A(address));
+                if (host == null)
+                {
+                    host = new Category(this.hosts.Count == 0 ? 1 : this.hosts.Max(known => known.HostID) + 1, null, address, null);
+                    this.hosts.Add(host);
+                }
+                return host;
+            }
+        }
+    }
+}

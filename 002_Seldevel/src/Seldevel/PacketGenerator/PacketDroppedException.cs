@@ -1,0 +1,8 @@
+using System;
+
+namespace Seldevel.PacketGenerator
+{
+    public class PacketDroppedException : Exception
+    {
+    }
+}

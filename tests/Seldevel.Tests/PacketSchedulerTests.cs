@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using PacketScheduling;
+using Seldevel.Alerts;
+using Seldevel.Controller;
+using Seldevel.PacketGenerator;
+using Xunit;
+
+namespace Seldevel.Tests
+{
+    public class PacketSchedulerTests
+    {
+        // A generator that records what it is given and answers only when told to.
+        private class RecordingGenerator : IPacketGenerator
+        {
+            public readonly ConcurrentQueue<PacketInformation> Sent = new ConcurrentQueue<PacketInformation>();
+            public volatile bool OverScheduled;
+            public int Stops;
+            public Action ThreadPrioritySetter { get; set; }
+            public event PacketResponseHandler OnPacketResponse;
+            public event Action<Exception, string, bool> ContextException;
+            public bool IsOverScheduled => this.OverScheduled;
+            public int PacketsSent { get; set; }
+            public void SendPackets(PacketInformation[] packets) { foreach (PacketInformation packet in packets) this.Sent.Enqueue(packet); }
+            public void Stop() { this.Stops++; }
+            public void EnsureStarted() { }
+            public void Answer(PacketInformation packet) { this.OnPacketResponse?.Invoke(this, packet); }
+        }
+
+        private readonly RecordingGenerator generator = new RecordingGenerator();
+        private readonly string type = "recording-" + Guid.NewGuid();
+        private readonly PacketScheduler scheduler = new PacketScheduler(() => { }, null);
+        private readonly ConcurrentQueue<Exception> errors = new ConcurrentQueue<Exception>();
+
+        public PacketSchedulerTests()
+        {
+            PacketScheduler.GeneratorInfos.Add(new PacketGenInfo { ID = this.type, CreateGenerator = info => this.generator });
+            this.scheduler.AddErrorHandler((error, fatal) => this.errors.Enqueue(error));
+        }
+
+        private PacketInformation Packet(string collector, ushort hop, string packetType = null, bool target = false)
+        {
+            return new PacketInformation { CollectorID = collector, TraceDateTime = new DateTime(2026, 1, 1), Hop = hop, IsTargetProbe = target, PacketTypeID = packetType ?? this.type, GeneratorSettings = new CollectorOptions() };
+        }
+
+        private static void WaitUntil(Func<bool> condition)
+        {
+            SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(10));
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public async Task CollectorTracesLoopbackThroughTheScheduler()
+        {
+            if (!PacketScheduler.GeneratorInfos.Contains(IcmpPacketGenerator.Info)) PacketScheduler.GeneratorInfos.Add(IcmpPacketGenerator.Info);
+            Collector collector = new Collector("loop", 1, IPAddress.Loopback, TimeSpan.FromMilliseconds(200), new AlertSystem(), this.scheduler);
+            collector.Start();
+            WaitUntil(() => collector.L().D().Count >= 3);
+            await collector.CloseAsync(false);
+
+            c.SampleRecord record = collector.L().D().c()[1];
+            Assert.Equal(new[] { collector.TargetHost }, record.B().GetHosts());
+            Assert.Equal(IPAddress.Loopback, collector.TargetHost.IPAddress);
+            Assert.InRange(record.A(collector.TargetHost), 0.0001f, 1000f);
+            Assert.Single(collector.L().D().c().Select(sample => sample.B()).Distinct());
+            Assert.Empty(this.errors);
+        }
+
+        [Fact]
+        public void UnknownTypeFailsAloneAndUnknownCollectorsAnswersAreDropped()
+        {
+            ConcurrentQueue<PacketInformation> answers = new ConcurrentQueue<PacketInformation>();
+            this.scheduler.RegisterCollector("c1", new CollectorHandler(packet => { answers.Enqueue(packet); return Task.CompletedTask; }, error => { }));
+            Assert.Throws<ArgumentException>(() => this.scheduler.RegisterCollector("c1", new CollectorHandler(null, null)));
+
+            this.scheduler.EnqueuePackets(this.Packet("c1", 1, "no-such-type"), this.Packet("c1", 2));
+            WaitUntil(() => this.generator.Sent.Count == 1);
+            Assert.Equal(2, this.generator.Sent.Single().Hop);
+            Assert.Contains(this.errors, error => error.Message.Contains("c1") && error.InnerException is ArgumentException);
+
+            this.generator.Answer(this.Packet("ghost", 3));
+            this.generator.Answer(this.Packet("c1", 4));
+            WaitUntil(() => answers.Count == 1);
+            Thread.Sleep(50);
+            Assert.Equal(4, Assert.Single(answers).Hop);
+
+            this.scheduler.UnregisterCollector("c1");
+            this.generator.Answer(this.Packet("c1", 5));
+            Thread.Sleep(50);
+            Assert.Single(answers);
+        }
+
+        [Fact]
+        public void RemoveMatchingPacketsDropsDeeperQueuedProbesOfThatTrace()
+        {
+            this.scheduler.EnqueuePackets(this.Packet("c1", 1));
+            WaitUntil(() => this.generator.Sent.Count == 1);
+            this.generator.OverScheduled = true;
+            PacketInformation otherTrace = this.Packet("c1", 5);
+            otherTrace.TraceDateTime = otherTrace.TraceDateTime.AddSeconds(1);
+            this.scheduler.EnqueuePackets(this.Packet("c1", 2), this.Packet("c1", 3), this.Packet("c1", 4, null, true), this.Packet("c2", 5), otherTrace);
+            Thread.Sleep(20);
+            this.scheduler.RemoveMatchingPackets("c1", new DateTime(2026, 1, 1), 2);
+            this.generator.OverScheduled = false;
+            WaitUntil(() => this.generator.Sent.Count == 5);
+            Assert.Equal(new[] { "c1:1", "c1:2", "c1:4", "c2:5", "c1:5" }, this.generator.Sent.Select(packet => packet.CollectorID + ":" + packet.Hop));
+        }
+
+        [Fact]
+        public void ScheduledBatchesAreReleasedWhenDueReplacedBySendIdOrCancelled()
+        {
+            long now = A.MonotonicClock.A();
+            this.scheduler.ScheduleSend(new ScheduledSend("s1", now, new[] { this.Packet("c1", 1) }, TimeSpan.FromSeconds(1), this.scheduler));
+            this.scheduler.ScheduleSend(new ScheduledSend("s1", now, new[] { this.Packet("c1", 2), this.Packet("c1", 3) }, TimeSpan.FromSeconds(1), this.scheduler));
+            this.scheduler.ScheduleSend(new ScheduledSend("s2", now + TimeSpan.FromMilliseconds(300).Ticks, new[] { this.Packet("c2", 9) }, TimeSpan.FromSeconds(1), this.scheduler));
+            this.scheduler.ScheduleSend(new ScheduledSend("s3", now + TimeSpan.FromMilliseconds(200).Ticks, new[] { this.Packet("c3", 7) }, TimeSpan.FromSeconds(1), this.scheduler));
+            this.scheduler.CancelSend("s3");
+
+            WaitUntil(() => this.generator.Sent.Count == 2);
+            Assert.Equal(new ushort[] { 2, 3 }, this.generator.Sent.Select(packet => packet.Hop));
+            WaitUntil(() => this.generator.Sent.Count == 3);
+            Thread.Sleep(100);
+            Assert.Equal(new[] { "c1", "c1", "c2" }, this.generator.Sent.Select(packet => packet.CollectorID));
+            // The first batch paces its two packets; the gap it gives is below the 50 ms default.
+            Assert.InRange(this.generator.Sent.First().TimeToSend, TimeSpan.FromTicks(500), TimeSpan.FromMilliseconds(50));
+        }
+
+        [Fact]
+        public void RestartKeepsQueuedPacketsAndStopEndsSending()
+        {
+            this.scheduler.EnqueuePackets(this.Packet("c1", 1));
+            WaitUntil(() => this.generator.Sent.Count == 1);
+            this.generator.OverScheduled = true;
+            this.scheduler.EnqueuePackets(this.Packet("c1", 2));
+            Thread.Sleep(20);
+            this.scheduler.Restart();
+            Assert.Equal(1, this.generator.Stops);
+            this.generator.OverScheduled = false;
+            WaitUntil(() => this.generator.Sent.Count == 2);
+
+            this.scheduler.StopAllGenerators();
+            Assert.Equal(2, this.generator.Stops);
+            this.scheduler.EnqueuePackets(this.Packet("c1", 3));
+            Thread.Sleep(100);
+            Assert.Equal(2, this.generator.Sent.Count);
+        }
+    }
+}
