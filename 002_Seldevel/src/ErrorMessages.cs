@@ -43,4 +43,8 @@ internal class ErrorMessages
     internal static string cu() { return "ErrorMessages.cu"; }
     internal static string cV() { return "ErrorMessages.cV"; }
     internal static string cv() { return "ErrorMessages.cv"; }
+    internal static string PL() { return "ErrorMessages.PL"; }
+    internal static string Qh() { return "ErrorMessages.Qh"; }
+    internal static string Qi() { return "ErrorMessages.Qi"; }
+    internal static string QI() { return "ErrorMessages.QI"; }
 }

@@ -70,7 +70,7 @@ namespace AlertLogs
             }
         }
         
-        private async System.Threading.Tasks.Task PauseRunningCollectorsAsync()
+        public async System.Threading.Tasks.Task PauseRunningCollectorsAsync()
         {
             // The values are copied to a list first, so the loop does not walk the live collection
             // while awaiting each pause.
@@ -95,9 +95,9 @@ namespace AlertLogs
             Collector collector;
             if (aLd.TryGetValue(key, out collector))
             {
-                // A live collector for this key is handled through A before the store lookup, so
-                // the store is queried after that step.
-                await A(collector.C(), false);
+                // A live collector for this key is closed before the store lookup, so the store is
+                // queried after that step.
+                await CloseCollectorAsync(collector.C(), false);
             }
             
             return await akB.a(key);
@@ -180,7 +180,7 @@ namespace AlertLogs
             }
         }
         
-        private async System.Threading.Tasks.Task SaveSettingsAsync(MetaUI.MetaSettings settings)
+        public async System.Threading.Tasks.Task SaveSettingsAsync(MetaUI.MetaSettings settings)
         {
             ServerSettings serverSettings = new ServerSettings();
             // The settings are written into a new ServerSettings object and saved before k() runs.

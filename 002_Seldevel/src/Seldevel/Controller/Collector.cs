@@ -16,7 +16,7 @@ namespace Seldevel.Controller
     /// The live trace of one session: every trace interval it sends one probe per hop through the
     /// packet scheduler and turns the answers into a route and a sample set.
     /// </summary>
-    public class Collector
+    public class Collector : ICollector
     {
         internal const int MaxHops = 30;
         private readonly string id;
@@ -29,7 +29,8 @@ namespace Seldevel.Controller
         private readonly CollectorTimeline timeline;
         private readonly Dictionary<DateTime, Dictionary<int, PacketInformation>> passes = new Dictionary<DateTime, Dictionary<int, PacketInformation>>();
         private readonly CancellationTokenSource closing = new CancellationTokenSource();
-        private CollectorStatus status = CollectorStatus.Running;
+        private CollectorStatus status = CollectorStatus.Paused;
+        public CollectorMode aeu;
         private DateTime earliestScanned = DateTime.MaxValue;
 
         internal Collector(string id, long? sessionID, IPAddress targetAddress, TimeSpan traceInterval, AlertSystem alertSystem, PacketScheduler scheduler)
@@ -45,6 +46,11 @@ namespace Seldevel.Controller
         }
 
         internal AlertSystem AlertSystem { get; }
+
+        /// <summary>
+        /// Writes a new sample set to the session's store.
+        /// </summary>
+        internal Func<c.SampleRecord, Task> Saving { get; set; }
 
         public long? SessionID { get; }
 
@@ -93,6 +99,7 @@ namespace Seldevel.Controller
         /// </summary>
         internal void Start()
         {
+            this.status = CollectorStatus.Running;
             this.scheduler.RegisterCollector(this.id, new CollectorHandler(this.OnResponseAsync, error => { }));
             _ = Task.Run(this.TraceLoopAsync);
         }
@@ -154,19 +161,36 @@ namespace Seldevel.Controller
             int lastHop;
             lock (this.passes)
             {
-                if (!this.passes.TryGetValue(packet.TraceDateTime, out pass)) return;
+                if (this.status == CollectorStatus.Closed || !this.passes.TryGetValue(packet.TraceDateTime, out pass)) return;
                 pass[packet.Hop] = packet;
                 lastHop = pass.Values.Where(answer => this.targetAddress.Equals(answer.ResponseAddress)).Select(answer => (int)answer.Hop).DefaultIfEmpty(MaxHops).Min();
                 if (Enumerable.Range(1, lastHop).Any(hop => !pass.ContainsKey(hop))) lastHop = 0;
                 else this.passes.Remove(packet.TraceDateTime);
             }
             if (this.targetAddress.Equals(packet.ResponseAddress)) this.scheduler.RemoveMatchingPackets(this.id, packet.TraceDateTime, packet.Hop);
-            if (lastHop > 0) await this.RecordAsync(packet.TraceDateTime, Enumerable.Range(1, lastHop).Select(hop => pass[hop]).ToArray());
+            if (lastHop == 0) return;
+            PacketInformation[] answers = Enumerable.Range(1, lastHop).Select(hop => pass[hop]).ToArray();
+            if (await this.RecordAsync(packet.TraceDateTime, answers.Select(answer => answer.ResponseAddress ?? IPAddress.Any).ToArray(), answers.Select(answer => answer.Latency).ToArray()))
+            {
+                await this.timeline.A(packet.TraceDateTime);
+            }
         }
 
-        private async Task RecordAsync(DateTime traceTime, PacketInformation[] answers)
+        /// <summary>
+        /// Adds a stored sample set of the session.
+        /// </summary>
+        internal Task LoadAsync(DateTime traceTime, IPAddress[] addresses, float[] latencies)
         {
-            Category[] route = answers.Select(answer => this.hosts.GetOrAdd(answer.ResponseAddress ?? IPAddress.Any)).ToArray();
+            return this.RecordAsync(traceTime, addresses, latencies);
+        }
+
+        /// <summary>
+        /// Adds a sample set for the hops' addresses and latencies, on the latest route if it has the
+        /// same hosts, else on a new one.
+        /// </summary>
+        private async Task<bool> RecordAsync(DateTime traceTime, IPAddress[] addresses, float[] latencies)
+        {
+            Category[] route = addresses.Select(this.hosts.GetOrAdd).ToArray();
             c.SampleRecord record;
             using (await this.data.A("AssignNewSampleSet", traceTime))
             {
@@ -178,10 +202,9 @@ namespace Seldevel.Controller
                     this.data.c().B(routeRecord);
                 }
                 record = new c.SampleRecord(this.data.D().Count == 0, traceTime, this.traceInterval, routeRecord);
-                foreach (PacketInformation answer in answers) record.e()[answer.Hop] = answer.Latency;
-                if (!this.data.D().A(record)) return;
+                for (int i = 0; i < latencies.Length; i++) record.e()[i + 1] = latencies[i];
+                return this.data.D().A(record);
             }
-            await this.timeline.A(record.d());
         }
     }
 }

@@ -5,7 +5,8 @@ using Seldevel.Common;
 namespace Seldevel.Controller
 {
     /// <summary>
-    /// Where a collector's data starts; told of each new sample set, it runs the alert conditions.
+    /// Where a collector's data starts; told of each new sample set, it stores it and runs the alert
+    /// conditions.
     /// </summary>
     public class CollectorTimeline : IDateTimeRange
     {
@@ -34,7 +35,9 @@ namespace Seldevel.Controller
                 int index = this.collector.L().D().A(time);
                 if (index >= 0) record = this.collector.L().D().c()[index];
             }
-            if (record != null && this.collector.AlertSystem != null) await this.collector.AlertSystem.NewSampleAsync(this.collector, record);
+            if (record == null) return;
+            if (this.collector.Saving != null) await this.collector.Saving(record);
+            if (this.collector.AlertSystem != null) await this.collector.AlertSystem.NewSampleAsync(this.collector, record);
         }
     }
 }

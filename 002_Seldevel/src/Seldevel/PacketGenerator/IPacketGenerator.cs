@@ -2,10 +2,6 @@ using System;
 
 namespace Seldevel.PacketGenerator
 {
-    public delegate void PacketResponseHandler(object sender, PacketInformation packet);
-
-    public delegate void GeneratorStateHandler(IPacketGenerator generator, string generatorId);
-
     public interface IPacketGenerator
     {
         Action ThreadPrioritySetter { get; set; }

@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using PacketScheduling;
+using Seldevel.Alerts;
+using Seldevel.Controller;
+using Seldevel.Model;
+using Seldevel.PacketGenerator;
+using Seldevel.Persistence;
+using Seldevel.Settings;
+
+namespace AlertLogs
+{
+    /// <summary>
+    /// The program's ping server: it makes, loads and keeps the sessions' collectors, persists them
+    /// and runs the packet scheduler they trace through. A collector's ID is its session's ID.
+    /// </summary>
+    public partial class CollectorService
+    {
+        /// <summary>
+        /// Every collector held, the collectors tracing, the collectors loaded from the store, and
+        /// one gate per key.
+        /// </summary>
+        private readonly ConcurrentDictionary<string, Collector> aLd = new ConcurrentDictionary<string, Collector>();
+        private readonly ConcurrentDictionary<string, Collector> aLc = new ConcurrentDictionary<string, Collector>();
+        private readonly ConcurrentDictionary<string, Collector> aLD = new ConcurrentDictionary<string, Collector>();
+        private readonly ConcurrentDictionary<string, SemaphoreSlim> aLI = new ConcurrentDictionary<string, SemaphoreSlim>();
+        private readonly PacketScheduler scheduler;
+        private readonly SessionStore akB;
+        private readonly SettingsStore settingsStore;
+        private ServerSettings settings;
+
+        public CollectorService(string dataDirectory)
+        {
+            Directory.CreateDirectory(dataDirectory);
+            this.scheduler = new PacketScheduler(() => { }, null);
+            if (!PacketScheduler.GeneratorInfos.Contains(IcmpPacketGenerator.Info)) PacketScheduler.GeneratorInfos.Add(IcmpPacketGenerator.Info);
+            this.akB = new SessionStore(Path.Combine(dataDirectory, "sessions.db"), this);
+            this.settingsStore = new SettingsStore(Path.Combine(dataDirectory, "settings.json"));
+            this.settings = this.settingsStore.Load();
+        }
+
+        public AlertSystem AlertSystem { get; } = new AlertSystem();
+
+        private bool IsPersistenceInitialized()
+        {
+            return this.akB != null;
+        }
+
+        private SettingsStore d()
+        {
+            return this.settingsStore;
+        }
+
+        /// <summary>
+        /// Takes the saved settings into use and tells the column layouts.
+        /// </summary>
+        private Task k()
+        {
+            this.settings = this.settingsStore.Load();
+            ColumnDefFactory.NotifyChanged();
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Stores a new session and starts tracing its target.
+        /// </summary>
+        public Task<Collector> CreateSessionAsync(string target, IPAddress address, TimeSpan traceInterval, CollectorMode mode = CollectorMode.Local)
+        {
+            long sessionID = this.akB.Create(target, address, traceInterval, mode == CollectorMode.Sentinel ? SessionPersistenceMode.AdHoc : SessionPersistenceMode.Stored);
+            Collector collector = this.Add(sessionID, address, traceInterval, mode, false);
+            collector.Start();
+            return Task.FromResult(collector);
+        }
+
+        internal Collector Add(long sessionID, IPAddress address, TimeSpan traceInterval, CollectorMode mode, bool loaded)
+        {
+            Collector collector = new Collector(sessionID.ToString(), sessionID, address, traceInterval, this.AlertSystem, this.scheduler);
+            collector.aeu = mode;
+            collector.Saving = record => this.akB.SaveAsync(sessionID, record);
+            (loaded ? this.aLD : this.aLc)[collector.C()] = collector;
+            this.aLd[collector.C()] = collector;
+            return collector;
+        }
+
+        public string[] GetAllHostStatDefs()
+        {
+            return this.settings.HostStatDefs;
+        }
+
+        public Task<bool> IsMagnetoEnabledAsync()
+        {
+            return Task.FromResult(this.IsMagnetoEnabled());
+        }
+
+        public bool IsMagnetoEnabled()
+        {
+            return this.settings.MagnetoEnabled;
+        }
+
+        /// <summary>
+        /// The ID of the collector holding the session, or null when none does.
+        /// </summary>
+        public Task<string> GetCollectorIDBySessionIDAsync(string sessionID)
+        {
+            return Task.FromResult(this.aLd.ContainsKey(sessionID) ? sessionID : null);
+        }
+
+        async Task<ICollector> IPingServer.GetCollectorByIDAsync(string collectorID)
+        {
+            return collectorID == null ? null : await this.FindCollectorAsync(collectorID);
+        }
+
+        public Task<string> LoadSessionAsync(string sessionID)
+        {
+            return this.ResolveSessionKeyAsync(sessionID);
+        }
+
+        public void Dispose()
+        {
+            foreach (Collector collector in this.aLd.Values) collector.CloseAsync(false).Wait();
+            this.scheduler.Dispose();
+            this.akB.Dispose();
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Remoting
+{
+    public delegate void ConnectionChangedHandler(IClientTransport transport, ConnectionState state);
+}

@@ -1,0 +1,9 @@
+namespace Remoting
+{
+    public enum ConnectionState
+    {
+        Connected,
+        Disconnected,
+        ForceDisconnected,
+    }
+}

@@ -1,0 +1,6 @@
+namespace ScreenService
+{
+    public interface IScreenService
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Seldevel.Controller
+{
+    public enum CollectorMode
+    {
+        Local,
+        Sentinel,
+        Magneto,
+    }
+}

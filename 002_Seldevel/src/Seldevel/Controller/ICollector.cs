@@ -1,0 +1,7 @@
+namespace Seldevel.Controller
+{
+    public interface ICollector
+    {
+        AlertLogs.Category TargetHost { get; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Seldevel.Controller
+{
+    public interface IPingServerSettings
+    {
+    }
+}

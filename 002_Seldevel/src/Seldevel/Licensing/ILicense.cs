@@ -1,0 +1,7 @@
+namespace Seldevel.Licensing
+{
+    public interface ILicense
+    {
+        LicenseStatusMode EffectiveMode { get; }
+    }
+}

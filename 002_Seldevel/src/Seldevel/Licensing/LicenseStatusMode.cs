@@ -1,0 +1,7 @@
+namespace Seldevel.Licensing
+{
+    public enum LicenseStatusMode
+    {
+        Free,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Seldevel.Model
+{
+    public enum GridType
+    {
+        SingleTarget,
+        Summary,
+    }
+}

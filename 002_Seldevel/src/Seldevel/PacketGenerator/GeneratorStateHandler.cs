@@ -1,0 +1,4 @@
+namespace Seldevel.PacketGenerator
+{
+    public delegate void GeneratorStateHandler(IPacketGenerator generator, string generatorId);
+}

@@ -1,0 +1,4 @@
+namespace Seldevel.PacketGenerator
+{
+    public delegate void PacketResponseHandler(object sender, PacketInformation packet);
+}

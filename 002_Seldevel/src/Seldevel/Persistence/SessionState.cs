@@ -1,0 +1,11 @@
+namespace Seldevel.Persistence
+{
+    public enum SessionState
+    {
+        Unknown,
+        Active,
+        Pause,
+        Recording,
+        Recorded,
+    }
+}
