@@ -47,4 +47,11 @@ internal class ErrorMessages
     internal static string Qh() { return "ErrorMessages.Qh"; }
     internal static string Qi() { return "ErrorMessages.Qi"; }
     internal static string QI() { return "ErrorMessages.QI"; }
+    internal static string NewLineMessage => "ErrorMessages.NewLineMessage";
+    internal static string PlatformSessionIDSpace => "ErrorMessages.PlatformSessionIDSpace";
+    internal static string SessionSyncStateDataIsNUll => "ErrorMessages.SessionSyncStateDataIsNUll";
+    internal static string NetSyncStateStateDataIsNull => "ErrorMessages.NetSyncStateStateDataIsNull";
+    internal static string NetSyncStatePushErrorException => "ErrorMessages.NetSyncStatePushErrorException";
+    internal static string SentinelNotConnectedPrefix => "ErrorMessages.SentinelNotConnectedPrefix";
+    internal static string SentinelNotConnectedSuffix => "ErrorMessages.SentinelNotConnectedSuffix";
 }

@@ -20,7 +20,7 @@ namespace AlertLogs
 
         public int HostID { get; set; }
 
-        public IPAddress IPAddress { get; private set; }
+        public IPAddress IPAddress { get; internal set; }
 
         public string HostName { get; internal set; }
 

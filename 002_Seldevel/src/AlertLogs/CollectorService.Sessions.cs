@@ -72,14 +72,15 @@ namespace AlertLogs
         public Task<Collector> CreateSessionAsync(string target, IPAddress address, TimeSpan traceInterval, CollectorMode mode = CollectorMode.Local)
         {
             long sessionID = this.akB.Create(target, address, traceInterval, mode == CollectorMode.Sentinel ? SessionPersistenceMode.AdHoc : SessionPersistenceMode.Stored);
-            Collector collector = this.Add(sessionID, address, traceInterval, mode, false);
+            Collector collector = this.Add(sessionID, target, address, traceInterval, mode, false);
             collector.Start();
             return Task.FromResult(collector);
         }
 
-        internal Collector Add(long sessionID, IPAddress address, TimeSpan traceInterval, CollectorMode mode, bool loaded)
+        internal Collector Add(long sessionID, string target, IPAddress address, TimeSpan traceInterval, CollectorMode mode, bool loaded)
         {
             Collector collector = new Collector(sessionID.ToString(), sessionID, address, traceInterval, this.AlertSystem, this.scheduler);
+            collector.SetTarget(target);
             collector.aeu = mode;
             collector.Saving = record => this.akB.SaveAsync(sessionID, record);
             (loaded ? this.aLD : this.aLc)[collector.C()] = collector;

@@ -80,10 +80,10 @@ namespace AlertLogs
             List<(long Time, IPAddress Address, float Latency)> hops = new List<(long, IPAddress, float)>();
             lock (this.connection)
             {
-                using (SqliteDataReader session = this.Command("SELECT id, address, interval_ms, mode FROM session WHERE id = $0", key).ExecuteReader())
+                using (SqliteDataReader session = this.Command("SELECT id, target, address, interval_ms, mode FROM session WHERE id = $0", key).ExecuteReader())
                 {
                     if (!session.Read()) return null;
-                    collector = this.owner.Add(session.GetInt64(0), IPAddress.Parse(session.GetString(1)), TimeSpan.FromMilliseconds(session.GetInt64(2)), (SessionPersistenceMode)session.GetInt32(3) == SessionPersistenceMode.AdHoc ? CollectorMode.Sentinel : CollectorMode.Local, true);
+                    collector = this.owner.Add(session.GetInt64(0), session.GetString(1), IPAddress.Parse(session.GetString(2)), TimeSpan.FromMilliseconds(session.GetInt64(3)), (SessionPersistenceMode)session.GetInt32(4) == SessionPersistenceMode.AdHoc ? CollectorMode.Sentinel : CollectorMode.Local, true);
                 }
                 using (SqliteDataReader sample = this.Command("SELECT time, address, latency FROM sample WHERE session_id = $0 ORDER BY time, hop", key).ExecuteReader())
                 {

@@ -38,7 +38,7 @@ namespace Seldevel.Alerts
                 await condition.NewSampleAsync(record.A(condition.Host), record.d());
                 if (before != d.ConditionState.Engaged && condition.CurrentConditionState == d.ConditionState.Engaged)
                 {
-                    lock (this.log) this.log.Add(new AlertLogEntry(collector.SessionID.ToString(), condition, record.d()));
+                    lock (this.log) this.log.Add(new AlertLogEntry(collector.C(), condition, record.d()));
                 }
             }
         }

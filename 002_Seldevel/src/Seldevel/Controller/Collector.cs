@@ -4,10 +4,13 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Threading.Tasks.Dataflow;
 using AlertLogs;
 using PacketScheduling;
 using Seldevel.Alerts;
 using Seldevel.Common;
+using Seldevel.ExceptionManagement;
+using Seldevel.Model;
 using Seldevel.PacketGenerator;
 
 namespace Seldevel.Controller
@@ -21,7 +24,8 @@ namespace Seldevel.Controller
         internal const int MaxHops = 30;
         private readonly string id;
         private readonly TimeSpan traceInterval;
-        private readonly IPAddress targetAddress;
+        private IPAddress targetAddress;
+        private string target;
         private readonly PacketScheduler scheduler;
         private readonly CollectorData data = new CollectorData();
         private readonly CollectorOptions options = new CollectorOptions();
@@ -29,8 +33,12 @@ namespace Seldevel.Controller
         private readonly CollectorTimeline timeline;
         private readonly Dictionary<DateTime, Dictionary<int, PacketInformation>> passes = new Dictionary<DateTime, Dictionary<int, PacketInformation>>();
         private readonly CancellationTokenSource closing = new CancellationTokenSource();
+        private readonly List<CommentRecord> comments = new List<CommentRecord>();
+        private readonly List<ITargetBlock<c.SampleRecord>> queues = new List<ITargetBlock<c.SampleRecord>>();
+        private readonly NetworkSetSource networkSets;
         private CollectorStatus status = CollectorStatus.Paused;
         public CollectorMode aeu;
+        public CollectorStatusObservable _statusObservable;
         private DateTime earliestScanned = DateTime.MaxValue;
 
         internal Collector(string id, long? sessionID, IPAddress targetAddress, TimeSpan traceInterval, AlertSystem alertSystem, PacketScheduler scheduler)
@@ -42,7 +50,10 @@ namespace Seldevel.Controller
             this.AlertSystem = alertSystem;
             this.scheduler = scheduler;
             this.timeline = new CollectorTimeline(this);
+            this.networkSets = new NetworkSetSource(this);
+            this._statusObservable = new CollectorStatusObservable(this);
             this.TargetHost = this.hosts.GetOrAdd(targetAddress);
+            this.target = targetAddress.ToString();
         }
 
         internal AlertSystem AlertSystem { get; }
@@ -52,7 +63,76 @@ namespace Seldevel.Controller
         /// </summary>
         internal Func<c.SampleRecord, Task> Saving { get; set; }
 
-        public long? SessionID { get; }
+        public long? SessionID { get; internal set; }
+
+        public string SessionUniqueID { get; internal set; }
+
+        public string SentinelUniqueID { get; internal set; }
+
+        public ExceptionManager ExceptionManager { get; } = new ExceptionManager();
+
+        public long I() { return this.SessionID ?? 0; }
+
+        /// <summary>
+        /// The name of the machine the collector traces from.
+        /// </summary>
+        public string B() { return Environment.MachineName; }
+
+        /// <summary>
+        /// The target as described when the session was made.
+        /// </summary>
+        public string b() { return this.target; }
+
+        internal void SetTarget(string description) { this.target = description; }
+
+        public CollectorHosts l() { return this.hosts; }
+
+        public NetworkSetSource h() { return this.networkSets; }
+
+        /// <summary>
+        /// Traces the target at a new address from now on.
+        /// </summary>
+        public Task A(IPAddress address, ResolveOptions options)
+        {
+            this.targetAddress = address;
+            this.TargetHost.IPAddress = address;
+            this.target = options.Host;
+            return Task.CompletedTask;
+        }
+
+        public void A(Exception error)
+        {
+            this.ExceptionManager.Add(error);
+        }
+
+        public Task UpdateCommentAsync(CommentRecord comment, CommentAction action)
+        {
+            lock (this.comments)
+            {
+                this.comments.RemoveAll(known => known.GetCommentID() == comment.GetCommentID());
+                if (action == CommentAction.Upsert) this.comments.Add(comment);
+            }
+            return Task.CompletedTask;
+        }
+
+        internal CommentRecord[] Comments
+        {
+            get { lock (this.comments) return this.comments.ToArray(); }
+        }
+
+        /// <summary>
+        /// Posts each new sample set to the queue until the result is disposed.
+        /// </summary>
+        public IDisposable SubscribeQueue(ITargetBlock<c.SampleRecord> queue)
+        {
+            lock (this.queues) this.queues.Add(queue);
+            return System.Reactive.Disposables.Disposable.Create(() => { lock (this.queues) this.queues.Remove(queue); });
+        }
+
+        internal void Notify(c.SampleRecord record)
+        {
+            lock (this.queues) foreach (ITargetBlock<c.SampleRecord> queue in this.queues) queue.Post(record);
+        }
 
         public Category TargetHost { get; }
 
@@ -99,25 +179,31 @@ namespace Seldevel.Controller
         /// </summary>
         internal void Start()
         {
-            this.status = CollectorStatus.Running;
+            this.SetStatus(CollectorStatus.Running);
             this.scheduler.RegisterCollector(this.id, new CollectorHandler(this.OnResponseAsync, error => { }));
             _ = Task.Run(this.TraceLoopAsync);
         }
 
         public Task PauseAsync()
         {
-            if (this.status == CollectorStatus.Running) this.status = CollectorStatus.Paused;
+            if (this.status == CollectorStatus.Running) this.SetStatus(CollectorStatus.Paused);
             return Task.CompletedTask;
         }
 
         public Task CloseAsync(bool flag)
         {
             if (this.status == CollectorStatus.Closed) return Task.CompletedTask;
-            this.status = CollectorStatus.Closed;
+            this.SetStatus(CollectorStatus.Closed);
             this.closing.Cancel();
             this.scheduler?.CancelSend(this.id);
             this.scheduler?.UnregisterCollector(this.id);
             return Task.CompletedTask;
+        }
+
+        private void SetStatus(CollectorStatus status)
+        {
+            this.status = status;
+            this._statusObservable.OnNext(status);
         }
 
         private async Task TraceLoopAsync()
@@ -148,7 +234,7 @@ namespace Seldevel.Controller
                 TargetAddress = this.targetAddress,
             }).ToArray();
             lock (this.passes) this.passes[traceTime] = new Dictionary<int, PacketInformation>();
-            this.scheduler.ScheduleSend(new ScheduledSend(this.id, A.MonotonicClock.A(), packets, this.traceInterval, this.scheduler));
+            this.scheduler.ScheduleSend(new ScheduledSend(this.id, global::A.MonotonicClock.A(), packets, this.traceInterval, this.scheduler));
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using AlertLogs;
 
 namespace Seldevel.Controller
@@ -24,6 +25,28 @@ namespace Seldevel.Controller
                 }
                 return host;
             }
+        }
+
+        public Category GetHostByHostID(int hostID)
+        {
+            lock (this.hosts) return this.hosts.FirstOrDefault(host => host.HostID == hostID);
+        }
+
+        public void AddHostWithKnownID(Category host)
+        {
+            lock (this.hosts) this.hosts.Add(host);
+        }
+
+        public Task SetAliasNameAsync(Category host, string alias)
+        {
+            host.AliasName = alias;
+            return Task.CompletedTask;
+        }
+
+        public Task SetDnsHostNameAsync(Category host, string hostName)
+        {
+            host.HostName = hostName;
+            return Task.CompletedTask;
         }
     }
 }

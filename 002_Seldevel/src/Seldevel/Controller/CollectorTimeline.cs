@@ -5,8 +5,8 @@ using Seldevel.Common;
 namespace Seldevel.Controller
 {
     /// <summary>
-    /// Where a collector's data starts; told of each new sample set, it stores it and runs the alert
-    /// conditions.
+    /// Where a collector's data starts; told of each new sample set, it stores it, runs the alert
+    /// conditions and tells the subscribed queues.
     /// </summary>
     public class CollectorTimeline : IDateTimeRange
     {
@@ -38,6 +38,7 @@ namespace Seldevel.Controller
             if (record == null) return;
             if (this.collector.Saving != null) await this.collector.Saving(record);
             if (this.collector.AlertSystem != null) await this.collector.AlertSystem.NewSampleAsync(this.collector, record);
+            this.collector.Notify(record);
         }
     }
 }

@@ -18,9 +18,7 @@ using MagHubShared.Messaging.Messages.MagnetoMessages;
 using MagHubShared.Messaging.Messages.SentinelMessages;
 using MagHubShared.SessionSyncState;
 using Measurements;
-using Utils;
 using Seldevel.ExceptionManagement;
-using Seldevel.Utilities;
 
 namespace Seldevel.Controller
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Seldevel.Utils;
-using Seldevel.Naming;
-using IPComparer = Seldevel.Net.IPComparer;
 using Seldevel.Licensing;
 using Seldevel.Model;
 using MagHubShared.Messaging.Messages;

@@ -3,28 +3,15 @@ using MagHubShared;
 using MagHubShared.Messaging.Messages.HubMessages;
 using MagHubShared.Messaging.Messages.MagnetoMessages;
 using MagHubShared.Messaging.Messages.SentinelMessages;
-using MagHubShared.Messaging.Messages.SidekickMessages;
-using MagHubShared.Messaging.Shared;
-using MagHubShared.SelfDescribingRPC;
 using MagHubShared.SessionSyncState;
-using MagHubShared.SharedDataModels.PortableDevice;
-using MagHubShared.SharedUtilities.Json;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Seldevel.Controller.Features.FAAS;
-using Seldevel.Controller.Features.Media;
-using Seldevel.Controller.Features.Sysmon;
-using Seldevel.Controller.Features.Zeroconf;
 using Seldevel.ExceptionManagement;
-using Seldevel.Utilities.UnitSystem;
-using Seldevel.Utilities.UnitSystem.UnitSystems.Byte;
 using Seldevel.Utils;
-using Seldevel.Utils.Github;
-using static Seldevel.Controller.FASS.FassServer;
 
 namespace Seldevel.Controller
 {
@@ -43,7 +30,7 @@ namespace Seldevel.Controller
                     HandleSentinelClientDeletedMessage(_msg);
                     break;
                 case CreateNewSessionRequestMessage _msg:
-                    CreateNewSessionMessageHandler(_msg);
+                    CreateNewSentinelSessionAsync(_msg);
                     break;
                 case LndRequestMessage _msg:
                     HandleLndRequestMessage(_msg);
@@ -162,7 +149,7 @@ namespace Seldevel.Controller
             // Parallel.ForEach blocks until every iteration finishes, so sessionsStarted is
             // complete before the next query reads it. The method contains no await, so it runs
             // synchronously even though it is async.
-            Parallel.ForEach(_sentinelCollectorsAndSubscriptions, (sentinelCollectorsAndSessionsKVP) =>
+            Parallel.ForEach(_sentinelCollectors, (sentinelCollectorsAndSessionsKVP) =>
             {
                 // Sessions are matched to a local collector by SessionID, but the started list
                 // records SessionUniqueID. If several incoming states share a SessionID, only the

@@ -1,0 +1,11 @@
+using System;
+
+namespace App.Exceptions
+{
+    public class SentinelUnavailableException : Exception
+    {
+        public SentinelUnavailableException(string message) : base(message)
+        {
+        }
+    }
+}

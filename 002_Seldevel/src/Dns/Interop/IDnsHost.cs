@@ -1,0 +1,6 @@
+namespace Dns.Interop
+{
+    public interface IDnsHost
+    {
+    }
+}

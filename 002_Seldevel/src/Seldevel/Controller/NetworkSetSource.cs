@@ -1,0 +1,31 @@
+using System.Threading.Tasks;
+
+namespace Seldevel.Controller
+{
+    /// <summary>
+    /// Where a collector's routes (network sets) come from: they reach it only as route records,
+    /// so a route missing from its store cannot be fetched.
+    /// </summary>
+    public class NetworkSetSource
+    {
+        private readonly Collector collector;
+
+        internal NetworkSetSource(Collector collector)
+        {
+            this.collector = collector;
+        }
+
+        public Task<c.RouteRecord> A(CollectorData data, CollectorHosts hosts, long routeObjectID)
+        {
+            return Task.FromResult<c.RouteRecord>(null);
+        }
+
+        /// <summary>
+        /// The latest network set version: the number of routes the collector has.
+        /// </summary>
+        public long G()
+        {
+            return this.collector.L().c().Count;
+        }
+    }
+}
