@@ -132,7 +132,7 @@ namespace Dns.Interop
                 finally
                 {
                     // Cancelling here runs whether the conversion succeeds or throws.
-                    CFHostHandle.CFHostCancelInfoResolution(this.handle, CFHostHandle.InfoType.Addresses);
+                    CFHostHandle.CFHostCancelInfoResolution(this.handle, CFHostHandle.InfoType.Names);
                 }
                 return result;
             }

@@ -140,7 +140,7 @@ namespace Dns.Interop
                 byte[] array2 = new byte[28];
                 // 28 is the IPv6 sockaddr length. Bytes 4–7 (flowinfo) and 24–27 (scope id) are
                 // left at zero.
-                array2[0] = 32;
+                array2[0] = 28;
                 array2[1] = 30;
                 array2[2] = (byte)(endPoint.Port >> 8);
                 array2[3] = (byte)(endPoint.Port & 255);
