@@ -18,9 +18,19 @@ namespace Seldevel.Controller
             this.collector = collector;
         }
 
+        /// <summary>
+        /// A subscriber that fails is ended by Rx; its error becomes the collector's.
+        /// </summary>
         internal void OnNext(CollectorStatus status)
         {
-            this.changes.OnNext(status);
+            try
+            {
+                this.changes.OnNext(status);
+            }
+            catch (Exception error)
+            {
+                this.collector.A(error);
+            }
         }
 
         public IDisposable Subscribe(IObserver<CollectorStatus> observer)
