@@ -18,6 +18,8 @@ namespace CoreGraphics
 
     public struct CGRect
     {
+        public static readonly CGRect Empty = new CGRect();
+
         public CGRect(nfloat x, nfloat y, nfloat width, nfloat height)
         {
             this.X = x;

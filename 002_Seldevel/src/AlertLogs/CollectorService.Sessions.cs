@@ -34,8 +34,31 @@ namespace AlertLogs
         private readonly SettingsStore settingsStore;
         private ServerSettings settings;
 
+        private readonly ConcurrentDictionary<string, Summary> summaries = new ConcurrentDictionary<string, Summary>();
+
+        /// <summary>
+        /// The program's collector service, once InitializeAsync has made it.
+        /// </summary>
+        public static CollectorService Instance { get; private set; }
+
+        /// <summary>
+        /// Makes the program's collector service, keeping its data in the given folder or, without
+        /// one, in the user's application data.
+        /// </summary>
+        public static Task InitializeAsync(string dataDirectory)
+        {
+            Instance = Instance ?? new CollectorService(dataDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Seldevel"));
+            Console.WriteLine("Collector service started: " + Instance.dataDirectory);
+            return Task.CompletedTask;
+        }
+
+        private readonly string dataDirectory;
+
+        public string DataDirectory => this.dataDirectory;
+
         public CollectorService(string dataDirectory)
         {
+            this.dataDirectory = dataDirectory;
             Directory.CreateDirectory(dataDirectory);
             this.scheduler = new PacketScheduler(() => { }, null);
             if (!PacketScheduler.GeneratorInfos.Contains(IcmpPacketGenerator.Info)) PacketScheduler.GeneratorInfos.Add(IcmpPacketGenerator.Info);
@@ -119,6 +142,28 @@ namespace AlertLogs
         public Task<string> LoadSessionAsync(string sessionID)
         {
             return this.ResolveSessionKeyAsync(sessionID);
+        }
+
+        /// <summary>
+        /// The workspace the app runs, as it saved it; null before it saves one.
+        /// </summary>
+        public ISquad RunningSquad { get; set; }
+
+        public Task<ISquad> GetRunningSquadAsync()
+        {
+            return Task.FromResult(this.RunningSquad);
+        }
+
+        public Summary CreateSummary(params string[] sessionIDs)
+        {
+            Summary summary = new Summary(sessionIDs);
+            this.summaries[summary.GetUniqueID()] = summary;
+            return summary;
+        }
+
+        public ISummary FindSummaryByUniqueID(string summaryID)
+        {
+            return this.summaries.TryGetValue(summaryID, out Summary summary) ? summary : null;
         }
 
         public void Dispose()

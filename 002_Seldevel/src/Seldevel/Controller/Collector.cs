@@ -40,6 +40,7 @@ namespace Seldevel.Controller
         public CollectorMode aeu;
         public CollectorStatusObservable _statusObservable;
         private DateTime earliestScanned = DateTime.MaxValue;
+        private int started;
 
         internal Collector(string id, long? sessionID, IPAddress targetAddress, TimeSpan traceInterval, AlertSystem alertSystem, PacketScheduler scheduler)
         {
@@ -174,12 +175,22 @@ namespace Seldevel.Controller
             if (earliest < this.earliestScanned) this.earliestScanned = earliest;
         }
 
-        /// <summary>
-        /// Registers with the scheduler and traces every interval until closed.
-        /// </summary>
-        internal void Start()
+        public long GetStartTime()
         {
+            using (this.data.A("GetStartTime").Result)
+            {
+                return this.data.D().Count == 0 ? -1 : Seldevel.Utils.UnixTimeExtensions.ToUnixTime(this.data.D().c()[0].d());
+            }
+        }
+
+        /// <summary>
+        /// Traces every interval until paused or closed; the first start registers with the scheduler.
+        /// </summary>
+        public void Start()
+        {
+            if (this.status == CollectorStatus.Closed) return;
             this.SetStatus(CollectorStatus.Running);
+            if (Interlocked.Exchange(ref this.started, 1) == 1) return;
             this.scheduler.RegisterCollector(this.id, new CollectorHandler(this.OnResponseAsync, error => { }));
             _ = Task.Run(this.TraceLoopAsync);
         }
@@ -195,8 +206,11 @@ namespace Seldevel.Controller
             if (this.status == CollectorStatus.Closed) return Task.CompletedTask;
             this.SetStatus(CollectorStatus.Closed);
             this.closing.Cancel();
-            this.scheduler?.CancelSend(this.id);
-            this.scheduler?.UnregisterCollector(this.id);
+            if (this.started == 1)
+            {
+                this.scheduler.CancelSend(this.id);
+                this.scheduler.UnregisterCollector(this.id);
+            }
             return Task.CompletedTask;
         }
 

@@ -10,5 +10,7 @@ namespace Seldevel.Controller
         Task<string> GetCollectorIDBySessionIDAsync(string sessionID);
         Task<ICollector> GetCollectorByIDAsync(string collectorID);
         Task<string> LoadSessionAsync(string sessionID);
+        Task<ISquad> GetRunningSquadAsync();
+        ISummary FindSummaryByUniqueID(string summaryID);
     }
 }

@@ -3,5 +3,8 @@ namespace Seldevel.Licensing
     public enum LicenseStatusMode
     {
         Free,
+        Standard,
+        Paid,
+        Subscription,
     }
 }

@@ -75,7 +75,7 @@ namespace App.Licensing
 		{
 			try
 			{
-				await global::h.CollectorService.InitializeAsync(null);
+				await global::AlertLogs.CollectorService.InitializeAsync(null);
 			}
 			catch (Exception ex)
 			{

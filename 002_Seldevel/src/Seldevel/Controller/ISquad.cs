@@ -1,0 +1,9 @@
+namespace Seldevel.Controller
+{
+    /// <summary>
+    /// The running workspace: which windows are open, as the app saved it.
+    /// </summary>
+    public interface ISquad
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using NLog;
+
+namespace App.Licensing
+{
+    public static class LoggerFactory
+    {
+        public static LogFactory GetLogFactory()
+        {
+            return LogManager.LogFactory;
+        }
+
+        public static LogFactory a()
+        {
+            return GetLogFactory();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace PingPlotter.Mac
+{
+    public enum NotifyVersionMethod
+    {
+        Normal,
+        NextVersion,
+        Never,
+    }
+}

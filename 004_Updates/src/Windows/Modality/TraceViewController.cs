@@ -1,0 +1,8 @@
+using AppKit;
+
+namespace Windows.Modality
+{
+    public class TraceViewController : NSViewController
+    {
+    }
+}
