@@ -155,6 +155,23 @@ namespace AppKit
         }
     }
 
+    /// <summary>
+    /// Opening a URL writes a line and keeps the URL, as a browser or Finder would get it.
+    /// </summary>
+    public class NSWorkspace : NSObject
+    {
+        public static NSWorkspace SharedWorkspace { get; } = new NSWorkspace();
+
+        public ConcurrentQueue<string> Opened { get; } = new ConcurrentQueue<string>();
+
+        public bool OpenUrl(NSUrl url)
+        {
+            this.Opened.Enqueue(url.AbsoluteString);
+            Console.WriteLine($"[screen] open: {url.AbsoluteString}");
+            return true;
+        }
+    }
+
     public enum NSAlertStyle
     {
         Warning,

@@ -12,6 +12,7 @@ namespace Updates
 
                 NSUrlSessionHandler handler;
                 var nsHandler = new NSUrlSessionHandler();
+                nsHandler.TrustOverride = AcceptAnyTrust;
                 handler = nsHandler;
 
                 return new HttpClient(handler, true);

@@ -177,6 +177,7 @@ namespace Updates {
 	}
 
 
+	[JsonObject(MemberSerialization.Fields)]
 	public class VersionInfo {
 		string name;
 		string channel;

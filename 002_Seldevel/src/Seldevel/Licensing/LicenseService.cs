@@ -7,6 +7,18 @@ namespace Seldevel.Licensing
     {
         public LicenseStatusMode EffectiveMode => LicenseStatusMode.Free;
 
+        public LicenseStatusMode c() { return this.EffectiveMode; }
+
+        public bool IsFreeMode() { return true; }
+
+        public bool h() { return false; }
+
+        public bool C() { return false; }
+
+        public bool t() { return false; }
+
+        public System.DateTime L() { return default; }
+
         public ILicense GetCurrent()
         {
             return this;

@@ -19,6 +19,7 @@ namespace App.Licensing
     {
         private static readonly List<global::Windows.Modality.WindowHost> windows = new List<global::Windows.Modality.WindowHost>();
         private static PingPlotter.Mac.PlatformSettings settings;
+        private static h.ServiceHost serviceHost;
 
         /// <summary>
         /// No licence key exists, so the status is the licence service's: free mode.
@@ -28,7 +29,19 @@ namespace App.Licensing
         public override void DidFinishLaunching(NSNotification notification)
         {
             StartCollectorServiceAsync();
+            serviceHost = new h.ServiceHost(AlertLogs.CollectorService.Instance, Dns.Interop.DnsResolver.Instance, new MagHubClient.SentinelClient(Environment.MachineName));
             _ = ShowFirstTraceWindowAsync();
+            _ = global::Updates.UpdateChecker.CheckForUpdatesAsync(Settings, false);
+        }
+
+        internal static h.ServiceHost GetServiceHost()
+        {
+            return serviceHost;
+        }
+
+        internal static ILicense GetLicense()
+        {
+            return new LicenseService().GetCurrent();
         }
 
         internal static AppDelegate GetApplicationDelegate()
@@ -133,19 +146,22 @@ namespace App.Licensing
         {
             get
             {
-                string path = SettingsPath();
+                string path = DataPath("platform-settings.json");
                 return settings ??= File.Exists(path) ? JsonConvert.DeserializeObject<PingPlotter.Mac.PlatformSettings>(File.ReadAllText(path)) : new PingPlotter.Mac.PlatformSettings();
             }
         }
 
-        private static string SettingsPath()
+        /// <summary>
+        /// A file beside the collector service's data.
+        /// </summary>
+        internal static string DataPath(string file)
         {
-            return Path.Combine(AlertLogs.CollectorService.Instance?.DataDirectory ?? AppContext.BaseDirectory, "platform-settings.json");
+            return Path.Combine(AlertLogs.CollectorService.Instance?.DataDirectory ?? AppContext.BaseDirectory, file);
         }
 
         internal static void SaveSettings()
         {
-            File.WriteAllText(SettingsPath(), JsonConvert.SerializeObject(Settings));
+            File.WriteAllText(DataPath("platform-settings.json"), JsonConvert.SerializeObject(Settings));
         }
     }
 }

@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using AlertLogs;
+using App.Licensing;
+using AppKit;
+using e;
+using Foundation;
+using MagHubClient;
+using PingPlotter.Mac;
+using Updates;
+using Xunit;
+
+namespace Seldevel.Tests
+{
+    [Collection("app")]
+    public class UpdateTests : IDisposable
+    {
+        private readonly string folder = Directory.CreateTempSubdirectory().FullName;
+        private readonly ConcurrentQueue<string> requests = new ConcurrentQueue<string>();
+        private Process server;
+
+        public UpdateTests()
+        {
+            CollectorService.InitializeAsync(Directory.CreateTempSubdirectory().FullName).Wait();
+            File.Delete(AppDelegate.DataPath("remote-config.json"));
+        }
+
+        public void Dispose()
+        {
+            this.server?.Kill();
+            BetterModalController.CloseAll();
+            Directory.Delete(this.folder, true);
+        }
+
+        // The version-server stand-in answers with a record and the remote config points the app at it.
+        private void Serve(string version, string status = "StringTable.NewVersionStatus")
+        {
+            string record = Path.Combine(this.folder, "record.json");
+            File.WriteAllText(record, "{\"StringTable.VersionStatusKey\":\"" + status + "\",\"StringTable.VersionNumberKey\":\"" + version + "\",\"StringTable.ReleaseDateKey\":1700000000,\"version\":\"" + version + "\"}");
+            string script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/version-server.py"));
+            this.server = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { script, record, "0" }, RedirectStandardOutput = true });
+            string port = this.server.StandardOutput.ReadLine();
+            Task.Run(() => { for (string line; (line = this.server.StandardOutput.ReadLine()) != null;) this.requests.Enqueue(line); });
+            File.WriteAllText(AppDelegate.DataPath("remote-config.json"), "{\"StringTable.LicenseServerKey\":\"http://127.0.0.1:" + port + "/base?tenant=7\"}");
+        }
+
+        [Fact]
+        public async Task ForcedCheckAsksTheServerAndOffersTheNewVersion()
+        {
+            this.Serve("9.9.9");
+            PlatformSettings settings = new PlatformSettings { LastVersionCheckDate = DateTime.Now, LastCheckedVersionNumber = "1.0.0" };
+            await UpdateChecker.CheckForUpdatesAsync(settings, true);
+
+            SpinWait.SpinUntil(() => this.requests.Count > 0, TimeSpan.FromSeconds(5));
+            string request = Assert.Single(this.requests);
+            Assert.Contains("\"path\": \"/base/StringTable.VersionCheckPath/StringTable.FreeLicenseType\"", request);
+            Assert.Contains("\"query\": \"StringTable.ProductQueryPrefixUpdatesStringTable.BypassCacheQueryStringTable.QuerySeparatortenant=7\"", request);
+            Assert.Contains("\"StringTable.VersionParameterName\": \"1.0.0\"", request);
+            Assert.Equal("9.9.9", NSApplication.SharedApplication.KeyWindow.Title);
+            Assert.Contains("9.9.9", settings.LastVersioncheckResults);
+            Assert.False(UpdateChecker.IsTrialExpired());
+
+            // Within 7 days of the last check an automatic check does not ask the server.
+            await UpdateChecker.CheckForUpdatesAsync(settings, false);
+            Thread.Sleep(100);
+            Assert.Single(this.requests);
+        }
+
+        [Fact]
+        public async Task NextVersionNotifiesOnlyWhenTheServersVersionChangesAndFailuresFallBack()
+        {
+            this.Serve("9.9.9");
+            PlatformSettings settings = new PlatformSettings { NotifyVersionMethod = NotifyVersionMethod.NextVersion, LastVersioncheckResults = "{\"version\":\"9.9.9\"}" };
+            await UpdateChecker.CheckForUpdatesAsync(settings, false);
+            Assert.Equal(NotifyVersionMethod.NextVersion, settings.NotifyVersionMethod);
+            settings.LastVersioncheckResults = "{\"version\":\"9.0.0\"}";
+            settings.LastVersionCheckDate = DateTime.Now.AddDays(-8);
+            await UpdateChecker.CheckForUpdatesAsync(settings, false);
+            Assert.Equal(NotifyVersionMethod.Normal, settings.NotifyVersionMethod);
+            Assert.Equal("9.9.9", NSApplication.SharedApplication.KeyWindow.Title);
+            BetterModalController.CloseAll();
+
+            // With the server gone the cached result is offered; without a cache the built-in one says up to date.
+            this.server.Kill();
+            settings.LastVersioncheckResults = "{\"StringTable.VersionStatusKey\":\"StringTable.BetaVersionStatus\",\"StringTable.VersionNumberKey\":\"8.0.0\"}";
+            await UpdateChecker.CheckForUpdatesAsync(settings, true);
+            Assert.Equal("8.0.0", NSApplication.SharedApplication.KeyWindow.Title);
+            BetterModalController.CloseAll();
+            settings.LastVersioncheckResults = null;
+            await UpdateChecker.CheckForUpdatesAsync(settings, true);
+            Assert.False(BetterModalController.IsModalityEnforced);
+            Assert.Equal(2, UpdateRequest.BuildReport(new D.DiagnosticsSettings(), "x").Split('\n').Length);
+            Assert.Equal(6, UpdateRequest.BuildReport(new D.DiagnosticsSettings { Enabled = true }, "x").Split('\n').Length);
+        }
+
+        private byte[] Bundle(string file, string content)
+        {
+            MemoryStream zip = new MemoryStream();
+            using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            {
+                ZipArchiveEntry entry = archive.CreateEntry("StringTable.FG/" + file);
+                entry.ExternalAttributes = Convert.ToInt32("755", 8) << 16;
+                using (StreamWriter writer = new StreamWriter(entry.Open())) writer.Write(content);
+            }
+            return zip.ToArray();
+        }
+
+        [Fact]
+        public void InstallUnpacksAndSwapsTheBundleOrRestartsTheServiceReportingToTheHub()
+        {
+            SentinelClient hub = new SentinelClient("me");
+            ServiceInstaller installer = new ServiceInstaller(new h.ServiceHost(CollectorService.Instance, Dns.Interop.DnsResolver.Instance, hub), () => this.folder);
+            string current = Path.Combine(this.folder, "Current.app");
+            Directory.CreateDirectory(current);
+            File.WriteAllText(Path.Combine(current, "old.txt"), "5.0");
+            string bundlePath = NSBundle.MainBundle.BundlePath;
+            NSBundle.MainBundle.BundlePath = current;
+            try
+            {
+                installer.InstallUpdate(new UpdatePackage("5.26.1", this.Bundle("new.txt", "5.26.1")));
+                Assert.Equal("5.26.1", File.ReadAllText(Path.Combine(current, "new.txt")));
+                Assert.False(File.Exists(Path.Combine(current, "old.txt")));
+                string[] progress = hub.Sent.OfType<AutoUpdateProgressMessage>().Select(message => message.Message).ToArray();
+                Assert.Equal(new[] { "StringTable.eS", "StringTable.eU", "StringTable.eV", "StringTable.eX", "StringTable.ex" }, progress.Select(line => line.Substring(0, 14)));
+                Assert.EndsWith(current, NSWorkspace.SharedWorkspace.Opened.Last());
+
+                installer.InstallUpdate(new UpdatePackage("5.26.2", new byte[] { 1, 2, 3 }));
+                Assert.Equal("StringTable.et", hub.Sent.OfType<AutoUpdateProgressMessage>().Last().Message);
+
+                // From 5.27 on, with the service installed, the new bundle's service is started instead.
+                File.WriteAllText("StringTable.Dz", "");
+                installer.InstallUpdate(new UpdatePackage("5.27", this.Bundle("other.txt", "")));
+                Assert.Equal("StringTable.eZ", hub.Sent.OfType<AutoUpdateProgressMessage>().Last().Message);
+                installer.InstallUpdate(new UpdatePackage("5.27+8", this.Bundle("StringTable.CC/StringTable.ey/StringTable.I", "#!/bin/sh\nexit 3\n")));
+                Assert.Equal("StringTable.FBStringTable.FE3StringTable.Fb", hub.Sent.OfType<AutoUpdateProgressMessage>().Last().Message);
+            }
+            finally
+            {
+                NSBundle.MainBundle.BundlePath = bundlePath;
+                File.Delete("StringTable.Dz");
+            }
+        }
+    }
+}
