@@ -4,6 +4,7 @@
 // NSAlert.NextResponse says otherwise.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 using CoreGraphics;
 using Foundation;
@@ -91,9 +92,149 @@ namespace AppKit
     {
     }
 
+    [Flags]
+    public enum NSViewResizingMask
+    {
+        NotSizable = 0,
+        MinXMargin = 1,
+        WidthSizable = 2,
+        MaxXMargin = 4,
+    }
+
     public class NSView : NSResponder
     {
+        private bool wantsLayer;
+
         public CGRect Frame { get; set; }
+        public List<NSView> Subviews { get; } = new List<NSView>();
+        public bool AutoresizesSubviews { get; set; } = true;
+        public NSViewResizingMask AutoresizingMask { get; set; }
+        public virtual bool IsFlipped => false;
+        public CoreAnimation.CALayer Layer { get; set; }
+
+        public bool WantsLayer
+        {
+            get => this.wantsLayer;
+            set { this.wantsLayer = value; this.Layer ??= value ? new CoreAnimation.CALayer() : null; }
+        }
+
+        public void AddSubview(NSView aView)
+        {
+            this.Subviews.Add(aView);
+        }
+
+        public virtual void ViewDidChangeEffectiveAppearance()
+        {
+        }
+    }
+
+    public class NSControl : NSView
+    {
+        public virtual bool SendAction(ObjCRuntime.Selector theAction, NSObject theTarget)
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// As a click does: the control sends its action.
+        /// </summary>
+        public void PerformClick(NSObject sender)
+        {
+            this.SendAction(new ObjCRuntime.Selector("performClick:"), sender);
+        }
+    }
+
+    public enum NSSegmentStyle
+    {
+        Automatic = 0,
+        SmallSquare = 6,
+    }
+
+    /// <summary>
+    /// Segments with labels, images, menus and selection; a label's width is 7 points a character.
+    /// </summary>
+    public class NSSegmentedControl : NSControl
+    {
+        private readonly Dictionary<nint, (string Label, NSImage Image, NSMenu Menu, bool Selected)> segments = new Dictionary<nint, (string, NSImage, NSMenu, bool)>();
+
+        public nint SegmentCount { get; set; }
+        public NSSegmentStyle SegmentStyle { get; set; }
+
+        public nint SelectedSegment
+        {
+            get { foreach (var segment in this.segments) if (segment.Value.Selected) return segment.Key; return -1; }
+            set => this.SetSelected(true, value);
+        }
+
+        private (string Label, NSImage Image, NSMenu Menu, bool Selected) Segment(nint segment) => this.segments.TryGetValue(segment, out var value) ? value : default;
+
+        public void SetLabel(string label, nint segment) { this.segments[segment] = this.Segment(segment) with { Label = label }; }
+        public string GetLabel(nint segment) => this.Segment(segment).Label;
+        public void SetImage(NSImage image, nint segment) { this.segments[segment] = this.Segment(segment) with { Image = image }; }
+        public void SetMenu(NSMenu menu, nint segment) { this.segments[segment] = this.Segment(segment) with { Menu = menu }; }
+        public NSMenu GetMenu(nint segment) => this.Segment(segment).Menu;
+        public void SetSelected(bool selected, nint segment) { this.segments[segment] = this.Segment(segment) with { Selected = selected }; }
+
+        public CGSize SizeThatFits(CGSize size)
+        {
+            nfloat width = 0;
+            foreach (var segment in this.segments.Values) width += (segment.Label?.Length ?? 0) * 7 + (segment.Image != null ? 16 : 0) + 12;
+            return new CGSize(width, size.Height);
+        }
+    }
+
+    public class NSColor : NSObject
+    {
+        private NSColor(nfloat red, nfloat green, nfloat blue)
+        {
+            this.CGColor = new CGColor(red, green, blue);
+        }
+
+        public static NSColor Black { get; } = new NSColor(0, 0, 0);
+        public static NSColor Clear { get; } = new NSColor(0, 0, 0);
+        public static NSColor ControlAccentColor { get; } = new NSColor(0, 0.48f, 1);
+        public CGColor CGColor { get; }
+    }
+
+    public class NSImage : NSObject
+    {
+        public NSImage(byte[] data)
+        {
+            this.Data = data;
+        }
+
+        public byte[] Data { get; }
+    }
+
+    public class NSMenuItem : NSObject
+    {
+        public NSMenuItem(string title)
+        {
+            this.Title = title;
+        }
+
+        public string Title { get; set; }
+
+        public event EventHandler Activated;
+
+        internal void Activate()
+        {
+            this.Activated?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    public class NSMenu : NSObject
+    {
+        public bool AutoEnablesItems { get; set; } = true;
+        public List<NSMenuItem> Items { get; } = new List<NSMenuItem>();
+
+        /// <summary>
+        /// As choosing the item does.
+        /// </summary>
+        public void PerformActionForItem(nint index)
+        {
+            this.Items[(int)index].Activate();
+        }
     }
 
     public class NSViewController : NSResponder

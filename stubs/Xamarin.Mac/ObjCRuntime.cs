@@ -8,6 +8,16 @@ namespace ObjCRuntime
         IntPtr Handle { get; }
     }
 
+    public class Selector
+    {
+        public Selector(string name)
+        {
+            this.Name = name;
+        }
+
+        public string Name { get; }
+    }
+
     public static class Constants
     {
         public const string CoreFoundationLibrary = "/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation";

@@ -8,5 +8,7 @@ namespace LocalizationResources
         public static string FreeLimitationSimultaneousTargets => "Strings.FreeLimitationSimultaneousTargets";
         public static string StandardLimitationSimultaneousTargets => "Strings.StandardLimitationSimultaneousTargets";
         public static string DialogOkayButton => "Strings.DialogOkayButton";
+        public static string MaintenanceMenuHideNotification => "Strings.MaintenanceMenuHideNotification";
+        public static string MaintenanceMenuRenewNow => "Strings.MaintenanceMenuRenewNow";
     }
 }

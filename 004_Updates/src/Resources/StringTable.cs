@@ -8,6 +8,31 @@ namespace Resources
         public static string FreeLimitReached() { return "StringTable.FreeLimitReached"; }
         public static string SessionCollectorMissing() { return "StringTable.SessionCollectorMissing"; }
         public static string AppCrashedMessage() { return "StringTable.AppCrashedMessage"; }
+        // The macOS programs MacNetworkInterfaceLogic starts, their arguments and the marks and keys of
+        // their output (a disabled service's "*", InterfaceName, Device, the system_profiler JSON keys).
+        public static string Fg() { return "/usr/sbin/networksetup"; }
+        public static string FH() { return "-listallnetworkservices"; }
+        public static string Fj() { return "-listallhardwareports"; }
+        public static string FI() { return "/usr/sbin/scutil"; }
+        public static string Fi() { return "--nc show \""; }
+        public static string DI() { return "\""; }
+        public static string Fk() { return "/usr/sbin/system_profiler"; }
+        public static string FL() { return "SPNetworkLocationDataType -json"; }
+        public static string BG() { return "*"; }
+        public static string FJ() { return "InterfaceName"; }
+        public static string FK() { return "Device"; }
+        public static string Fl() { return "spnetworklocation_services"; }
+        public static string FM() { return "bsd_device_name"; }
+        public static string Fm() { return "type"; }
+        // The macOS defaults key of the dark appearance, its value, and the notification of a change.
+        public static string eP() { return "AppleInterfaceStyle"; }
+        public static string BD() { return "Dark"; }
+        public static string ep() { return "AppleInterfaceThemeChangedNotification"; }
+        public static string aN() { return "StringTable.aN"; }
+        public static string aV() { return "StringTable.aV"; }
+        public static string Fh() { return "StringTable.Fh"; }
+        public static string MenuArrowImageName() { return "StringTable.MenuArrowImageName"; }
+        public static string RenewUrl() { return "StringTable.RenewUrl"; }
         public static string BasicAuthScheme() { return "StringTable.BasicAuthScheme"; }
         public static string BetaVersionStatus() { return "StringTable.BetaVersionStatus"; }
         public static string BuildReportStartMessage() { return "StringTable.BuildReportStartMessage"; }

@@ -209,7 +209,7 @@ namespace Updates
         {
             if (!IPAddress.TryParse(target, out var ipAddress))
             {
-                ipAddress = Dns.GetHostAddresses(target).FirstOrDefault();
+                ipAddress = System.Net.Dns.GetHostAddresses(target).FirstOrDefault();
             }
 
             var networkInterface = NetworkInterfaceLookup.A(ipAddress);

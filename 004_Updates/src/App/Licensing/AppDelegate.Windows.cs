@@ -29,7 +29,7 @@ namespace App.Licensing
         public override void DidFinishLaunching(NSNotification notification)
         {
             StartCollectorServiceAsync();
-            serviceHost = new h.ServiceHost(AlertLogs.CollectorService.Instance, Dns.Interop.DnsResolver.Instance, new MagHubClient.SentinelClient(Environment.MachineName));
+            serviceHost = new h.ServiceHost(AlertLogs.CollectorService.Instance, Dns.Interop.DnsResolver.Instance, new MagHubClient.SentinelClient(Environment.MachineName) { NetworkInterfaceLogic = new global::Updates.MacNetworkInterfaceLogic() });
             _ = ShowFirstTraceWindowAsync();
             _ = global::Updates.UpdateChecker.CheckForUpdatesAsync(Settings, false);
         }
@@ -37,6 +37,14 @@ namespace App.Licensing
         internal static h.ServiceHost GetServiceHost()
         {
             return serviceHost;
+        }
+
+        /// <summary>
+        /// An image from the app's resources; missing art is a blank image.
+        /// </summary>
+        internal static NSImage LoadImage(string name)
+        {
+            return new NSImage(Dns.Interop.ResourceLookup.Instance.GetBytes(name, false) ?? new byte[0]);
         }
 
         internal static ILicense GetLicense()

@@ -1,0 +1,8 @@
+namespace C
+{
+    public enum ThemeMode
+    {
+        Light,
+        Dark,
+    }
+}

@@ -1,0 +1,7 @@
+namespace C
+{
+    public enum ThemeVariant
+    {
+        Auto,
+    }
+}
