@@ -41,12 +41,14 @@ namespace Seldevel.Tests
         }
 
         [Fact]
-        public void LaunchShowsOneTraceWindowThatIsReused()
+        public async Task LaunchShowsOneTraceWindowThatIsReused()
         {
+            // The launch also starts the automatic update check; the update tests run their own.
+            AppDelegate.Settings.NotifyVersionMethod = PingPlotter.Mac.NotifyVersionMethod.Never;
             NSApplication.SharedApplication.Delegate.DidFinishLaunching(null);
             ITraceWindow first = Assert.Single(AppDelegate.GetTraceWindows());
             Assert.True(first.Window.IsVisible && first.Window.IsKeyWindow);
-            Assert.Same(first, AppDelegate.ShowFirstTraceWindowAsync().Result);
+            Assert.Same(first, await AppDelegate.ShowFirstTraceWindowAsync());
             Assert.Single(AppDelegate.GetWindows());
         }
 
