@@ -58,10 +58,5 @@ namespace a
         {
             this.startTime = startTime;
         }
-
-        internal long GetStartTime()
-        {
-            return this.startTime;
-        }
     }
 }

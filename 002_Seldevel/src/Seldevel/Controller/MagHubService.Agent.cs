@@ -204,18 +204,13 @@ namespace Seldevel.Controller
         }
 
         /// <summary>
-        /// Keeps what the last batch of hub data changed, per collector.
+        /// Ends the batch: the data it applied is already in the collectors.
         /// </summary>
         private Task endBatchHandlingAsync(long handledCount)
         {
-            this.LastBatch = this._batches;
-            this.LastBatchCount = handledCount;
+            this._batches = null;
             return Task.CompletedTask;
         }
-
-        internal Dictionary<Collector, CollectorBatch> LastBatch { get; private set; }
-
-        internal long LastBatchCount { get; private set; }
 
         public void Dispose()
         {
