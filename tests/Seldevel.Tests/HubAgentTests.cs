@@ -15,11 +15,14 @@ using MagHubShared.Messaging.Messages.MagnetoMessages;
 using MagHubShared.Messaging.Messages.SentinelMessages;
 using Seldevel.Controller;
 using Seldevel.ExceptionManagement;
+using Seldevel.PacketGenerator;
 using Seldevel.Utils;
 using Xunit;
 
 namespace Seldevel.Tests
 {
+    // One test stands in for the program's ICMP generator (see PacketSchedulerTests).
+    [Collection("app")]
     public class HubAgentTests : IDisposable
     {
         private readonly string directory = Directory.CreateTempSubdirectory().FullName;
@@ -93,6 +96,32 @@ namespace Seldevel.Tests
             Assert.False(refused.Successful);
             Assert.Equal(SessionRefusedReason.Other, refused.RefusedReason);
             Assert.StartsWith("Hostname: aaa", refused.ErrorMessage);
+        }
+
+        [Fact]
+        public async Task ErrorsAndSampleSetsTracedWhileTheHubIsAwayReachItLater()
+        {
+            PacketSchedulerTests.RecordingGenerator generator = new PacketSchedulerTests.RecordingGenerator();
+            using (PacketSchedulerTests.AsProgramGenerator(generator))
+            {
+                await this.hub.DeliverAsync(new CreateNewSessionRequestMessage { TargetDescription = "localhost", TraceInterval = 100, SessionID = 79, SessionUniqueID = "s-79", RequestUniqueID = "q3", SentinelUniqueID = "sentinel-1" });
+                Assert.True(this.WaitSent<CreateNewSessionResultMessage>(m => m.RequestUniqueID == "q3").Successful);
+                this.hub.IsConnected = false;
+                PacketInformation probe = null;
+                SpinWait.SpinUntil(() => generator.Sent.TryPeek(out probe), TimeSpan.FromSeconds(10));
+                generator.Fail(new TimeoutException("probe"), probe.CollectorID);
+                SpinWait.SpinUntil(() =>
+                {
+                    while (generator.Sent.TryDequeue(out PacketInformation packet)) { packet.ResponseAddress = packet.TargetAddress; packet.Latency = 1f; generator.Answer(packet); }
+                    return this.service.GetFrameCountAsync(probe.CollectorID, CancellationToken.None).Result >= 2;
+                }, TimeSpan.FromSeconds(10));
+            }
+
+            this.hub.IsConnected = true;
+            await this.hub.DeliverAsync(new SendDataCommandRequestMessage());
+            BatchUpdateMessage batch = this.WaitSent<BatchUpdateMessage>();
+            Assert.True(batch.NewSampleSets.Count >= 2);
+            Assert.Contains("probe", Assert.Single(batch.ExceptionBundles).ExceptionBundleJson);
         }
 
         [Fact]

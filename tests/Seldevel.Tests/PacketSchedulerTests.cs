@@ -6,16 +6,19 @@ using System.Threading;
 using System.Threading.Tasks;
 using PacketScheduling;
 using Seldevel.Alerts;
+using Seldevel.Alerts.Conditions;
 using Seldevel.Controller;
 using Seldevel.PacketGenerator;
 using Xunit;
 
 namespace Seldevel.Tests
 {
+    // In the app collection: a test that stands in for the program's ICMP generator must meet no other scheduler.
+    [Collection("app")]
     public class PacketSchedulerTests
     {
-        // A generator that records what it is given and answers only when told to.
-        private class RecordingGenerator : IPacketGenerator
+        // A generator that records what it is given and answers or fails only when told to.
+        internal class RecordingGenerator : IPacketGenerator
         {
             public readonly ConcurrentQueue<PacketInformation> Sent = new ConcurrentQueue<PacketInformation>();
             public volatile bool OverScheduled;
@@ -29,6 +32,15 @@ namespace Seldevel.Tests
             public void Stop() { this.Stops++; }
             public void EnsureStarted() { }
             public void Answer(PacketInformation packet) { this.OnPacketResponse?.Invoke(this, packet); }
+            public void Fail(Exception error, string collector) { this.ContextException?.Invoke(error, collector, false); }
+        }
+
+        // Schedulers made until the result is disposed send the program's probes through the generator.
+        internal static IDisposable AsProgramGenerator(IPacketGenerator generator)
+        {
+            PacketGenInfo info = new PacketGenInfo { ID = IcmpPacketGenerator.TypeID, CreateGenerator = i => generator };
+            PacketScheduler.GeneratorInfos.Insert(0, info);
+            return System.Reactive.Disposables.Disposable.Create(() => PacketScheduler.GeneratorInfos.Remove(info));
         }
 
         private readonly RecordingGenerator generator = new RecordingGenerator();
@@ -68,6 +80,26 @@ namespace Seldevel.Tests
             Assert.InRange(record.A(collector.TargetHost), 0.0001f, 1000f);
             Assert.Single(collector.L().D().c().Select(sample => sample.B()).Distinct());
             Assert.Empty(this.errors);
+        }
+
+        [Fact]
+        public async Task TargetThatStopsAnsweringEngagesSampleCountCondition()
+        {
+            AlertSystem alerts = new AlertSystem();
+            Collector collector = new Collector("down", 1, IPAddress.Loopback, TimeSpan.FromMilliseconds(100), alerts, this.scheduler);
+            LatencySampleCountCondition condition = alerts.AddCondition<LatencySampleCountCondition>(collector, collector.TargetHost);
+            using (AsProgramGenerator(this.generator))
+            {
+                collector.Start();
+                // Every probe is lost, as the ICMP generator reports one that gets no answer.
+                WaitUntil(() =>
+                {
+                    while (this.generator.Sent.TryDequeue(out PacketInformation packet)) { packet.Latency = c.FloatChecks.Lost; this.generator.Answer(packet); }
+                    return condition.CurrentConditionState == d.ConditionState.Engaged;
+                });
+            }
+            await collector.CloseAsync(false);
+            Assert.Same(collector.TargetHost, collector.L().D().c()[0].B().GetHosts().Last());
         }
 
         [Fact]

@@ -47,7 +47,7 @@ namespace AlertLogs
         /// </summary>
         public static Task InitializeAsync(string dataDirectory)
         {
-            Instance = Instance ?? new CollectorService(dataDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Seldevel"));
+            Instance = Instance ?? new CollectorService(dataDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Seldevel"));
             Console.WriteLine("Collector service started: " + Instance.dataDirectory);
             return Task.CompletedTask;
         }

@@ -135,7 +135,7 @@ namespace AlertLogs
 
         public void Dispose()
         {
-            this.connection.Dispose();
+            lock (this.connection) this.connection.Dispose();
         }
 
         private class SessionSnapshot : ISessionSnapshot

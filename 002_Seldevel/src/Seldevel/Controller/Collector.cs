@@ -191,7 +191,7 @@ namespace Seldevel.Controller
             if (this.status == CollectorStatus.Closed) return;
             this.SetStatus(CollectorStatus.Running);
             if (Interlocked.Exchange(ref this.started, 1) == 1) return;
-            this.scheduler.RegisterCollector(this.id, new CollectorHandler(this.OnResponseAsync, error => { }));
+            this.scheduler.RegisterCollector(this.id, new CollectorHandler(this.OnResponseAsync, this.A));
             _ = Task.Run(this.TraceLoopAsync);
         }
 
@@ -253,7 +253,8 @@ namespace Seldevel.Controller
 
         /// <summary>
         /// A pass is complete once every hop up to the target (or up to MaxHops) has answered or
-        /// timed out; deeper probes still queued are dropped once the target answers.
+        /// timed out; deeper probes still queued are dropped once the target answers. A pass the
+        /// target did not answer ends on the target with the last probe's lost reading.
         /// </summary>
         private async Task OnResponseAsync(PacketInformation packet)
         {
@@ -270,7 +271,9 @@ namespace Seldevel.Controller
             if (this.targetAddress.Equals(packet.ResponseAddress)) this.scheduler.RemoveMatchingPackets(this.id, packet.TraceDateTime, packet.Hop);
             if (lastHop == 0) return;
             PacketInformation[] answers = Enumerable.Range(1, lastHop).Select(hop => pass[hop]).ToArray();
-            if (await this.RecordAsync(packet.TraceDateTime, answers.Select(answer => answer.ResponseAddress ?? IPAddress.Any).ToArray(), answers.Select(answer => answer.Latency).ToArray()))
+            IPAddress[] addresses = answers.Select(answer => answer.ResponseAddress ?? IPAddress.Any).ToArray();
+            addresses[lastHop - 1] = this.targetAddress;
+            if (await this.RecordAsync(packet.TraceDateTime, addresses, answers.Select(answer => answer.Latency).ToArray()))
             {
                 await this.timeline.A(packet.TraceDateTime);
             }

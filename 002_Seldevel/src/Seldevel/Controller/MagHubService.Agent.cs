@@ -174,10 +174,12 @@ namespace Seldevel.Controller
         {
             if (!this._sentinelCollectors.TryGetValue(collector.SessionUniqueID, out SentinelCollectorDataAndSubscriptions session)) return;
             BatchUpdateMessage batch;
+            List<c.SampleRecord> samples;
+            IEnumerable<ExceptionBundle> bundles;
             using (await collector.L().A("SendPendingMessages"))
             {
-                List<c.SampleRecord> samples = collector.L().D().c().Where(sample => sample.d() > session.LastSentTime).ToList();
-                IEnumerable<ExceptionBundle> bundles = await GetExceptionBundlesAfterAsync(session.LastBundleID, collector);
+                samples = collector.L().D().c().Where(sample => sample.d() > session.LastSentTime).ToList();
+                bundles = await GetExceptionBundlesAfterAsync(session.LastBundleID, collector);
                 if (samples.Count == 0 && !bundles.Any()) return;
                 batch = new BatchUpdateMessage
                 {
@@ -186,10 +188,10 @@ namespace Seldevel.Controller
                     NewSampleSets = samples.Select(sample => sample.ToSampleSetMessageData()).ToList(),
                     ExceptionBundles = bundles.Select(bundle => bundle.ToExceptionBundleMessageData()).ToList(),
                 };
-                if (samples.Count > 0) session.LastSentTime = samples.Last().d();
-                if (bundles.Any()) session.LastBundleID = bundles.Max(bundle => bundle.CloudID);
             }
             await this.SendBatchUpdateAsync(batch);
+            if (samples.Count > 0) session.LastSentTime = samples.Last().d();
+            if (bundles.Any()) session.LastBundleID = bundles.Max(bundle => bundle.CloudID);
         }
 
         private void beginBatchHandling()

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
 namespace Seldevel.ExceptionManagement
 {
     /// <summary>
-    /// A collector's errors. Reading the bundles holds them until ReleaseAsync.
+    /// A collector's errors. Reading the bundles holds them until ReleaseAsync. A bundle without a
+    /// number from the hub gets the next one.
     /// </summary>
     public class ExceptionManager
     {
@@ -15,7 +17,12 @@ namespace Seldevel.ExceptionManagement
 
         internal void Add(Exception exception)
         {
-            lock (this.bundles) this.bundles.Add(new ExceptionBundle(exception));
+            ExceptionBundle bundle = new ExceptionBundle(exception);
+            lock (this.bundles)
+            {
+                if (bundle.CloudID == 0) bundle.CloudID = this.bundles.Select(known => known.CloudID).DefaultIfEmpty(0).Max() + 1;
+                this.bundles.Add(bundle);
+            }
         }
 
         public async Task<IEnumerable<ExceptionBundle>> GetExceptionBundlesAsync()
