@@ -11,7 +11,6 @@ namespace MagHubShared.Messaging.Messages.HubMessages
     public class AdminSessionAppropriationMessage { }
     public class BetaEndedMessage { }
     public class SentinelSupportTicketMessage { }
-    public class VersionUpdateMessage { }
     public class ClientDetailsRequestMessage { }
     public class DeactivateClientMessage { }
     public class SidekickTargetLookupMessage { }
@@ -50,6 +49,16 @@ namespace MagHubShared.Messaging.Messages.HubMessages
     public class RestartAgentProcessRequest
     {
         public string RequestId { get; set; }
+    }
+
+    /// <summary>
+    /// The hub's command to install a new version: the zipped app bundle it delivers.
+    /// </summary>
+    public class VersionUpdateMessage
+    {
+        public string RequestId { get; set; }
+        public string Version { get; set; }
+        public byte[] Bundle { get; set; }
     }
 
     public class SentinelStartSessionsSyncMessage

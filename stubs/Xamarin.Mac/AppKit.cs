@@ -329,6 +329,11 @@ namespace AppKit
         /// </summary>
         public static int? NextResponse { get; set; }
 
+        /// <summary>
+        /// The message of the last alert shown, as the user read it.
+        /// </summary>
+        public static string LastMessageText { get; private set; }
+
         public string MessageText { get; set; }
         public NSAlertStyle AlertStyle { get; set; }
 
@@ -340,6 +345,7 @@ namespace AppKit
         {
             int response = NextResponse ?? FirstButtonReturn;
             NextResponse = null;
+            LastMessageText = this.MessageText;
             Console.WriteLine($"[screen] alert ({this.AlertStyle}): {this.MessageText} -> button {response - FirstButtonReturn + 1}");
             return response;
         }

@@ -64,6 +64,8 @@ namespace Seldevel.Tests
             this.agent.RestartAgentProcessHandler = () => restarted = true;
             await this.hub.DeliverAsync(new RestartAgentProcessRequest { RequestId = "r2" });
             Assert.True(restarted && this.WaitSent<CommandResultsMessage>(m => m.RequestId == "r2").Success);
+            await this.hub.DeliverAsync(new VersionUpdateMessage { RequestId = "u1" });
+            Assert.False(this.WaitSent<CommandResultsMessage>(m => m.RequestId == "u1").Success);
 
             await this.hub.DeliverAsync(new SessionDataReceivedAckMessage { RequestId = "a1" });
             Assert.True(this.WaitSent<CommandResultsMessage>(m => m.RequestId == "a1").Success);

@@ -10,7 +10,7 @@ namespace ScreenResources
     {
         internal static Stream GetStream(string name, bool throwIfMissing)
         {
-            Stream stream = typeof(Resources).Assembly.GetManifestResourceStream(name);
+            Stream stream = string.IsNullOrEmpty(name) ? null : typeof(Resources).Assembly.GetManifestResourceStream(name);
             if (stream == null && throwIfMissing) throw new FileNotFoundException(name);
             return stream;
         }

@@ -8,6 +8,7 @@ namespace LocalizationResources
         public static string FreeLimitationSimultaneousTargets => "Strings.FreeLimitationSimultaneousTargets";
         public static string StandardLimitationSimultaneousTargets => "Strings.StandardLimitationSimultaneousTargets";
         public static string DialogOkayButton => "Strings.DialogOkayButton";
+        public static string ProductPageButton => "Strings.ProductPageButton";
         public static string MaintenanceMenuHideNotification => "Strings.MaintenanceMenuHideNotification";
         public static string MaintenanceMenuRenewNow => "Strings.MaintenanceMenuRenewNow";
     }

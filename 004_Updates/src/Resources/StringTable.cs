@@ -33,7 +33,8 @@ namespace Resources
         public static string Fh() { return "StringTable.Fh"; }
         public static string MenuArrowImageName() { return "StringTable.MenuArrowImageName"; }
         public static string RenewUrl() { return "StringTable.RenewUrl"; }
-        public static string BasicAuthScheme() { return "StringTable.BasicAuthScheme"; }
+        // The HTTP Basic scheme and its user:password form are fixed by RFC 7617.
+        public static string BasicAuthScheme() { return "Basic"; }
         public static string BetaVersionStatus() { return "StringTable.BetaVersionStatus"; }
         public static string BuildReportStartMessage() { return "StringTable.BuildReportStartMessage"; }
         public static string BundleBuildKey() { return "StringTable.BundleBuildKey"; }
@@ -41,11 +42,12 @@ namespace Resources
         public static string CC() { return "StringTable.CC"; }
         public static string CampaignParameterName() { return "StringTable.CampaignParameterName"; }
         public static string ChangeLogKey() { return "StringTable.ChangeLogKey"; }
-        public static string CredentialsFormat() { return "StringTable.CredentialsFormat"; }
+        public static string CredentialsFormat() { return "{0}:{1}"; }
         // JObject.Parse needs a JSON object; the empty one knows no release.
         public static string DefaultVersionCheckResult() { return "{}"; }
         public static string Dz() { return "StringTable.Dz"; }
-        public static string EmptyText() { return "StringTable.EmptyText"; }
+        // The empty string: it hides no text, and callers test its length.
+        public static string EmptyText() { return ""; }
         public static string FA() { return "StringTable.FA"; }
         public static string FB() { return "StringTable.FB"; }
         public static string FC() { return "StringTable.FC"; }
@@ -103,7 +105,8 @@ namespace Resources
         public static string VersionParameterName() { return "StringTable.VersionParameterName"; }
         public static string VersionStatusKey() { return "StringTable.VersionStatusKey"; }
         public static string eN() { return "StringTable.eN"; }
-        public static string eQ() { return "StringTable.eQ"; }
+        // The update folder's name format: the token keeps the version and guid placeholders.
+        public static string eQ() { return "StringTable.eQ{0}{1}"; }
         public static string eR() { return "StringTable.eR"; }
         public static string eS() { return "StringTable.eS"; }
         public static string eT() { return "StringTable.eT"; }

@@ -71,6 +71,11 @@ namespace Seldevel.Controller
 
         public Action RestartAgentProcessHandler { get; set; }
 
+        /// <summary>
+        /// Installs the update the hub delivers; set by the host.
+        /// </summary>
+        public Action<VersionUpdateMessage> UpdateVersionHandler { get; set; }
+
         public Action<SentinelLegacySessionImportRequestMessage> LegacySessionImportRequestHandler { get; set; }
 
         public Action<ObjectImportRequestMessage> SessionRecoverOrImportRequestHandler { get; set; }
@@ -104,7 +109,23 @@ namespace Seldevel.Controller
 
         private void HandleSentinelSupportTicketMessage(SentinelSupportTicketMessage msg) { this.ReportUnsupported(msg); }
 
-        private void HandleUpdateVersionMessage(VersionUpdateMessage msg) { this.ReportUnsupported(msg); }
+        /// <summary>
+        /// Answered as a restart request is: failed without a handler or when it throws, successful
+        /// once it returns.
+        /// </summary>
+        private void HandleUpdateVersionMessage(VersionUpdateMessage msg)
+        {
+            try
+            {
+                if (this.UpdateVersionHandler == null) throw new InvalidOperationException(nameof(this.UpdateVersionHandler));
+                this.UpdateVersionHandler(msg);
+                this._sentinelClient.PostOutboundMessage(new CommandResultsMessage { Success = true, RequestId = msg.RequestId });
+            }
+            catch (Exception exception)
+            {
+                this._sentinelClient.PostOutboundMessage(new CommandResultsMessage { Success = false, RequestId = msg.RequestId, MessageResultJson = this.serializeError(exception) });
+            }
+        }
 
         private Task SentinelChangeMaghubConfigLinkAsync(SentinelChangeMaghubConfigLink msg) { this.ReportUnsupported(msg); return Task.CompletedTask; }
 

@@ -1,25 +1,20 @@
 using AppKit;
-using CoreGraphics;
+using Foundation;
 
 namespace PingPlotter.Mac
 {
     /// <summary>
-    /// The modal that offers a new version (or tells of the trial), shown as it is made.
+    /// The prompt that offers a new version (or tells of the trial), answered as it is made: its
+    /// first button opens the product page when one is known, the other closes it.
     /// </summary>
     public class NewVersionModalController
     {
         public NewVersionModalController(string message, string productPageUrl, PlatformSettings settings, bool isExpired)
         {
-            this.ProductPageUrl = productPageUrl;
-            this.IsExpired = isExpired;
-            this.Window = new NSWindow(new CGRect(0, 0, 480, 240), NSWindowStyle.Titled, NSBackingStore.Buffered, false, NSScreen.MainScreen) { Title = message };
-            BetterModalController.Show(this.Window);
+            NSAlert alert = new NSAlert { MessageText = message, AlertStyle = NSAlertStyle.Informational };
+            if (productPageUrl != null) alert.AddButton(LocalizationResources.Strings.ProductPageButton);
+            alert.AddButton(LocalizationResources.Strings.DialogOkayButton);
+            if (alert.RunModal() == NSAlert.FirstButtonReturn && productPageUrl != null) NSWorkspace.SharedWorkspace.OpenUrl(new NSUrl(productPageUrl));
         }
-
-        public NSWindow Window { get; }
-
-        public string ProductPageUrl { get; }
-
-        public bool IsExpired { get; }
     }
 }
