@@ -135,9 +135,13 @@ namespace Dns.Interop
         public void Dispose()
         {
             // Completing the writer first means any further ResolveNamesAsync calls fail instead
-            // of queueing work that no worker will handle.
+            // of queueing work that no worker will handle; requests still queued are cancelled.
             this.requests.Writer.Complete(null);
             this.cancellation.Cancel();
+            while (this.requests.Reader.TryRead(out ValueTuple<IPAddress, TaskCompletionSource<string[]>> request))
+            {
+                request.Item2.TrySetCanceled();
+            }
             this.cancellation.Dispose();
         }
 

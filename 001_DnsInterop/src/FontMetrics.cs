@@ -149,10 +149,9 @@ namespace Dns.Interop
             this.Descent = this.font.DescentMetric;
             this.CapHeight = this.font.CapHeightMetric;
             this.XHeight = this.font.XHeightMetric;
-            // Leading is the span from the descender to the ascender, and Abs keeps it positive
-            // whatever sign DescentMetric has. For example, ascent 9 and descent 3 give 6, and
-            // ascent 9 and descent -3 give 12.
-            this.Leading = System.NMath.Abs(this.font.AscentMetric - this.font.DescentMetric);
+            // Leading is the span from the descender to the ascender, and Abs takes the descent's
+            // size whatever sign DescentMetric has. For example, ascent 9 and descent 3 or -3 give 12.
+            this.Leading = this.font.AscentMetric + System.NMath.Abs(this.font.DescentMetric);
             this.BoundingHeight = this.font.BoundingBox.Height;
             // The attributes take the color as it is at construction time; DrawTextWithOffset
             // later overwrites ForegroundColor each time it draws.

@@ -21,6 +21,11 @@ namespace Seldevel.Tests
         public async Task ReverseLookupGivesTheHostsNamesAndFailsLocally()
         {
             Assert.Contains("localhost", await DnsResolver.Instance.ResolveNamesAsync(IPAddress.Loopback, false));
+            Task<string[]>[] queued = new Task<string[]>[10];
+            for (int i = 0; i < queued.Length; i++)
+                using (DnsResolver resolver = new DnsResolver(false)) queued[i] = resolver.ResolveNamesAsync(IPAddress.Loopback, false);
+            Task all = Task.WhenAll(queued);
+            Assert.Same(all, await Task.WhenAny(all, Task.Delay(5000)));
             Assert.Empty(await DnsResolver.Instance.ResolveNamesAsync(IPAddress.Parse("192.0.2.1"), false));
             await Assert.ThrowsAsync<Exception>(() => DnsResolver.Instance.ResolveNamesAsync(IPAddress.Parse("192.0.2.1"), true));
         }
@@ -68,7 +73,7 @@ namespace Seldevel.Tests
             CGContext context = new CGContext();
             double width = metrics.MeasureWidthAsDouble("12 ms");
             Assert.True(width > metrics.MeasureWidthAsDouble("2 ms"));
-            Assert.Equal(6, (double)metrics.Leading, 3);
+            Assert.Equal(10, (double)metrics.Leading, 3);
 
             FontMetrics.SmoothingEnabled = true;
             metrics.DrawRightAligned(context, "12 ms", 100, 20);
