@@ -17,6 +17,7 @@ namespace Seldevel.Tests
         {
             File.WriteAllText(Path.Combine(directory, "route.txt"), "hop 1 = 127.0.0.1");
             File.WriteAllText(Path.Combine(directory, "notes.txt"), "second entry");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(directory, "hops")).FullName, "2.txt"), "10.0.0.1");
             ArchiveSigner.PrivateKey = keys.ExportPkcs8PrivateKeyPem();
             ArchiveSigner.PublicKey = keys.ExportSubjectPublicKeyInfoPem();
         }
@@ -39,6 +40,7 @@ namespace Seldevel.Tests
             Assert.True(archive.VerifyEntries());
             Assert.Equal("hop 1 = 127.0.0.1", Encoding.UTF8.GetString(archive.ReadVerified("route.txt")));
             Assert.Equal("second entry", new StreamReader(archive.OpenEntry("notes.txt")).ReadToEnd());
+            Assert.Equal("10.0.0.1", Encoding.UTF8.GetString(archive.ReadVerified("hops/2.txt")));
         }
 
         [Fact]

@@ -152,8 +152,11 @@ namespace Seldevel.Tests
             };
 
             // Two hosts, the route, the sample set on it and the comment and bundle; the sample set on
-            // an unknown route is not counted.
+            // an unknown route is not counted, and its failure is reported.
+            List<Exception> failures = new List<Exception>();
+            this.agent.ContextException += failures.Add;
             Assert.Equal(6, await this.agent.MagnetoMessageDataHandlerAsync(collector, batch, true));
+            Assert.Equal(collector.B(), Assert.Single(failures).Data["SentinelClientID"]);
             Assert.Equal("gateway", collector.l().GetHostByHostID(2).FullDisplayName);
             c.SampleRecord sample = Assert.Single(collector.L().D().c());
             Assert.Equal(new[] { 2, 1 }, sample.B().GetHosts().GetHostIDs());

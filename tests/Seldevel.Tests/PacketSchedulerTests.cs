@@ -21,6 +21,8 @@ namespace Seldevel.Tests
         internal class RecordingGenerator : IPacketGenerator
         {
             public readonly ConcurrentQueue<PacketInformation> Sent = new ConcurrentQueue<PacketInformation>();
+            public readonly ConcurrentQueue<long> SentAt = new ConcurrentQueue<long>();
+            public readonly ManualResetEventSlim Gate = new ManualResetEventSlim(true);
             public volatile bool OverScheduled;
             public int Stops;
             public Action ThreadPrioritySetter { get; set; }
@@ -28,7 +30,11 @@ namespace Seldevel.Tests
             public event Action<Exception, string, bool> ContextException;
             public bool IsOverScheduled => this.OverScheduled;
             public int PacketsSent { get; set; }
-            public void SendPackets(PacketInformation[] packets) { foreach (PacketInformation packet in packets) this.Sent.Enqueue(packet); }
+            public void SendPackets(PacketInformation[] packets)
+            {
+                this.Gate.Wait();
+                foreach (PacketInformation packet in packets) { this.SentAt.Enqueue(A.MonotonicClock.A()); this.Sent.Enqueue(packet); }
+            }
             public void Stop() { this.Stops++; }
             public void EnsureStarted() { }
             public void Answer(PacketInformation packet) { this.OnPacketResponse?.Invoke(this, packet); }
@@ -179,6 +185,35 @@ namespace Seldevel.Tests
             this.scheduler.EnqueuePackets(this.Packet("c1", 3));
             Thread.Sleep(100);
             Assert.Equal(2, this.generator.Sent.Count);
+        }
+
+        [Fact]
+        public void RestartWhileAPacketIsBeingSentLeavesLaterPacketsToTheNewLoop()
+        {
+            this.generator.Gate.Reset();
+            this.scheduler.EnqueuePackets(this.Packet("c1", 1));
+            Thread.Sleep(50);
+            this.scheduler.Restart();
+            this.generator.Gate.Set();
+            WaitUntil(() => this.generator.Sent.Count == 1);
+            Thread.Sleep(50);
+            // The old loop has finished its send; each later packet still goes out.
+            this.scheduler.EnqueuePackets(this.Packet("c1", 2));
+            WaitUntil(() => this.generator.Sent.Count == 2);
+            this.scheduler.EnqueuePackets(this.Packet("c1", 3));
+            WaitUntil(() => this.generator.Sent.Count == 3);
+        }
+
+        [Fact]
+        public void PacketsLessThanAMillisecondApartArePaced()
+        {
+            PacketInformation[] packets = Enumerable.Range(1, 5).Select(hop => this.Packet("c1", (ushort)hop)).ToArray();
+            foreach (PacketInformation packet in packets) packet.TimeToSend = TimeSpan.FromTicks(5000);
+            this.scheduler.EnqueuePackets(packets);
+            WaitUntil(() => this.generator.Sent.Count == 5);
+            long[] sentAt = this.generator.SentAt.ToArray();
+            // From the second gap on: the first send's time also holds its first call's start-up.
+            for (int i = 2; i < sentAt.Length; i++) Assert.True(sentAt[i] - sentAt[i - 1] >= 4000);
         }
     }
 }

@@ -31,7 +31,9 @@ namespace Seldevel.Tests
             Assert.InRange(durations[0].Item2, 0.025, 1);
             Assert.InRange(durations[1].Item2, 0.015, 1);
             Assert.Equal(durations[0].Item2 + durations[1].Item2, timer.GetTotalDuration(), 9);
-            Assert.StartsWith("report:trace", timer.BuildReport("report:"));
+            string report = timer.BuildReport("report {0}:", 1);
+            Assert.StartsWith("report 1:trace", report);
+            Assert.Contains(durations[1].Item2.ToString(), report);
             Assert.True(timer.IsFocusElsewhere());
 
             timer.ResetFocus();

@@ -68,7 +68,7 @@ namespace Packaging
 
         public void UseStream(Stream stream, bool leaveOpen = true)
         {
-            archive = new ZipArchive(stream);
+            archive = new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen);
             if (verifySignatures) LoadSignatures();
             isLoaded = true;
         }
@@ -87,17 +87,17 @@ namespace Packaging
             {
                 var entry = archive.Entries[index];
 
-                if (entry.Name.Equals(ErrorMessages.ba())) continue;
+                if (entry.FullName.Equals(ErrorMessages.ba())) continue;
 
-                if (remaining.Remove(entry.Name) == false)
+                if (remaining.Remove(entry.FullName) == false)
                 {
                     return false;
                 }
                 using (MemoryStream buffer = new MemoryStream())
                 {                    
-                    archive.Entries[index].Open().CopyTo(buffer);
+                    using (Stream entryStream = archive.Entries[index].Open()) entryStream.CopyTo(buffer);
                     byte[] content = buffer.ToArray();
-                    if (!VerifyEntry(entry.Name, content))
+                    if (!VerifyEntry(entry.FullName, content))
                     {
                         return false;
                     }

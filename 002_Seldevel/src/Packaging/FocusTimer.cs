@@ -32,8 +32,11 @@ namespace Packaging
         /// </summary>
         public void ClearAll()
         {
-            durations.Clear();
-            orderedKeys.Clear();
+            lock (this)
+            {
+                durations.Clear();
+                orderedKeys.Clear();
+            }
         }
 
         public bool IsFocusElsewhere()
@@ -79,7 +82,7 @@ namespace Packaging
             lock (this)
             {
                 StringBuilder report = new StringBuilder();
-                report.Append(message);
+                report.AppendFormat(message, messageParameters);
                 // Only intervals already closed by a switch are counted. The time of the current
                 // key is not counted until focus moves away from it.
                 foreach (string key in orderedKeys)
@@ -89,7 +92,7 @@ namespace Packaging
                     {
                         string label;
                         label = Regex.Replace(key, ErrorMessages.Bx(), ErrorMessages.F());
-                        report.Append(key + ErrorMessages.BY() + label + ErrorMessages.By());
+                        report.Append(key + ErrorMessages.BY() + label + ErrorMessages.By() + duration);
                     }
                 }
                 return report.ToString();

@@ -439,9 +439,9 @@ namespace PacketScheduling
                 lock (this.pendingPacketsLock)
                 {
                     now = MonotonicClock.A();
-                    // spinTicks > 0 means the previous pass chose to spin, so the interval check
-                    // is bypassed.
-                    if (spinTicks > 0L || this.lastSendTime + this.sendInterval <= now)
+                    // spinTicks > 0 means the previous pass chose to spin; this pass checks the
+                    // interval again.
+                    if (this.lastSendTime + this.sendInterval <= now)
                     {
                         // If we have a packet in queue
                         if (this.pendingPackets.Count > 0)
@@ -530,9 +530,9 @@ namespace PacketScheduling
 
                 if (spinTicks > 0L)
                 {
-                    // While spinning, this stays above zero, so the next pass spins again until
+                    // While spinning, the time left is taken again, so the next pass spins until
                     // the interval elapses.
-                    numTimeToSend = spinTicks + this.sendInterval;
+                    numTimeToSend = this.lastSendTime + this.sendInterval - now;
                 }
                 else
                 {
@@ -563,13 +563,14 @@ namespace PacketScheduling
                     else
                     {
                         var waitMilliseconds = (int) (numTimeToSend / 10000L);
-                        this.packetAvailable.WaitOne(waitMilliseconds > 0 ? waitMilliseconds : 0);
+                        WaitHandle.WaitAny(new WaitHandle[] { cancellationToken.WaitHandle, this.packetAvailable }, waitMilliseconds > 0 ? waitMilliseconds : 0);
                     }
                 }
                 else if (queueEmpty)
                 {
-                    // Idle until EnqueuePackets, PrependPackets or a restart sets the event.
-                    this.packetAvailable.WaitOne();
+                    // Idle until EnqueuePackets, PrependPackets or a restart sets the event, or
+                    // this loop's token is cancelled; a cancelled loop leaves the event to the next.
+                    WaitHandle.WaitAny(new WaitHandle[] { cancellationToken.WaitHandle, this.packetAvailable });
                 }
             }
         }
@@ -587,19 +588,22 @@ namespace PacketScheduling
             this.cancellation.Cancel();
             // Wakes a send loop blocked on an empty queue so it sees the cancellation.
             this.packetAvailable.Set();
-            foreach (var packetGenerator in generators)
+            lock (this.generators)
             {
-                try
+                foreach (var packetGenerator in generators)
                 {
-                    packetGenerator.Value.Stop();
+                    try
+                    {
+                        packetGenerator.Value.Stop();
+                    }
+                    catch
+                    {
+                        // ignored
+                    }
                 }
-                catch
-                {
-                    // ignored
-                }
-            }
 
-            this.generators.Clear();
+                this.generators.Clear();
+            }
             this.cancellation = new CancellationTokenSource();
             this.packetAvailable.Reset();
             this.wakeSignal.A();
@@ -667,6 +671,8 @@ namespace PacketScheduling
         public void Dispose()
         {
             this.StopAllGenerators();
+            this.packetAvailable.Dispose();
+            this.cancellation.Dispose();
         }
     }
 }

@@ -224,6 +224,7 @@ namespace Seldevel.Controller
 
             return new CompositeDisposable
             {
+                configSubscription,
                 commandSubscription,
                 collectorMessageData._collector.SubscribeQueue(collectorMessageData.notificationQueue),
              }; // dispose these after object is closed.

@@ -264,12 +264,14 @@ namespace Seldevel.Controller
                         throw new ArgumentException("Unknown NetworkMessage type " + msg.GetType());
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     var data = new Dictionary<string, object>
                     {
                         {"SentinelClientID", collector.B()}
                     };
+                    foreach (var pair in data) ex.Data[pair.Key] = pair.Value;
+                    HandleContextException(ex);
                 }
             }
             finally
