@@ -90,11 +90,14 @@ namespace Seldevel.Tests
             Assert.Null(await AppDelegate.ShowSummaryWindowAsync("no-such-summary"));
             await window.WaitForLoadAsync(10, 50);
 
+            ISummaryWindow second = await AppDelegate.ShowSummaryWindowAsync(Service.CreateSummary(session.C()).GetUniqueID());
+            await second.WaitForLoadAsync(10, 50);
+
             ITraceWindow traceWindow = await AppDelegate.OpenTraceWindowAsync();
             await traceWindow.AttachCollectorAsync(session);
             List<WindowHost> matched = new List<WindowHost>();
             Assert.Same(session, await AppDelegate.FindCollectorAsync(matched, "127.0.0.2"));
-            Assert.Equal(new WindowHost[] { traceWindow, window }, matched);
+            Assert.Equal(new WindowHost[] { traceWindow, window, second }, matched);
             Assert.Null(await AppDelegate.FindCollectorAsync(new List<WindowHost>(), "127.0.0.9"));
             await session.CloseAsync(false);
         }

@@ -15,7 +15,7 @@ namespace Updates
     {
         private List<string> GetInterfaceNamesInOrder()
         {
-            var process = new Process {StartInfo = new ProcessStartInfo
+            using var process = new Process {StartInfo = new ProcessStartInfo
             {
                 FileName = StringTable.Fg(),
                 Arguments = StringTable.FH(),
@@ -25,9 +25,9 @@ namespace Updates
                 CreateNoWindow = true,
             }};
             process.Start();
-            process.WaitForExit();
             var outputInterfaceIDJSON = process.StandardOutput.ReadToEnd();
             var outputInterfaceIDJSONErrors = process.StandardError.ReadToEnd();
+            process.WaitForExit();
             if (!string.IsNullOrEmpty(outputInterfaceIDJSONErrors))
             {
                 Console.Write(process.StartInfo.FileName + StringTable.aV() + process.StartInfo.Arguments + StringTable.Fh() + outputInterfaceIDJSONErrors);
@@ -49,7 +49,7 @@ namespace Updates
                     continue;
                 }
 
-                var secondProcess = new Process {StartInfo = new ProcessStartInfo
+                using var secondProcess = new Process {StartInfo = new ProcessStartInfo
                 {
                     FileName = StringTable.FI(),
                     Arguments = StringTable.Fi() + interfaceID + StringTable.DI(),
@@ -59,10 +59,10 @@ namespace Updates
                     CreateNoWindow = true,
                 }};
                 secondProcess.Start();
-                secondProcess.WaitForExit();
 
                 var outputInformationOnInterface = secondProcess.StandardOutput.ReadToEnd();
                 var outputInformationOnInterfaceErrors = secondProcess.StandardError.ReadToEnd();
+                secondProcess.WaitForExit();
 
                 if (!string.IsNullOrEmpty(outputInformationOnInterfaceErrors))
                 {
@@ -94,7 +94,7 @@ namespace Updates
             var registeredFriendlyNamesAndIDs = new Dictionary<string, string>();
             try
             {
-                var firstProcess = new Process {StartInfo = new ProcessStartInfo
+                using var firstProcess = new Process {StartInfo = new ProcessStartInfo
                 {
                     FileName = StringTable.Fg(),
                     Arguments = StringTable.Fj(),
@@ -104,9 +104,9 @@ namespace Updates
                     CreateNoWindow = true,
                 }};
                 firstProcess.Start();
-                firstProcess.WaitForExit();
                 var outputFirstPart = firstProcess.StandardOutput.ReadToEnd();
                 var outputFirstPartErrors = firstProcess.StandardError.ReadToEnd();
+                firstProcess.WaitForExit();
                 if (!string.IsNullOrEmpty(outputFirstPartErrors))
                 {
                     Console.Write(firstProcess.StartInfo.FileName + StringTable.aV() + firstProcess.StartInfo.Arguments + StringTable.Fh() + outputFirstPartErrors);
@@ -153,7 +153,7 @@ namespace Updates
 
         public Dictionary<string /* IDForInterface */, string /* interfaceType */> GetInterfaceTypeForInterfaceMap()
         {
-            var process = new Process {StartInfo = new ProcessStartInfo
+            using var process = new Process {StartInfo = new ProcessStartInfo
             {
                 FileName = StringTable.Fk(),
                 Arguments = StringTable.FL(),
@@ -163,9 +163,9 @@ namespace Updates
                 CreateNoWindow = true,
             }};
             process.Start();
-            process.WaitForExit();
             var outputInterfaceTypeJSON = process.StandardOutput.ReadToEnd();
             var outputInterfaceTypeJSONErrors = process.StandardError.ReadToEnd();
+            process.WaitForExit();
             if (!string.IsNullOrEmpty(outputInterfaceTypeJSONErrors))
             {
                 Console.Write(process.StartInfo.FileName + StringTable.aV() + process.StartInfo.Arguments + StringTable.Fh() + outputInterfaceTypeJSONErrors);

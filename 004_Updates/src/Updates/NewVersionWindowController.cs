@@ -159,9 +159,12 @@ namespace Updates {
 			hideClicked();
 		}
 		public override void ViewDidChangeEffectiveAppearance() {
-			// Set again because the layer's colour is not refreshed automatically when the
+			// Set again because the layer's colours are not refreshed automatically when the
 			// appearance changes.
 			Layer.BackgroundColor = NSColor.Clear.CGColor;
+			if (NSProcessInfo.ProcessInfo.IsOperatingSystemAtLeastVersion(new NSOperatingSystemVersion(10, 14, 0))) {
+				Layer.BorderColor = NSColor.ControlAccentColor.CGColor;
+			}
 			base.ViewDidChangeEffectiveAppearance();
 		}
 	}

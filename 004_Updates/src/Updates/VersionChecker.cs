@@ -169,7 +169,7 @@ namespace Updates {
 					// With no release available, only a forced check gets a reply; automatic
 					// checks returned earlier.
 					if (forceCheck) {
-						await DialogService.ShowMessageAsync(App.Licensing.AppDelegate.GetMainWindow(), versionNumber ?? Resources.StringTable.UpToDateMessage(), new string[] { LocalizationResources.Strings.DialogOkayButton });
+						await DialogService.ShowMessageAsync(App.Licensing.AppDelegate.GetMainWindow(), Resources.StringTable.UpToDateMessage(), new string[] { LocalizationResources.Strings.DialogOkayButton });
 					}
 				}
 			}

@@ -34,12 +34,12 @@ namespace App.Licensing
 			foreach (global::Updates.ISummaryWindow summaryWindow in (IEnumerable<global::Updates.ISummaryWindow>)GetSummaryWindows())
 			{
 				// Once a collector is known, summary windows are matched by that collector instead
-				// of by address.
+				// of by address. Either scan covers every summary window, so one pass is enough.
 				if (collector != null)
 				{
 					IEnumerable<global::Updates.ISummaryWindow> collectorWindows = ((IEnumerable<global::Updates.ISummaryWindow>)GetSummaryWindows()).Where((global::Updates.ISummaryWindow candidate) => candidate.GetCollector() == collector);
 					matchedWindows.AddRange((IEnumerable<global::Windows.Modality.WindowHost>)collectorWindows);
-					continue;
+					break;
 				}
 				foreach (global::Updates.ISummaryWindow candidateWindow in (IEnumerable<global::Updates.ISummaryWindow>)GetSummaryWindows())
 				{
@@ -48,6 +48,7 @@ namespace App.Licensing
 						matchedWindows.Add((global::Windows.Modality.WindowHost)candidateWindow);
 					}
 				}
+				break;
 			}
 			// If no open window matched, a summary window is opened and given up to 10 tries, 3000
 			// apart, to load before it is matched.
