@@ -1,0 +1,4 @@
+namespace App.Persistence
+{
+    public delegate void ItemCallback(Failures.Item item);
+}
