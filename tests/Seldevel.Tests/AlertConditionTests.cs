@@ -36,9 +36,9 @@ namespace Seldevel.Tests
         private async Task FeedAtAsync(DateTime time, float latency)
         {
             SampleRecord record = new SampleRecord(false, time, TimeSpan.FromSeconds(5), this.route);
-            record.e()[1] = latency;
+            record.GetLatencies()[1] = latency;
             using (await this.collector.L().A("AssignNewSampleSet")) this.collector.L().D().A(record);
-            await this.collector.G().A(record.d());
+            await this.collector.G().A(record.GetDateTime());
         }
 
         [Fact]

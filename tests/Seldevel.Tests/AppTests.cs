@@ -63,7 +63,7 @@ namespace Seldevel.Tests
             ITraceWindow window = await AppDelegate.ShowTraceWindowAsync(session.C(), null, true);
             Assert.Same(window, Assert.Single(AppDelegate.GetTraceWindows()));
             Assert.Equal(("127.0.0.1", session.C()), (window.Window.Title, window.ViewModel.GetSessionId()));
-            Assert.Equal(CollectorStatus.Running, session.K());
+            Assert.Equal(CollectorStatus.Running, session.Status);
             int frames = session.L().D().Count;
             SpinWait.SpinUntil(() => session.L().D().Count > frames + 1, TimeSpan.FromSeconds(10));
             Assert.True(session.L().D().Count > frames + 1);
@@ -76,7 +76,7 @@ namespace Seldevel.Tests
             AppDelegate.licenseStatus = new LicenseStatus(LicenseStatusMode.Standard);
             Assert.Null(await AppDelegate.OpenTraceWindowAsync());
             await window.ViewModel.CloseSessionAsync(true);
-            Assert.Equal(CollectorStatus.Closed, session.K());
+            Assert.Equal(CollectorStatus.Closed, session.Status);
         }
 
         [Fact]

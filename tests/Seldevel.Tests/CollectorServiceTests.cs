@@ -57,7 +57,7 @@ namespace Seldevel.Tests
 
                 // Loading a live session closes its collector and reads it back from the store.
                 Assert.Equal(traced, await service.LoadSessionAsync(traced));
-                Assert.Equal(CollectorStatus.Closed, first.K());
+                Assert.Equal(CollectorStatus.Closed, first.Status);
                 Collector loaded = (Collector)await ((IPingServer)service).GetCollectorByIDAsync(traced);
                 frames = await service.GetFrameCountAsync(traced, CancellationToken.None);
                 Assert.Equal(frames, loaded.L().D().Count);
@@ -66,7 +66,7 @@ namespace Seldevel.Tests
                 Assert.Equal(SessionState.Pause, (await service.i())[0].State);
 
                 await service.PauseRunningCollectorsAsync();
-                Assert.Equal(CollectorStatus.Paused, hub.K());
+                Assert.Equal(CollectorStatus.Paused, hub.Status);
                 await service.SaveSettingsAsync(new MetaSettings { MagnetoEnabled = true, HostStatDefs = new[] { "avg", "loss" } });
             }
 
@@ -96,9 +96,9 @@ namespace Seldevel.Tests
                     LatencySampleCountCondition condition = service.AlertSystem.AddCondition<LatencySampleCountCondition>(collector, collector.TargetHost);
                     condition.SamplesOver = 1;
                     SampleRecord record = new SampleRecord(true, DateTime.UtcNow, TimeSpan.FromSeconds(5), new RouteRecord(new[] { collector.TargetHost }));
-                    record.e()[1] = 500f;
+                    record.GetLatencies()[1] = 500f;
                     collector.L().D().A(record);
-                    await collector.G().A(record.d());
+                    await collector.G().A(record.GetDateTime());
                 }
 
                 AlertLogSnapshot snapshot = await AlertLogSnapshot.CreateAsync(service.AlertSystem, service);

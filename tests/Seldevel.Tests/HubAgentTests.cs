@@ -159,7 +159,7 @@ namespace Seldevel.Tests
             Assert.Equal(collector.B(), Assert.Single(failures).Data["SentinelClientID"]);
             Assert.Equal("gateway", collector.l().GetHostByHostID(2).FullDisplayName);
             c.SampleRecord sample = Assert.Single(collector.L().D().c());
-            Assert.Equal(new[] { 2, 1 }, sample.B().GetHosts().GetHostIDs());
+            Assert.Equal(new[] { 2, 1 }, sample.GetRoute().GetHosts().GetHostIDs());
             Assert.Equal(3.25f, sample.A(collector.TargetHost));
             Assert.Equal("router swap", Assert.Single(collector.Comments).GetValue());
             Assert.Equal(41, Assert.Single(await collector.ExceptionManager.GetExceptionBundlesAsync()).CloudID);
@@ -168,7 +168,7 @@ namespace Seldevel.Tests
             SampleSetMessageData back = sample.ToSampleSetMessageData();
             Assert.Equal((time, time, 5L, 2500u), (back.ObjectID, back.SampleSetDateTime, back.RouteID, back.TraceInterval));
             Assert.Equal(latencyBytes, back.Latencies);
-            Assert.Equal(new[] { 2, 1 }, sample.B().ToRouteMessageData().HostIDs);
+            Assert.Equal(new[] { 2, 1 }, sample.GetRoute().ToRouteMessageData().HostIDs);
             Assert.Equal(("127.0.0.2", "gateway", 12L), (collector.l().GetHostByHostID(2).ToHostMessageData().IPAddress, collector.l().GetHostByHostID(2).ToHostMessageData().Alias, collector.l().GetHostByHostID(2).ToHostMessageData().ObjectID));
             Assert.Equal((3L, time), (collector.Comments[0].ToCommentMessageData().CommentID, collector.Comments[0].ToCommentMessageData().DateTime));
 

@@ -81,10 +81,10 @@ namespace Seldevel.Tests
             await collector.CloseAsync(false);
 
             c.SampleRecord record = collector.L().D().c()[1];
-            Assert.Equal(new[] { collector.TargetHost }, record.B().GetHosts());
+            Assert.Equal(new[] { collector.TargetHost }, record.GetRoute().GetHosts());
             Assert.Equal(IPAddress.Loopback, collector.TargetHost.IPAddress);
             Assert.InRange(record.A(collector.TargetHost), 0.0001f, 1000f);
-            Assert.Single(collector.L().D().c().Select(sample => sample.B()).Distinct());
+            Assert.Single(collector.L().D().c().Select(sample => sample.GetRoute()).Distinct());
             Assert.Empty(this.errors);
         }
 
@@ -105,7 +105,7 @@ namespace Seldevel.Tests
                 });
             }
             await collector.CloseAsync(false);
-            Assert.Same(collector.TargetHost, collector.L().D().c()[0].B().GetHosts().Last());
+            Assert.Same(collector.TargetHost, collector.L().D().c()[0].GetRoute().GetHosts().Last());
         }
 
         [Fact]

@@ -78,7 +78,7 @@ namespace AlertLogs
             {
                 // Only Running collectors are paused; null entries and collectors in any other
                 // status are skipped.
-                if (collector != null && collector.K() == Seldevel.Controller.CollectorStatus.Running)
+                if (collector != null && collector.Status == Seldevel.Controller.CollectorStatus.Running)
                 {
                     await collector.PauseAsync();
                 }
@@ -132,11 +132,11 @@ namespace AlertLogs
                 Collector collector;
                 if (aLd.TryGetValue(snapshot.SessionID, out collector))
                 {
-                    if (collector.K() == Seldevel.Controller.CollectorStatus.Running)
+                    if (collector.Status == Seldevel.Controller.CollectorStatus.Running)
                     {
                         state = SessionState.Active;
                     }
-                    else if (collector.K() == Seldevel.Controller.CollectorStatus.Paused)
+                    else if (collector.Status == Seldevel.Controller.CollectorStatus.Paused)
                     {
                         state = SessionState.Pause;
                     }

@@ -27,11 +27,6 @@ namespace AlertLogs
             return new ResolveOptions(host, address, preferIPv6);
         }
 
-        public static ResolveOptions A(string description, bool preferIPv6)
-        {
-            return Parse(description, preferIPv6);
-        }
-
         public void SetResolvedIP(IPAddress address)
         {
             this.ResolvedIPAddress = address;

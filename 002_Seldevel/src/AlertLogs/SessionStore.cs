@@ -53,9 +53,9 @@ namespace AlertLogs
             {
                 using (SqliteTransaction transaction = this.connection.BeginTransaction())
                 {
-                    foreach (KeyValuePair<int, float> hop in record.e())
+                    foreach (KeyValuePair<int, float> hop in record.GetLatencies())
                     {
-                        this.Command("INSERT INTO sample (session_id, time, hop, address, latency) VALUES ($0, $1, $2, $3, $4)", sessionID, record.d().Ticks, hop.Key, record.B().C()[hop.Key].IPAddress.ToString(), hop.Value).ExecuteNonQuery();
+                        this.Command("INSERT INTO sample (session_id, time, hop, address, latency) VALUES ($0, $1, $2, $3, $4)", sessionID, record.GetDateTime().Ticks, hop.Key, record.GetRoute().C()[hop.Key].IPAddress.ToString(), hop.Value).ExecuteNonQuery();
                     }
                     transaction.Commit();
                 }

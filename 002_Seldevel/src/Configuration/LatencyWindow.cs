@@ -42,15 +42,15 @@ namespace Configuration
                 c.SampleRecord record = series.c()[index2];
                 // The scan walks backwards and stops at the window start or at the newest entry
                 // already counted, so no sample is counted twice.
-                if (record.d() < loadStart || (this.entries.Count > 0 && this.entries.c()[this.entries.Count - 1].Timestamp >= record.d()))
+                if (record.GetDateTime() < loadStart || (this.entries.Count > 0 && this.entries.c()[this.entries.Count - 1].Timestamp >= record.GetDateTime()))
                     break;
                 double num3;
                 // A sample's duration is the gap to the previous record; the first record, or one
                 // flagged so, uses its own stored span.
-                if (!record.c() && index2 > 0)
-                    num3 = (record.d() - series.c()[index2 - 1].d()).TotalSeconds;
+                if (!record.IsStartTrace() && index2 > 0)
+                    num3 = (record.GetDateTime() - series.c()[index2 - 1].GetDateTime()).TotalSeconds;
                 else
-                    num3 = record.E().TotalSeconds;
+                    num3 = record.GetTraceInterval().TotalSeconds;
                 double totalSeconds = num3;
                 float latency = record.A(host);
                 if (c.FloatChecks.c(latency))
@@ -64,7 +64,7 @@ namespace Configuration
                     double num4 = 0.0;
                     if (latency > overMS || c.FloatChecks.A(latency))
                     {
-                        TimeSpan timeSpan = record.d() - loadStart;
+                        TimeSpan timeSpan = record.GetDateTime() - loadStart;
                         double num5 = timeSpan.TotalSeconds;
                         // Over-limit time is clipped to the part inside the window. A 10 s sample
                         // ending 4 s after loadStart counts 4 s.
@@ -74,7 +74,7 @@ namespace Configuration
                             num4 = totalSeconds;
                     }
                     this.pending.Add(new SampleEntry() {
-                        Timestamp = record.d(),
+                        Timestamp = record.GetDateTime(),
                         Value = num4
                     });
                 }

@@ -25,16 +25,6 @@ namespace c
             this.route = route;
         }
 
-        public DateTime d() { return this.GetDateTime(); }
-
-        public bool c() { return this.IsStartTrace(); }
-
-        public TimeSpan E() { return this.GetTraceInterval(); }
-
-        public RouteRecord B() { return this.GetRoute(); }
-
-        public IDictionary<int, float> e() { return this.GetLatencies(); }
-
         /// <summary>
         /// The latency of a host of the route, or FloatChecks.Lr when the host has no reading here.
         /// </summary>

@@ -12,8 +12,8 @@ namespace c
         /// </summary>
         public bool A(SampleRecord record)
         {
-            if (this.A(record.d()) >= 0) return false;
-            this.Add(record.d(), record);
+            if (this.A(record.GetDateTime()) >= 0) return false;
+            this.Add(record.GetDateTime(), record);
             return true;
         }
     }

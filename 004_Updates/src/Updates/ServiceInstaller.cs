@@ -44,7 +44,7 @@ namespace Updates
         {
             serviceHost = host;
             updateFolder = updateFolderProvider;
-            logger = LoggerFactory.a().GetLogger(StringTable.eN());
+            logger = LoggerFactory.GetLogFactory().GetLogger(StringTable.eN());
         }
 
         private void SendVerboseLogMessage(string message)

@@ -35,10 +35,10 @@ namespace Seldevel.Alerts
             foreach (AlertCondition condition in attached)
             {
                 d.ConditionState before = condition.CurrentConditionState;
-                await condition.NewSampleAsync(record.A(condition.Host), record.d());
+                await condition.NewSampleAsync(record.A(condition.Host), record.GetDateTime());
                 if (before != d.ConditionState.Engaged && condition.CurrentConditionState == d.ConditionState.Engaged)
                 {
-                    lock (this.log) this.log.Add(new AlertLogEntry(collector.C(), condition, record.d()));
+                    lock (this.log) this.log.Add(new AlertLogEntry(collector.C(), condition, record.GetDateTime()));
                 }
             }
         }

@@ -139,8 +139,6 @@ namespace Seldevel.Controller
 
         public CollectorStatus Status => this.status;
 
-        public CollectorStatus K() { return this.Status; }
-
         public string C() { return this.id; }
 
         public CollectorData L() { return this.data; }
@@ -179,7 +177,7 @@ namespace Seldevel.Controller
         {
             using (this.data.A("GetStartTime").Result)
             {
-                return this.data.D().Count == 0 ? -1 : Seldevel.Utils.UnixTimeExtensions.ToUnixTime(this.data.D().c()[0].d());
+                return this.data.D().Count == 0 ? -1 : Seldevel.Utils.UnixTimeExtensions.ToUnixTime(this.data.D().c()[0].GetDateTime());
             }
         }
 
@@ -305,7 +303,7 @@ namespace Seldevel.Controller
                     this.data.c().B(routeRecord);
                 }
                 record = new c.SampleRecord(this.data.D().Count == 0, traceTime, this.traceInterval, routeRecord);
-                for (int i = 0; i < latencies.Length; i++) record.e()[i + 1] = latencies[i];
+                for (int i = 0; i < latencies.Length; i++) record.GetLatencies()[i + 1] = latencies[i];
                 return this.data.D().A(record);
             }
         }

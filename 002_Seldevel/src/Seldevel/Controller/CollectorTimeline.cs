@@ -23,7 +23,7 @@ namespace Seldevel.Controller
             get
             {
                 c.SampleSeries series = this.collector.L().D();
-                return series.Count > 0 ? series.c()[0].d() : this.created;
+                return series.Count > 0 ? series.c()[0].GetDateTime() : this.created;
             }
         }
 

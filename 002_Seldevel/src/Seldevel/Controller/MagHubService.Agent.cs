@@ -199,19 +199,19 @@ namespace Seldevel.Controller
             IEnumerable<ExceptionBundle> bundles;
             using (await collector.L().A("SendPendingMessages"))
             {
-                samples = collector.L().D().c().Where(sample => sample.d() > session.LastSentTime).ToList();
+                samples = collector.L().D().c().Where(sample => sample.GetDateTime() > session.LastSentTime).ToList();
                 bundles = await GetExceptionBundlesAfterAsync(session.LastBundleID, collector);
                 if (samples.Count == 0 && !bundles.Any()) return;
                 batch = new BatchUpdateMessage
                 {
-                    HostUpdates = samples.SelectMany(sample => sample.B().GetHosts()).Distinct().Select(host => host.ToHostMessageData()).ToList(),
-                    NewRoutes = samples.Select(sample => sample.B()).Distinct().Select(route => route.ToRouteMessageData()).ToList(),
+                    HostUpdates = samples.SelectMany(sample => sample.GetRoute().GetHosts()).Distinct().Select(host => host.ToHostMessageData()).ToList(),
+                    NewRoutes = samples.Select(sample => sample.GetRoute()).Distinct().Select(route => route.ToRouteMessageData()).ToList(),
                     NewSampleSets = samples.Select(sample => sample.ToSampleSetMessageData()).ToList(),
                     ExceptionBundles = bundles.Select(bundle => bundle.ToExceptionBundleMessageData()).ToList(),
                 };
             }
             await this.SendBatchUpdateAsync(batch);
-            if (samples.Count > 0) session.LastSentTime = samples.Last().d();
+            if (samples.Count > 0) session.LastSentTime = samples.Last().GetDateTime();
             if (bundles.Any()) session.LastBundleID = bundles.Max(bundle => bundle.CloudID);
         }
 

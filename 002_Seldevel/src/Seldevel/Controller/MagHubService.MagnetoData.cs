@@ -22,7 +22,7 @@ namespace Seldevel.Controller
 
             // A closed collector short-circuits before any batch is begun and reports 1, so the
             // caller counts the message as handled even though nothing was applied.
-            if (collector.K() == CollectorStatus.Closed) return 1L;
+            if (collector.Status == CollectorStatus.Closed) return 1L;
 
             // Only the top-level call opens a batch. Nested calls for the parts of a
             // BatchUpdateMessage pass false, so the batch is opened and closed once and closed
@@ -59,7 +59,7 @@ namespace Seldevel.Controller
                             // known host does not already match the reported address.
                             if (hostMessage.HostID == 1 && !existingHost.A(hostAddress))
                             {
-                                await collector.A(hostAddress, ResolveOptions.A(collector.b(), false));
+                                await collector.A(hostAddress, ResolveOptions.Parse(collector.b(), false));
                             }
 
                             await collector.l().SetAliasNameAsync(existingHost, hostMessage.Alias);
@@ -167,7 +167,7 @@ namespace Seldevel.Controller
 
                         // Sample sets older than one second are logged only for the client names
                         // listed below. For all others, the check has no effect.
-                        if (DateTime.UtcNow - sampleSet.d() > TimeSpan.FromSeconds(1.0))
+                        if (DateTime.UtcNow - sampleSet.GetDateTime() > TimeSpan.FromSeconds(1.0))
                         {
                             switch (collector.B())
                             {
@@ -179,7 +179,7 @@ namespace Seldevel.Controller
                                 case "MacBook Pro":
                                 case "iMac 27 5K 2012":
                                     Console.WriteLine(
-                                        $"{collector.B()} has an old sample set of {sampleSet.d()}");
+                                        $"{collector.B()} has an old sample set of {sampleSet.GetDateTime()}");
                                     break;
                             }
                         }
@@ -190,7 +190,7 @@ namespace Seldevel.Controller
                         // range.
                         foreach (var pair in route.C())
                         {
-                            sampleSet.e()[pair.Key] = floatArray[index];
+                            sampleSet.GetLatencies()[pair.Key] = floatArray[index];
                             index++;
                         }
 
@@ -202,14 +202,14 @@ namespace Seldevel.Controller
                             if (!flag) return results;
                         }
 
-                        await collector.G().A(sampleSet.d());
+                        await collector.G().A(sampleSet.GetDateTime());
 
                         var batch = getBatchForCollector(collector);
                         batch.mostRecentSampleSet = sampleSet;
                         // Every host on the route is stamped with this sample set's time in the
                         // current batch.
-                        foreach (var pair in sampleSet.B().C())
-                            batch.hostsWithData[pair.Value] = sampleSet.d();
+                        foreach (var pair in sampleSet.GetRoute().C())
+                            batch.hostsWithData[pair.Value] = sampleSet.GetDateTime();
 
                         results++;
                     }

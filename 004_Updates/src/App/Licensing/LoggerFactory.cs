@@ -8,10 +8,5 @@ namespace App.Licensing
         {
             return LogManager.LogFactory;
         }
-
-        public static LogFactory a()
-        {
-            return GetLogFactory();
-        }
     }
 }

@@ -76,8 +76,8 @@ namespace Seldevel.Alerts.Conditions
         }
         // When the scan ran past the load range start, the collector is given the earliest record
         // time the scan reached.
-        if (record != null && record.d() < loadStart)
-          this.Collector.b(record.d());
+        if (record != null && record.GetDateTime() < loadStart)
+          this.Collector.b(record.GetDateTime());
         this.CurrentConditionState = overCount >= this.SamplesOver ? d.ConditionState.Engaged : d.ConditionState.NotEngaged;
       }
     }
