@@ -37,8 +37,8 @@ namespace Seldevel.Tests
         {
             SampleRecord record = new SampleRecord(false, time, TimeSpan.FromSeconds(5), this.route);
             record.GetLatencies()[1] = latency;
-            using (await this.collector.L().A("AssignNewSampleSet")) this.collector.L().D().A(record);
-            await this.collector.G().A(record.GetDateTime());
+            using (await this.collector.GetData().LockAsync("AssignNewSampleSet")) this.collector.GetData().GetSeries().TryAdd(record);
+            await this.collector.GetTimeline().NewSampleSetAsync(record.GetDateTime());
         }
 
         [Fact]
@@ -54,7 +54,7 @@ namespace Seldevel.Tests
             await this.FeedAsync(1, 101f);
             Assert.Equal(d.ConditionState.Engaged, condition.CurrentConditionState);
             // Samples with no reading do not use up the ten.
-            await this.FeedAsync(8, FloatChecks.Lr);
+            await this.FeedAsync(8, FloatChecks.NoReading);
             Assert.Equal(d.ConditionState.Engaged, condition.CurrentConditionState);
             await this.FeedAsync(6, 30f);
             Assert.Equal(d.ConditionState.NotEngaged, condition.CurrentConditionState);
@@ -88,7 +88,7 @@ namespace Seldevel.Tests
         {
             LatencyOverTimeCondition condition = this.alerts.AddCondition<LatencyOverTimeCondition>(this.collector, this.target);
             await this.FeedAsync(6, 300f);
-            await this.FeedAsync(130, FloatChecks.Lr);
+            await this.FeedAsync(130, FloatChecks.NoReading);
             Assert.Equal(d.ConditionState.Engaged, condition.CurrentConditionState);
         }
 

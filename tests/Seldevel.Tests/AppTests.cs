@@ -60,14 +60,14 @@ namespace Seldevel.Tests
             await session.PauseAsync();
 
             // The second trace window asks to close the first, and the answer is yes.
-            ITraceWindow window = await AppDelegate.ShowTraceWindowAsync(session.C(), null, true);
+            ITraceWindow window = await AppDelegate.ShowTraceWindowAsync(session.GetID(), null, true);
             Assert.Same(window, Assert.Single(AppDelegate.GetTraceWindows()));
-            Assert.Equal(("127.0.0.1", session.C()), (window.Window.Title, window.ViewModel.GetSessionId()));
+            Assert.Equal(("127.0.0.1", session.GetID()), (window.Window.Title, window.ViewModel.GetSessionId()));
             Assert.Equal(CollectorStatus.Running, session.Status);
-            int frames = session.L().D().Count;
-            SpinWait.SpinUntil(() => session.L().D().Count > frames + 1, TimeSpan.FromSeconds(10));
-            Assert.True(session.L().D().Count > frames + 1);
-            Assert.Same(window, await AppDelegate.ShowTraceWindowAsync(session.C()));
+            int frames = session.GetData().GetSeries().Count;
+            SpinWait.SpinUntil(() => session.GetData().GetSeries().Count > frames + 1, TimeSpan.FromSeconds(10));
+            Assert.True(session.GetData().GetSeries().Count > frames + 1);
+            Assert.Same(window, await AppDelegate.ShowTraceWindowAsync(session.GetID()));
 
             // Declined, nothing changes; with a mode that needs a licence, no window opens at all.
             NSAlert.NextResponse = NSAlert.FirstButtonReturn + 1;
@@ -83,14 +83,14 @@ namespace Seldevel.Tests
         public async Task SummaryWindowsOpenForKnownSummariesAndCollectorsAreFoundByAddress()
         {
             Collector session = await Service.CreateSessionAsync("localhost", IPAddress.Parse("127.0.0.2"), TimeSpan.FromSeconds(30));
-            Summary summary = Service.CreateSummary(session.C());
+            Summary summary = Service.CreateSummary(session.GetID());
             ISummaryWindow window = await AppDelegate.ShowSummaryWindowAsync(summary.GetUniqueID());
             Assert.Equal(summary.GetUniqueID(), window.ViewModel.GetSummaryId());
             Assert.Same(window, await AppDelegate.ShowSummaryWindowAsync(summary.GetUniqueID()));
             Assert.Null(await AppDelegate.ShowSummaryWindowAsync("no-such-summary"));
             await window.WaitForLoadAsync(10, 50);
 
-            ISummaryWindow second = await AppDelegate.ShowSummaryWindowAsync(Service.CreateSummary(session.C()).GetUniqueID());
+            ISummaryWindow second = await AppDelegate.ShowSummaryWindowAsync(Service.CreateSummary(session.GetID()).GetUniqueID());
             await second.WaitForLoadAsync(10, 50);
 
             ITraceWindow traceWindow = await AppDelegate.OpenTraceWindowAsync();

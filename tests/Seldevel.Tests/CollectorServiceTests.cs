@@ -28,7 +28,7 @@ namespace Seldevel.Tests
 
         private static void WaitFrames(Collector collector, int count)
         {
-            SpinWait.SpinUntil(() => collector.L().D().Count >= count, TimeSpan.FromSeconds(10));
+            SpinWait.SpinUntil(() => collector.GetData().GetSeries().Count >= count, TimeSpan.FromSeconds(10));
         }
 
         private class Transport : IClientTransport
@@ -47,7 +47,7 @@ namespace Seldevel.Tests
                 Collector first = await service.CreateSessionAsync("localhost", IPAddress.Loopback, TimeSpan.FromMilliseconds(100));
                 Collector second = await service.CreateSessionAsync("127.0.0.1", IPAddress.Loopback, TimeSpan.FromMilliseconds(100));
                 Collector hub = await service.CreateSessionAsync("127.0.0.1", IPAddress.Loopback, TimeSpan.FromSeconds(10), CollectorMode.Sentinel);
-                (traced, paused, sentinel) = (first.C(), second.C(), hub.C());
+                (traced, paused, sentinel) = (first.GetID(), second.GetID(), hub.GetID());
                 WaitFrames(first, 3);
                 await second.PauseAsync();
 
@@ -60,9 +60,9 @@ namespace Seldevel.Tests
                 Assert.Equal(CollectorStatus.Closed, first.Status);
                 Collector loaded = (Collector)await ((IPingServer)service).GetCollectorByIDAsync(traced);
                 frames = await service.GetFrameCountAsync(traced, CancellationToken.None);
-                Assert.Equal(frames, loaded.L().D().Count);
+                Assert.Equal(frames, loaded.GetData().GetSeries().Count);
                 Assert.True(frames >= 3);
-                Assert.Equal(first.L().D().c().Take((int)frames).Select(s => s.A(first.TargetHost)), loaded.L().D().c().Select(s => s.A(loaded.TargetHost)));
+                Assert.Equal(first.GetData().GetSeries().GetValues().Take((int)frames).Select(s => s.GetLatency(first.TargetHost)), loaded.GetData().GetSeries().GetValues().Select(s => s.GetLatency(loaded.TargetHost)));
                 Assert.Equal(SessionState.Pause, (await service.i())[0].State);
 
                 await service.PauseRunningCollectorsAsync();
@@ -97,8 +97,8 @@ namespace Seldevel.Tests
                     condition.SamplesOver = 1;
                     SampleRecord record = new SampleRecord(true, DateTime.UtcNow, TimeSpan.FromSeconds(5), new RouteRecord(new[] { collector.TargetHost }));
                     record.GetLatencies()[1] = 500f;
-                    collector.L().D().A(record);
-                    await collector.G().A(record.GetDateTime());
+                    collector.GetData().GetSeries().TryAdd(record);
+                    await collector.GetTimeline().NewSampleSetAsync(record.GetDateTime());
                 }
 
                 AlertLogSnapshot snapshot = await AlertLogSnapshot.CreateAsync(service.AlertSystem, service);

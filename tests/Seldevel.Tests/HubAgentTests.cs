@@ -129,7 +129,7 @@ namespace Seldevel.Tests
         [Fact]
         public async Task HubDataLandsInACollectorInOrderAndMapsBack()
         {
-            Collector collector = new Collector("9", 9, IPAddress.Loopback, TimeSpan.FromSeconds(1), null, null) { aeu = CollectorMode.Magneto };
+            Collector collector = new Collector("9", 9, IPAddress.Loopback, TimeSpan.FromSeconds(1), null, null) { Mode = CollectorMode.Magneto };
             float[] latencies = { 1.5f, 3.25f };
             byte[] latencyBytes = new byte[8];
             Buffer.BlockCopy(latencies, 0, latencyBytes, 0, 8);
@@ -156,11 +156,11 @@ namespace Seldevel.Tests
             List<Exception> failures = new List<Exception>();
             this.agent.ContextException += failures.Add;
             Assert.Equal(6, await this.agent.MagnetoMessageDataHandlerAsync(collector, batch, true));
-            Assert.Equal(collector.B(), Assert.Single(failures).Data["SentinelClientID"]);
-            Assert.Equal("gateway", collector.l().GetHostByHostID(2).FullDisplayName);
-            c.SampleRecord sample = Assert.Single(collector.L().D().c());
+            Assert.Equal(collector.GetMachineName(), Assert.Single(failures).Data["SentinelClientID"]);
+            Assert.Equal("gateway", collector.GetHosts().GetHostByHostID(2).FullDisplayName);
+            c.SampleRecord sample = Assert.Single(collector.GetData().GetSeries().GetValues());
             Assert.Equal(new[] { 2, 1 }, sample.GetRoute().GetHosts().GetHostIDs());
-            Assert.Equal(3.25f, sample.A(collector.TargetHost));
+            Assert.Equal(3.25f, sample.GetLatency(collector.TargetHost));
             Assert.Equal("router swap", Assert.Single(collector.Comments).GetValue());
             Assert.Equal(41, Assert.Single(await collector.ExceptionManager.GetExceptionBundlesAsync()).CloudID);
             await collector.ExceptionManager.ReleaseAsync();
@@ -169,7 +169,7 @@ namespace Seldevel.Tests
             Assert.Equal((time, time, 5L, 2500u), (back.ObjectID, back.SampleSetDateTime, back.RouteID, back.TraceInterval));
             Assert.Equal(latencyBytes, back.Latencies);
             Assert.Equal(new[] { 2, 1 }, sample.GetRoute().ToRouteMessageData().HostIDs);
-            Assert.Equal(("127.0.0.2", "gateway", 12L), (collector.l().GetHostByHostID(2).ToHostMessageData().IPAddress, collector.l().GetHostByHostID(2).ToHostMessageData().Alias, collector.l().GetHostByHostID(2).ToHostMessageData().ObjectID));
+            Assert.Equal(("127.0.0.2", "gateway", 12L), (collector.GetHosts().GetHostByHostID(2).ToHostMessageData().IPAddress, collector.GetHosts().GetHostByHostID(2).ToHostMessageData().Alias, collector.GetHosts().GetHostByHostID(2).ToHostMessageData().ObjectID));
             Assert.Equal((3L, time), (collector.Comments[0].ToCommentMessageData().CommentID, collector.Comments[0].ToCommentMessageData().DateTime));
 
             await collector.CloseAsync(false);

@@ -77,14 +77,14 @@ namespace Seldevel.Tests
             if (!PacketScheduler.GeneratorInfos.Contains(IcmpPacketGenerator.Info)) PacketScheduler.GeneratorInfos.Add(IcmpPacketGenerator.Info);
             Collector collector = new Collector("loop", 1, IPAddress.Loopback, TimeSpan.FromMilliseconds(200), new AlertSystem(), this.scheduler);
             collector.Start();
-            WaitUntil(() => collector.L().D().Count >= 3);
+            WaitUntil(() => collector.GetData().GetSeries().Count >= 3);
             await collector.CloseAsync(false);
 
-            c.SampleRecord record = collector.L().D().c()[1];
+            c.SampleRecord record = collector.GetData().GetSeries().GetValues()[1];
             Assert.Equal(new[] { collector.TargetHost }, record.GetRoute().GetHosts());
             Assert.Equal(IPAddress.Loopback, collector.TargetHost.IPAddress);
-            Assert.InRange(record.A(collector.TargetHost), 0.0001f, 1000f);
-            Assert.Single(collector.L().D().c().Select(sample => sample.GetRoute()).Distinct());
+            Assert.InRange(record.GetLatency(collector.TargetHost), 0.0001f, 1000f);
+            Assert.Single(collector.GetData().GetSeries().GetValues().Select(sample => sample.GetRoute()).Distinct());
             Assert.Empty(this.errors);
         }
 
@@ -105,7 +105,7 @@ namespace Seldevel.Tests
                 });
             }
             await collector.CloseAsync(false);
-            Assert.Same(collector.TargetHost, collector.L().D().c()[0].GetRoute().GetHosts().Last());
+            Assert.Same(collector.TargetHost, collector.GetData().GetSeries().GetValues()[0].GetRoute().GetHosts().Last());
         }
 
         [Fact]

@@ -33,13 +33,13 @@ namespace AlertLogs
 
         public long GetObjectID() { return this.objectID; }
 
-        public long a() { return this.hubHostID; }
+        public long GetHubHostID() { return this.hubHostID; }
 
-        public void A(long value) { this.hubHostID = value; }
+        public void SetHubHostID(long value) { this.hubHostID = value; }
 
-        public void a(long objectID) { this.objectID = objectID; }
+        public void SetObjectID(long objectID) { this.objectID = objectID; }
 
-        public bool A(IPAddress address) { return address.Equals(this.IPAddress); }
+        public bool HasAddress(IPAddress address) { return address.Equals(this.IPAddress); }
 
         public override string ToString() { return this.FullDisplayName; }
     }

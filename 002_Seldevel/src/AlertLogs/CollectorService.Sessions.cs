@@ -104,10 +104,10 @@ namespace AlertLogs
         {
             Collector collector = new Collector(sessionID.ToString(), sessionID, address, traceInterval, this.AlertSystem, this.scheduler);
             collector.SetTarget(target);
-            collector.aeu = mode;
+            collector.Mode = mode;
             collector.Saving = record => this.akB.SaveAsync(sessionID, record);
-            (loaded ? this.aLD : this.aLc)[collector.C()] = collector;
-            this.aLd[collector.C()] = collector;
+            (loaded ? this.aLD : this.aLc)[collector.GetID()] = collector;
+            this.aLd[collector.GetID()] = collector;
             return collector;
         }
 

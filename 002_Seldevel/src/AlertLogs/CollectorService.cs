@@ -37,7 +37,7 @@ namespace AlertLogs
             }
             // A collector in Sentinel mode counts as absent, so callers get null just as for an
             // unknown key.
-            if ((collector != null) && (collector.aeu == Seldevel.Controller.CollectorMode.Sentinel))
+            if ((collector != null) && (collector.Mode == Seldevel.Controller.CollectorMode.Sentinel))
             {
                 return null;
             }
@@ -97,7 +97,7 @@ namespace AlertLogs
             {
                 // A live collector for this key is closed before the store lookup, so the store is
                 // queried after that step.
-                await CloseCollectorAsync(collector.C(), false);
+                await CloseCollectorAsync(collector.GetID(), false);
             }
             
             return await akB.a(key);

@@ -13,13 +13,13 @@ namespace AlertLogs
         private long objectID;
         private long commentID;
 
-        public void A(string value) { this.value = value; }
+        public void SetValue(string value) { this.value = value; }
 
-        public void A(DateTime dateTime) { this.dateTime = dateTime; }
+        public void SetDateTime(DateTime dateTime) { this.dateTime = dateTime; }
 
-        public void a(long objectID) { this.objectID = objectID; }
+        public void SetObjectID(long objectID) { this.objectID = objectID; }
 
-        public void A(long commentID) { this.commentID = commentID; }
+        public void SetCommentID(long commentID) { this.commentID = commentID; }
 
         public long GetCommentID() { return this.commentID; }
 

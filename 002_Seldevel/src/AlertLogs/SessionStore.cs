@@ -55,7 +55,7 @@ namespace AlertLogs
                 {
                     foreach (KeyValuePair<int, float> hop in record.GetLatencies())
                     {
-                        this.Command("INSERT INTO sample (session_id, time, hop, address, latency) VALUES ($0, $1, $2, $3, $4)", sessionID, record.GetDateTime().Ticks, hop.Key, record.GetRoute().C()[hop.Key].IPAddress.ToString(), hop.Value).ExecuteNonQuery();
+                        this.Command("INSERT INTO sample (session_id, time, hop, address, latency) VALUES ($0, $1, $2, $3, $4)", sessionID, record.GetDateTime().Ticks, hop.Key, record.GetRoute().GetHops()[hop.Key].IPAddress.ToString(), hop.Value).ExecuteNonQuery();
                     }
                     transaction.Commit();
                 }
@@ -94,7 +94,7 @@ namespace AlertLogs
             {
                 await collector.LoadAsync(new DateTime(set.Key, DateTimeKind.Utc), set.Select(hop => hop.Address).ToArray(), set.Select(hop => hop.Latency).ToArray());
             }
-            return collector.C();
+            return collector.GetID();
         }
 
         public async Task<ISessionSnapshot> D(string sessionID)

@@ -35,7 +35,7 @@ namespace Measurements
 
         /// <summary>
         /// Two null readings count as equal and one null never matches. Counts must match exactly;
-        /// only scales are compared through FloatChecks.A with tolerance h.
+        /// only scales are compared through FloatChecks.AreClose with tolerance h.
         /// </summary>
         public static bool NearlyEqual(Reading f, Reading g, float h)
         {
@@ -49,8 +49,8 @@ namespace Measurements
                 return false;
             }
 
-            // Count is compared first, so FloatChecks.A runs only when the counts agree.
-            return f.GetCount() == g.GetCount() && FloatChecks.A(f.GetScale(), g.GetScale(), h);
+            // Count is compared first, so FloatChecks.AreClose runs only when the counts agree.
+            return f.GetCount() == g.GetCount() && FloatChecks.AreClose(f.GetScale(), g.GetScale(), h);
         }
 
 

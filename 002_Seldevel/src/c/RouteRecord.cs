@@ -20,13 +20,13 @@ namespace c
             for (int i = 0; i < hosts.Length; i++) this.hops[i + 1] = hosts[i];
         }
 
-        public void a(long objectID) { this.objectID = objectID; }
+        public void SetObjectID(long objectID) { this.objectID = objectID; }
 
-        public void a(bool value) { this.isSynced = value; }
+        public void SetSynced(bool value) { this.isSynced = value; }
 
-        public void A(long value) { this.networkSetID = value; }
+        public void SetNetworkSetID(long value) { this.networkSetID = value; }
 
-        public IDictionary<int, Category> C() { return this.hops; }
+        public IDictionary<int, Category> GetHops() { return this.hops; }
 
         public long GetObjectID() { return this.objectID; }
 

@@ -26,20 +26,20 @@ namespace c
         }
 
         /// <summary>
-        /// The latency of a host of the route, or FloatChecks.Lr when the host has no reading here.
+        /// The latency of a host of the route, or FloatChecks.NoReading when the host has no reading here.
         /// </summary>
-        public float A(Category host)
+        public float GetLatency(Category host)
         {
-            foreach (KeyValuePair<int, Category> hop in this.route.C())
+            foreach (KeyValuePair<int, Category> hop in this.route.GetHops())
             {
                 if (hop.Value == host && this.latencies.TryGetValue(hop.Key, out float latency)) return latency;
             }
-            return FloatChecks.Lr;
+            return FloatChecks.NoReading;
         }
 
-        public void a(bool value) { this.isSynced = value; }
+        public void SetSynced(bool value) { this.isSynced = value; }
 
-        public void a(long value) { this.objectID = value; }
+        public void SetObjectID(long value) { this.objectID = value; }
 
         public long GetObjectID() { return this.objectID; }
 

@@ -10,9 +10,9 @@ namespace c
         /// <summary>
         /// Refuses a sample set whose time is already in the series.
         /// </summary>
-        public bool A(SampleRecord record)
+        public bool TryAdd(SampleRecord record)
         {
-            if (this.A(record.GetDateTime()) >= 0) return false;
+            if (this.IndexOf(record.GetDateTime()) >= 0) return false;
             this.Add(record.GetDateTime(), record);
             return true;
         }

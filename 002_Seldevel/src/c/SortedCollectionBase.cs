@@ -12,7 +12,7 @@ namespace c
 
         public int Count => this.keys.Count;
 
-        public IList<TValue> c()
+        public IList<TValue> GetValues()
         {
             return this.values;
         }
@@ -20,12 +20,12 @@ namespace c
         /// <summary>
         /// The index of the key, or the complement of its insertion point when absent.
         /// </summary>
-        public int A(TKey key)
+        public int IndexOf(TKey key)
         {
             return this.keys.BinarySearch(key);
         }
 
-        public void A(int index, int count)
+        public void RemoveRange(int index, int count)
         {
             this.keys.RemoveRange(index, count);
             this.values.RemoveRange(index, count);
@@ -33,7 +33,7 @@ namespace c
 
         public void Add(TKey key, TValue value)
         {
-            int index = this.A(key);
+            int index = this.IndexOf(key);
             if (index < 0) index = ~index;
             this.keys.Insert(index, key);
             this.values.Insert(index, value);

@@ -35,12 +35,12 @@ namespace a
         protected static bool Matches(ICollector candidate, string address, ICollector found)
         {
             if (candidate == null) return false;
-            return found != null ? candidate == found : candidate.TargetHost.IPAddress?.ToString() == address || ((Collector)candidate).b() == address;
+            return found != null ? candidate == found : candidate.TargetHost.IPAddress?.ToString() == address || ((Collector)candidate).GetTarget() == address;
         }
 
         public string GetSessionId()
         {
-            return (this.collector as Collector)?.C();
+            return (this.collector as Collector)?.GetID();
         }
 
         public async Task CloseSessionAsync(bool force)

@@ -16,7 +16,7 @@ namespace App.Exceptions
 
         public ExceptionBundle Bundle { get; }
 
-        public static Exception A(string json, JsonSerializerSettings settings)
+        public static Exception FromJson(string json, JsonSerializerSettings settings)
         {
             return new BundledException(JsonConvert.DeserializeObject<ExceptionBundle>(json, settings));
         }

@@ -35,10 +35,10 @@ namespace Seldevel.Alerts
             foreach (AlertCondition condition in attached)
             {
                 d.ConditionState before = condition.CurrentConditionState;
-                await condition.NewSampleAsync(record.A(condition.Host), record.GetDateTime());
+                await condition.NewSampleAsync(record.GetLatency(condition.Host), record.GetDateTime());
                 if (before != d.ConditionState.Engaged && condition.CurrentConditionState == d.ConditionState.Engaged)
                 {
-                    lock (this.log) this.log.Add(new AlertLogEntry(collector.C(), condition, record.GetDateTime()));
+                    lock (this.log) this.log.Add(new AlertLogEntry(collector.GetID(), condition, record.GetDateTime()));
                 }
             }
         }

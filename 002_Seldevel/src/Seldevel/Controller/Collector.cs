@@ -37,7 +37,7 @@ namespace Seldevel.Controller
         private readonly List<ITargetBlock<c.SampleRecord>> queues = new List<ITargetBlock<c.SampleRecord>>();
         private readonly NetworkSetSource networkSets;
         private CollectorStatus status = CollectorStatus.Paused;
-        public CollectorMode aeu;
+        public CollectorMode Mode;
         public CollectorStatusObservable _statusObservable;
         private DateTime earliestScanned = DateTime.MaxValue;
         private int started;
@@ -72,28 +72,28 @@ namespace Seldevel.Controller
 
         public ExceptionManager ExceptionManager { get; } = new ExceptionManager();
 
-        public long I() { return this.SessionID ?? 0; }
+        public long GetSessionID() { return this.SessionID ?? 0; }
 
         /// <summary>
         /// The name of the machine the collector traces from.
         /// </summary>
-        public string B() { return Environment.MachineName; }
+        public string GetMachineName() { return Environment.MachineName; }
 
         /// <summary>
         /// The target as described when the session was made.
         /// </summary>
-        public string b() { return this.target; }
+        public string GetTarget() { return this.target; }
 
         internal void SetTarget(string description) { this.target = description; }
 
-        public CollectorHosts l() { return this.hosts; }
+        public CollectorHosts GetHosts() { return this.hosts; }
 
-        public NetworkSetSource h() { return this.networkSets; }
+        public NetworkSetSource GetNetworkSets() { return this.networkSets; }
 
         /// <summary>
         /// Traces the target at a new address from now on.
         /// </summary>
-        public Task A(IPAddress address, ResolveOptions options)
+        public Task SetTargetAddressAsync(IPAddress address, ResolveOptions options)
         {
             this.targetAddress = address;
             this.TargetHost.IPAddress = address;
@@ -101,7 +101,7 @@ namespace Seldevel.Controller
             return Task.CompletedTask;
         }
 
-        public void A(Exception error)
+        public void ReportError(Exception error)
         {
             this.ExceptionManager.Add(error);
         }
@@ -139,18 +139,18 @@ namespace Seldevel.Controller
 
         public CollectorStatus Status => this.status;
 
-        public string C() { return this.id; }
+        public string GetID() { return this.id; }
 
-        public CollectorData L() { return this.data; }
+        public CollectorData GetData() { return this.data; }
 
-        public CollectorOptions f() { return this.options; }
+        public CollectorOptions GetOptions() { return this.options; }
 
-        public CollectorTimeline G() { return this.timeline; }
+        public CollectorTimeline GetTimeline() { return this.timeline; }
 
         /// <summary>
         /// The trace interval.
         /// </summary>
-        public TimeSpan N() { return this.traceInterval; }
+        public TimeSpan GetTraceInterval() { return this.traceInterval; }
 
         public Task<IDateTimeRange> GetDataTemporalsAsync()
         {
@@ -168,16 +168,16 @@ namespace Seldevel.Controller
         /// <summary>
         /// Told the earliest sample time a condition's scan reached.
         /// </summary>
-        public void b(DateTime earliest)
+        public void NoteEarliestScanned(DateTime earliest)
         {
             if (earliest < this.earliestScanned) this.earliestScanned = earliest;
         }
 
         public long GetStartTime()
         {
-            using (this.data.A("GetStartTime").Result)
+            using (this.data.LockAsync("GetStartTime").Result)
             {
-                return this.data.D().Count == 0 ? -1 : Seldevel.Utils.UnixTimeExtensions.ToUnixTime(this.data.D().c()[0].GetDateTime());
+                return this.data.GetSeries().Count == 0 ? -1 : Seldevel.Utils.UnixTimeExtensions.ToUnixTime(this.data.GetSeries().GetValues()[0].GetDateTime());
             }
         }
 
@@ -189,7 +189,7 @@ namespace Seldevel.Controller
             if (this.status == CollectorStatus.Closed) return;
             this.SetStatus(CollectorStatus.Running);
             if (Interlocked.Exchange(ref this.started, 1) == 1) return;
-            this.scheduler.RegisterCollector(this.id, new CollectorHandler(this.OnResponseAsync, this.A));
+            this.scheduler.RegisterCollector(this.id, new CollectorHandler(this.OnResponseAsync, this.ReportError));
             _ = Task.Run(this.TraceLoopAsync);
         }
 
@@ -273,7 +273,7 @@ namespace Seldevel.Controller
             addresses[lastHop - 1] = this.targetAddress;
             if (await this.RecordAsync(packet.TraceDateTime, addresses, answers.Select(answer => answer.Latency).ToArray()))
             {
-                await this.timeline.A(packet.TraceDateTime);
+                await this.timeline.NewSampleSetAsync(packet.TraceDateTime);
             }
         }
 
@@ -293,18 +293,18 @@ namespace Seldevel.Controller
         {
             Category[] route = addresses.Select(this.hosts.GetOrAdd).ToArray();
             c.SampleRecord record;
-            using (await this.data.A("AssignNewSampleSet", traceTime))
+            using (await this.data.LockAsync("AssignNewSampleSet", traceTime))
             {
-                c.RouteRecord routeRecord = this.data.c().Latest;
+                c.RouteRecord routeRecord = this.data.GetRoutes().Latest;
                 if (routeRecord == null || !routeRecord.GetHosts().SequenceEqual(route))
                 {
                     routeRecord = new c.RouteRecord(route);
-                    routeRecord.a((long)this.data.c().Count + 1);
-                    this.data.c().B(routeRecord);
+                    routeRecord.SetObjectID((long)this.data.GetRoutes().Count + 1);
+                    this.data.GetRoutes().Add(routeRecord);
                 }
-                record = new c.SampleRecord(this.data.D().Count == 0, traceTime, this.traceInterval, routeRecord);
+                record = new c.SampleRecord(this.data.GetSeries().Count == 0, traceTime, this.traceInterval, routeRecord);
                 for (int i = 0; i < latencies.Length; i++) record.GetLatencies()[i + 1] = latencies[i];
-                return this.data.D().A(record);
+                return this.data.GetSeries().TryAdd(record);
             }
         }
     }

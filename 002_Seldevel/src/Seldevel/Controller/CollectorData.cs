@@ -16,18 +16,18 @@ namespace Seldevel.Controller
         /// <summary>
         /// Takes the lock until the result is disposed; the name and arguments only label the holder.
         /// </summary>
-        public async Task<IDisposable> A(string lockName, params object[] args)
+        public async Task<IDisposable> LockAsync(string lockName, params object[] args)
         {
             await this.gate.WaitAsync();
             return new Release(this.gate);
         }
 
-        public c.SampleSeries D()
+        public c.SampleSeries GetSeries()
         {
             return this.series;
         }
 
-        public RouteStore c()
+        public RouteStore GetRoutes()
         {
             return this.routes;
         }

@@ -17,7 +17,7 @@ namespace Seldevel.Controller
         {
             lock (this.hosts)
             {
-                Category host = this.hosts.FirstOrDefault(known => known.A(address));
+                Category host = this.hosts.FirstOrDefault(known => known.HasAddress(address));
                 if (host == null)
                 {
                     host = new Category(this.hosts.Count == 0 ? 1 : this.hosts.Max(known => known.HostID) + 1, null, address, null);

@@ -29,7 +29,7 @@ namespace Seldevel.Controller
             }
             catch (Exception error)
             {
-                this.collector.A(error);
+                this.collector.ReportError(error);
             }
         }
 

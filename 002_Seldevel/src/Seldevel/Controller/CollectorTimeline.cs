@@ -22,18 +22,18 @@ namespace Seldevel.Controller
         {
             get
             {
-                c.SampleSeries series = this.collector.L().D();
-                return series.Count > 0 ? series.c()[0].GetDateTime() : this.created;
+                c.SampleSeries series = this.collector.GetData().GetSeries();
+                return series.Count > 0 ? series.GetValues()[0].GetDateTime() : this.created;
             }
         }
 
-        public async Task A(DateTime time)
+        public async Task NewSampleSetAsync(DateTime time)
         {
             c.SampleRecord record = null;
-            using (await this.collector.L().A("NewSampleSet", time))
+            using (await this.collector.GetData().LockAsync("NewSampleSet", time))
             {
-                int index = this.collector.L().D().A(time);
-                if (index >= 0) record = this.collector.L().D().c()[index];
+                int index = this.collector.GetData().GetSeries().IndexOf(time);
+                if (index >= 0) record = this.collector.GetData().GetSeries().GetValues()[index];
             }
             if (record == null) return;
             if (this.collector.Saving != null) await this.collector.Saving(record);

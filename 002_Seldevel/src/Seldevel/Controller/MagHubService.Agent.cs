@@ -197,9 +197,9 @@ namespace Seldevel.Controller
             BatchUpdateMessage batch;
             List<c.SampleRecord> samples;
             IEnumerable<ExceptionBundle> bundles;
-            using (await collector.L().A("SendPendingMessages"))
+            using (await collector.GetData().LockAsync("SendPendingMessages"))
             {
-                samples = collector.L().D().c().Where(sample => sample.GetDateTime() > session.LastSentTime).ToList();
+                samples = collector.GetData().GetSeries().GetValues().Where(sample => sample.GetDateTime() > session.LastSentTime).ToList();
                 bundles = await GetExceptionBundlesAfterAsync(session.LastBundleID, collector);
                 if (samples.Count == 0 && !bundles.Any()) return;
                 batch = new BatchUpdateMessage
@@ -284,7 +284,7 @@ namespace Seldevel.Controller
                 {
                     if (sendNow) await owner.SendPendingMessagesToSentinel(collector);
                 }));
-                this._magnetoActionQueue = collector._statusObservable.Where(status => status == CollectorStatus.Closed).Select(status => (IMagnetoMessageForSession)new CloseMessage { SessionID = collector.I() });
+                this._magnetoActionQueue = collector._statusObservable.Where(status => status == CollectorStatus.Closed).Select(status => (IMagnetoMessageForSession)new CloseMessage { SessionID = collector.GetSessionID() });
                 owner._sentinelClient.AddMessageHandler(router);
             }
 

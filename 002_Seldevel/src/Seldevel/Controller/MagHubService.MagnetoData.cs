@@ -38,56 +38,56 @@ namespace Seldevel.Controller
                         // new-host paths alike.
                         var stopwatch = Stopwatch.StartNew();
 
-                        var existingHost = collector.l().GetHostByHostID(hostMessage.HostID);
+                        var existingHost = collector.GetHosts().GetHostByHostID(hostMessage.HostID);
                         var hostAddress = IPAddress.Parse(hostMessage.IPAddress);
 
                         if (existingHost != null)
                         {
-                            // The host ID is copied in only while a() is still 0, and only in
+                            // The host ID is copied in only while GetHubHostID() is still 0, and only in
                             // Magneto mode.
-                            if (existingHost.a() == 0 && collector.aeu == CollectorMode.Magneto)
+                            if (existingHost.GetHubHostID() == 0 && collector.Mode == CollectorMode.Magneto)
                             {
-                                existingHost.A((long) hostMessage.HostID);
+                                existingHost.SetHubHostID((long) hostMessage.HostID);
                                 if (existingHost.HostID != 1)
                                 {
                                     Console.WriteLine(
-                                        $"{collector.B()} assigning {existingHost.HostID} to {existingHost}");
+                                        $"{collector.GetMachineName()} assigning {existingHost.HostID} to {existingHost}");
                                 }
                             }
 
                             // The address is re-resolved only for host ID 1, and only when the
                             // known host does not already match the reported address.
-                            if (hostMessage.HostID == 1 && !existingHost.A(hostAddress))
+                            if (hostMessage.HostID == 1 && !existingHost.HasAddress(hostAddress))
                             {
-                                await collector.A(hostAddress, ResolveOptions.Parse(collector.b(), false));
+                                await collector.SetTargetAddressAsync(hostAddress, ResolveOptions.Parse(collector.GetTarget(), false));
                             }
 
-                            await collector.l().SetAliasNameAsync(existingHost, hostMessage.Alias);
-                            await collector.l().SetDnsHostNameAsync(existingHost, hostMessage.Hostname);
+                            await collector.GetHosts().SetAliasNameAsync(existingHost, hostMessage.Alias);
+                            await collector.GetHosts().SetDnsHostNameAsync(existingHost, hostMessage.Hostname);
 
                             // The object ID and host ID are overwritten from every message, so the
                             // latest message wins.
-                            existingHost.a(hostMessage.ObjectID);
+                            existingHost.SetObjectID(hostMessage.ObjectID);
                             existingHost.HostID = hostMessage.HostID;
 
                             stopwatch.Stop();
                             if (stopwatch.Elapsed.TotalMilliseconds > 150)
                             {
                                 Console.WriteLine(
-                                    $"{collector.B()} Existing host setup time for {hostMessage.HostID}: {stopwatch.Elapsed.TotalMilliseconds}");
+                                    $"{collector.GetMachineName()} Existing host setup time for {hostMessage.HostID}: {stopwatch.Elapsed.TotalMilliseconds}");
                             }
                         }
                         else
                         {
                             var newHost = new Category(hostMessage.HostID, hostMessage.Hostname, hostAddress, hostMessage.Alias);
-                            newHost.a(hostMessage.ObjectID);
-                            newHost.A((long) hostMessage.HostID);
-                            collector.l().AddHostWithKnownID(newHost);
+                            newHost.SetObjectID(hostMessage.ObjectID);
+                            newHost.SetHubHostID((long) hostMessage.HostID);
+                            collector.GetHosts().AddHostWithKnownID(newHost);
                             stopwatch.Stop();
                             if (stopwatch.Elapsed.TotalMilliseconds > 150)
                             {
                                 Console.WriteLine(
-                                    $"{collector.B()} New host setup time for {hostMessage.HostID}: {stopwatch.Elapsed.TotalMilliseconds}");
+                                    $"{collector.GetMachineName()} New host setup time for {hostMessage.HostID}: {stopwatch.Elapsed.TotalMilliseconds}");
                             }
                         }
 
@@ -95,17 +95,17 @@ namespace Seldevel.Controller
                     }
                     else if (msg is RouteMessageData routeMessage)
                     {
-                        var hosts = routeMessage.HostIDs.Select(collector.l().GetHostByHostID).ToArray();
+                        var hosts = routeMessage.HostIDs.Select(collector.GetHosts().GetHostByHostID).ToArray();
                         var route = new RouteRecord(hosts);
-                        route.a(routeMessage.ObjectID);
-                        route.a(true);
-                        route.A(routeMessage.ObjectID);
+                        route.SetObjectID(routeMessage.ObjectID);
+                        route.SetSynced(true);
+                        route.SetNetworkSetID(routeMessage.ObjectID);
 
                         // The awaited disposable is held for the whole block, so the route store
                         // is changed only inside it.
-                        using (await collector.L().A("AssignNewRoute"))
+                        using (await collector.GetData().LockAsync("AssignNewRoute"))
                         {
-                            collector.L().c().B(route);
+                            collector.GetData().GetRoutes().Add(route);
                         }
 
                         var batchy = getBatchForCollector(collector);
@@ -115,18 +115,18 @@ namespace Seldevel.Controller
                     else if (msg is SampleSetMessageData sampleSetMessage)
                     {
                         RouteRecord route;
-                        using (await collector.L().A("LookForRoutesThatExist"))
+                        using (await collector.GetData().LockAsync("LookForRoutesThatExist"))
                         {
-                            route = collector.L().c().B(sampleSetMessage.RouteID);
+                            route = collector.GetData().GetRoutes().Find(sampleSetMessage.RouteID);
                             if (route == null)
                             {
-                                // When the route is not in the local store, h() is asked for it.
+                                // When the route is not in the local store, GetNetworkSets() is asked for it.
                                 // If it is still missing, the exception is caught below and
                                 // nothing is counted for this message.
-                                route = await collector.h().A(collector.L(), collector.l(), sampleSetMessage.RouteID);
+                                route = await collector.GetNetworkSets().FetchRouteAsync(collector.GetData(), collector.GetHosts(), sampleSetMessage.RouteID);
                                 if (route == null)
                                     throw new Exception(
-                                        $"Route with object ID {sampleSetMessage.RouteID} cannot be found. Most recent NetworkSet version: {collector.h().G()}");
+                                        $"Route with object ID {sampleSetMessage.RouteID} cannot be found. Most recent NetworkSet version: {collector.GetNetworkSets().GetLatestVersion()}");
                             }
                         }
 
@@ -140,36 +140,36 @@ namespace Seldevel.Controller
                         // The count is compared with the number of hosts on the route before
                         // copying.
                         var floatArray = new float[sampleSetMessage.Latencies.Length / 4];
-                        var messageNotSameSizeAsExpected = floatArray.Length != route.C().Count();
+                        var messageNotSameSizeAsExpected = floatArray.Length != route.GetHops().Count();
 
                         Buffer.BlockCopy(sampleSetMessage.Latencies, 0, floatArray, 0, sampleSetMessage.Latencies.Length);
 
                         // On a size mismatch, only the last reported value is kept, in the last
-                        // slot. Every earlier slot gets FloatChecks.Lr, so the array length
+                        // slot. Every earlier slot gets FloatChecks.NoReading, so the array length
                         // matches the route again.
                         if (messageNotSameSizeAsExpected)
                         {
                             //Could not fix, but protected from index out of bound exception. Scenario where HostIDs get mixed up. 
                             var lastValue = floatArray[floatArray.Length - 1];
-                            var arraySize = route.C().Count();
+                            var arraySize = route.GetHops().Count();
                             floatArray = new float[arraySize];
                             for (var i = 0; i < arraySize; i++)
                                 if (i == arraySize - 1)
                                     floatArray[i] = lastValue;
                                 else
-                                    floatArray[i] = FloatChecks.Lr;
+                                    floatArray[i] = FloatChecks.NoReading;
                         }
 
                         var sampleSet = new SampleRecord(sampleSetMessage.IsStartTrace,
                             sampleSetMessage.SampleSetDateTime.FromUnixTime(), traceInterval, route);
-                        sampleSet.a(true);
-                        sampleSet.a(sampleSetMessage.SampleSetDateTime);
+                        sampleSet.SetSynced(true);
+                        sampleSet.SetObjectID(sampleSetMessage.SampleSetDateTime);
 
                         // Sample sets older than one second are logged only for the client names
                         // listed below. For all others, the check has no effect.
                         if (DateTime.UtcNow - sampleSet.GetDateTime() > TimeSpan.FromSeconds(1.0))
                         {
-                            switch (collector.B())
+                            switch (collector.GetMachineName())
                             {
                                 case "iMac Pro 2018":
                                 case "iMac Pro":
@@ -179,36 +179,36 @@ namespace Seldevel.Controller
                                 case "MacBook Pro":
                                 case "iMac 27 5K 2012":
                                     Console.WriteLine(
-                                        $"{collector.B()} has an old sample set of {sampleSet.GetDateTime()}");
+                                        $"{collector.GetMachineName()} has an old sample set of {sampleSet.GetDateTime()}");
                                     break;
                             }
                         }
 
                         var index = 0;
-                        // Values are assigned in the enumeration order of route.C(). After the
+                        // Values are assigned in the enumeration order of route.GetHops(). After the
                         // resize above, the array length equals that count, so the index stays in
                         // range.
-                        foreach (var pair in route.C())
+                        foreach (var pair in route.GetHops())
                         {
                             sampleSet.GetLatencies()[pair.Key] = floatArray[index];
                             index++;
                         }
 
-                        using (await collector.L().A("AssignNewSampleSet"))
+                        using (await collector.GetData().LockAsync("AssignNewSampleSet"))
                         {
-                            var flag = collector.L().D().A(sampleSet);
+                            var flag = collector.GetData().GetSeries().TryAdd(sampleSet);
                             // A refused sample set leaves early without counting. The finally
                             // block still closes a top-level batch, using the count so far.
                             if (!flag) return results;
                         }
 
-                        await collector.G().A(sampleSet.GetDateTime());
+                        await collector.GetTimeline().NewSampleSetAsync(sampleSet.GetDateTime());
 
                         var batch = getBatchForCollector(collector);
                         batch.mostRecentSampleSet = sampleSet;
                         // Every host on the route is stamped with this sample set's time in the
                         // current batch.
-                        foreach (var pair in sampleSet.GetRoute().C())
+                        foreach (var pair in sampleSet.GetRoute().GetHops())
                             batch.hostsWithData[pair.Value] = sampleSet.GetDateTime();
 
                         results++;
@@ -216,10 +216,10 @@ namespace Seldevel.Controller
                     else if (msg is CommentMessageData commentMessage)
                     {
                         var comment = new CommentRecord();
-                        comment.A(commentMessage.CommentValue);
-                        comment.A(commentMessage.DateTime.FromUnixTime());
-                        comment.a(commentMessage.ObjectID);
-                        comment.A(commentMessage.CommentID);
+                        comment.SetValue(commentMessage.CommentValue);
+                        comment.SetDateTime(commentMessage.DateTime.FromUnixTime());
+                        comment.SetObjectID(commentMessage.ObjectID);
+                        comment.SetCommentID(commentMessage.CommentID);
 
                         await collector.UpdateCommentAsync(comment,
                             commentMessage.Deleted ? CommentAction.Remove : CommentAction.Upsert);
@@ -230,9 +230,9 @@ namespace Seldevel.Controller
                         // The count is increased before the bundle JSON is parsed, so a bundle
                         // that fails to parse is still counted.
                         results++;
-                        var error = BundledException.A(bundleMessage.ExceptionBundleJson, null);
+                        var error = BundledException.FromJson(bundleMessage.ExceptionBundleJson, null);
                         error.Data[ScreenResources.ErrorExceptionBundleID] = bundleMessage.ObjectID;
-                        collector.A(error);
+                        collector.ReportError(error);
                     }
                     else if (msg is BatchUpdateMessage batchMessage)
                     {
@@ -268,7 +268,7 @@ namespace Seldevel.Controller
                 {
                     var data = new Dictionary<string, object>
                     {
-                        {"SentinelClientID", collector.B()}
+                        {"SentinelClientID", collector.GetMachineName()}
                     };
                     foreach (var pair in data) ex.Data[pair.Key] = pair.Value;
                     HandleContextException(ex);

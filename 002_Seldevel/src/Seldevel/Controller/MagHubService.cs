@@ -154,7 +154,7 @@ namespace Seldevel.Controller
                 // Sessions are matched to a local collector by SessionID, but the started list
                 // records SessionUniqueID. If several incoming states share a SessionID, only the
                 // first one counts as started.
-                var foundKvp = sessionsToStart.FirstOrDefault(s => s.SessionID == sentinelCollectorsAndSessionsKVP.Value._collector.I());
+                var foundKvp = sessionsToStart.FirstOrDefault(s => s.SessionID == sentinelCollectorsAndSessionsKVP.Value._collector.GetSessionID());
 
                 if (foundKvp != null)
                 {

@@ -15,7 +15,7 @@ namespace Seldevel.Controller
             this.collector = collector;
         }
 
-        public Task<c.RouteRecord> A(CollectorData data, CollectorHosts hosts, long routeObjectID)
+        public Task<c.RouteRecord> FetchRouteAsync(CollectorData data, CollectorHosts hosts, long routeObjectID)
         {
             return Task.FromResult<c.RouteRecord>(null);
         }
@@ -23,9 +23,9 @@ namespace Seldevel.Controller
         /// <summary>
         /// The latest network set version: the number of routes the collector has.
         /// </summary>
-        public long G()
+        public long GetLatestVersion()
         {
-            return this.collector.L().c().Count;
+            return this.collector.GetData().GetRoutes().Count;
         }
     }
 }

@@ -14,12 +14,12 @@ namespace Seldevel.Controller
 
         internal int Count => this.routes.Count;
 
-        public void B(c.RouteRecord route)
+        public void Add(c.RouteRecord route)
         {
             this.routes.Add(route);
         }
 
-        public c.RouteRecord B(long routeObjectID)
+        public c.RouteRecord Find(long routeObjectID)
         {
             return this.routes.LastOrDefault(route => route.GetObjectID() == routeObjectID);
         }

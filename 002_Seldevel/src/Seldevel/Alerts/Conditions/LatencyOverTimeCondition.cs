@@ -43,7 +43,7 @@ namespace Seldevel.Alerts.Conditions
 
     private async Task ResetAccumulatorAsync()
     {
-      using (await this.Collector.L().A(baa.ErrorMessages.qr(), Array.Empty<object>()))
+      using (await this.Collector.GetData().LockAsync(baa.ErrorMessages.qr(), Array.Empty<object>()))
       {
         this.aggregator = new LatencyWindow();
       }
@@ -72,12 +72,12 @@ namespace Seldevel.Alerts.Conditions
       // collector timeout plus 3 s. With a 60 s timeout the margin is 63 s.
       TimeSpan timeout1 = TimeSpan.FromSeconds(30.0);
       double totalSeconds = timeout1.TotalSeconds;
-      timeout1 = this.Collector.f().Timeout;
+      timeout1 = this.Collector.GetOptions().Timeout;
       double totalSeconds1 = timeout1.TotalSeconds + 3.0;
       TimeSpan timeout = TimeSpan.FromSeconds(Math.Max(totalSeconds, totalSeconds1));
       await this.Collector.EnsureSampleRangeLoadedAsync(loadStart - timeout, engageWindow, 2, -1);
       double valueOver1;
-      using (await this.Collector.L().A(baa.ErrorMessages.qS(), (object) triggerTimeStamp))
+      using (await this.Collector.GetData().LockAsync(baa.ErrorMessages.qS(), (object) triggerTimeStamp))
       {
         // Every 1000 evaluations the window is rebuilt from scratch, so drift in the running total
         // from repeated subtractions does not build up.
@@ -86,7 +86,7 @@ namespace Seldevel.Alerts.Conditions
           this.accumulatorAgeInCycles = 0;
           this.aggregator = new LatencyWindow();
         }
-        valueOver1 = this.aggregator.Aggregate(this.Collector.L().D(), this.Host, triggerTimeStamp, engageWindow, loadStart, this.OverMS);
+        valueOver1 = this.aggregator.Aggregate(this.Collector.GetData().GetSeries(), this.Host, triggerTimeStamp, engageWindow, loadStart, this.OverMS);
       }
       this.CurrentConditionState = valueOver1 >= duration.TotalSeconds * ((double) this.PercentOver / 100.0) ? d.ConditionState.Engaged : d.ConditionState.NotEngaged;
     }

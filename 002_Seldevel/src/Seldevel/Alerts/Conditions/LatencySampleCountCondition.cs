@@ -45,7 +45,7 @@ namespace Seldevel.Alerts.Conditions
     public override async Task NewSampleAsync(float sample, DateTime timeStamp)
     {
       DateTime engageWindow = timeStamp;
-      TimeSpan timeSpan = this.Collector.N();
+      TimeSpan timeSpan = this.Collector.GetTraceInterval();
       // The load range spans one interval more than the samples needed, clamped to where data
       // starts. With 10 samples at 5 s intervals it reaches 55 s back.
       DateTime dateTime1 = engageWindow - TimeSpan.FromSeconds((double) (this.SamplesToExamine + 1) * timeSpan.TotalSeconds);
@@ -56,20 +56,20 @@ namespace Seldevel.Alerts.Conditions
       }
       DateTime loadStart = dateTime1;
       await this.Collector.EnsureSampleRangeLoadedAsync(loadStart, engageWindow, this.SamplesToExamine, -1);
-      using (await this.Collector.L().A(baa.ErrorMessages.qs(), (object) timeStamp))
+      using (await this.Collector.GetData().LockAsync(baa.ErrorMessages.qs(), (object) timeStamp))
       {
         int count = 0;
         int overCount = 0;
         c.SampleRecord record = null;
-        for (int index = this.Collector.L().D().Count - 1; index >= 0; --index)
+        for (int index = this.Collector.GetData().GetSeries().Count - 1; index >= 0; --index)
         {
-          record = this.Collector.L().D().c()[index];
-          float latency = record.A(this.Host);
+          record = this.Collector.GetData().GetSeries().GetValues()[index];
+          float latency = record.GetLatency(this.Host);
           // Only readings above -1 or matching the special float check count toward the sample
           // total, so empty readings do not use up the count.
-          if (latency > -1f || c.FloatChecks.A(latency))
+          if (latency > -1f || c.FloatChecks.IsLost(latency))
             ++count;
-          if (latency > this.OverMS || c.FloatChecks.A(latency))
+          if (latency > this.OverMS || c.FloatChecks.IsLost(latency))
             ++overCount;
           if (count >= this.SamplesToExamine)
             break;
@@ -77,7 +77,7 @@ namespace Seldevel.Alerts.Conditions
         // When the scan ran past the load range start, the collector is given the earliest record
         // time the scan reached.
         if (record != null && record.GetDateTime() < loadStart)
-          this.Collector.b(record.GetDateTime());
+          this.Collector.NoteEarliestScanned(record.GetDateTime());
         this.CurrentConditionState = overCount >= this.SamplesOver ? d.ConditionState.Engaged : d.ConditionState.NotEngaged;
       }
     }
