@@ -51,7 +51,7 @@ namespace Seldevel.Tests
                 WaitFrames(first, 3);
                 await second.PauseAsync();
 
-                ISessionSnapshot[] sessions = await service.i();
+                ISessionSnapshot[] sessions = await service.ListSessionsAsync();
                 Assert.Equal(new[] { SessionState.Active, SessionState.Pause, SessionState.Active }, sessions.Select(session => session.State));
                 Assert.Null(await ((IPingServer)service).GetCollectorByIDAsync(sentinel));
 
@@ -63,7 +63,7 @@ namespace Seldevel.Tests
                 Assert.Equal(frames, loaded.GetData().GetSeries().Count);
                 Assert.True(frames >= 3);
                 Assert.Equal(first.GetData().GetSeries().GetValues().Take((int)frames).Select(s => s.GetLatency(first.TargetHost)), loaded.GetData().GetSeries().GetValues().Select(s => s.GetLatency(loaded.TargetHost)));
-                Assert.Equal(SessionState.Pause, (await service.i())[0].State);
+                Assert.Equal(SessionState.Pause, (await service.ListSessionsAsync())[0].State);
 
                 await service.PauseRunningCollectorsAsync();
                 Assert.Equal(CollectorStatus.Paused, hub.Status);
@@ -72,7 +72,7 @@ namespace Seldevel.Tests
 
             using (CollectorService restarted = new CollectorService(this.directory))
             {
-                Assert.Equal(new[] { SessionState.Recorded, SessionState.Recorded, SessionState.Recording }, (await restarted.i()).Select(session => session.State));
+                Assert.Equal(new[] { SessionState.Recorded, SessionState.Recorded, SessionState.Recording }, (await restarted.ListSessionsAsync()).Select(session => session.State));
                 Assert.True(restarted.IsMagnetoEnabled());
                 Assert.True(await restarted.GetFrameCountAsync(traced, CancellationToken.None) >= frames);
                 Assert.Null(await restarted.LoadSessionAsync("404"));

@@ -33,7 +33,7 @@ namespace Seldevel.Tests
             public void SendPackets(PacketInformation[] packets)
             {
                 this.Gate.Wait();
-                foreach (PacketInformation packet in packets) { this.SentAt.Enqueue(A.MonotonicClock.A()); this.Sent.Enqueue(packet); }
+                foreach (PacketInformation packet in packets) { this.SentAt.Enqueue(A.MonotonicClock.Now()); this.Sent.Enqueue(packet); }
             }
             public void Stop() { this.Stops++; }
             public void EnsureStarted() { }
@@ -151,7 +151,7 @@ namespace Seldevel.Tests
         [Fact]
         public void ScheduledBatchesAreReleasedWhenDueReplacedBySendIdOrCancelled()
         {
-            long now = A.MonotonicClock.A();
+            long now = A.MonotonicClock.Now();
             this.scheduler.ScheduleSend(new ScheduledSend("s1", now, new[] { this.Packet("c1", 1) }, TimeSpan.FromSeconds(1), this.scheduler));
             this.scheduler.ScheduleSend(new ScheduledSend("s1", now, new[] { this.Packet("c1", 2), this.Packet("c1", 3) }, TimeSpan.FromSeconds(1), this.scheduler));
             this.scheduler.ScheduleSend(new ScheduledSend("s2", now + TimeSpan.FromMilliseconds(300).Ticks, new[] { this.Packet("c2", 9) }, TimeSpan.FromSeconds(1), this.scheduler));

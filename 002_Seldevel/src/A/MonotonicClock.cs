@@ -7,7 +7,7 @@ namespace A
         /// <summary>
         /// Monotonic time in ticks of 100 ns.
         /// </summary>
-        internal static long A()
+        internal static long Now()
         {
             return Stopwatch.GetElapsedTime(0).Ticks;
         }

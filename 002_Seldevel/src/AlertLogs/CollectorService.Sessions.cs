@@ -25,12 +25,12 @@ namespace AlertLogs
         /// Every collector held, the collectors tracing, the collectors loaded from the store, and
         /// one gate per key.
         /// </summary>
-        private readonly ConcurrentDictionary<string, Collector> aLd = new ConcurrentDictionary<string, Collector>();
-        private readonly ConcurrentDictionary<string, Collector> aLc = new ConcurrentDictionary<string, Collector>();
-        private readonly ConcurrentDictionary<string, Collector> aLD = new ConcurrentDictionary<string, Collector>();
-        private readonly ConcurrentDictionary<string, SemaphoreSlim> aLI = new ConcurrentDictionary<string, SemaphoreSlim>();
+        private readonly ConcurrentDictionary<string, Collector> collectors = new ConcurrentDictionary<string, Collector>();
+        private readonly ConcurrentDictionary<string, Collector> tracingCollectors = new ConcurrentDictionary<string, Collector>();
+        private readonly ConcurrentDictionary<string, Collector> loadedCollectors = new ConcurrentDictionary<string, Collector>();
+        private readonly ConcurrentDictionary<string, SemaphoreSlim> gates = new ConcurrentDictionary<string, SemaphoreSlim>();
         private readonly PacketScheduler scheduler;
-        private readonly SessionStore akB;
+        private readonly SessionStore sessionStore;
         private readonly SettingsStore settingsStore;
         private ServerSettings settings;
 
@@ -62,7 +62,7 @@ namespace AlertLogs
             Directory.CreateDirectory(dataDirectory);
             this.scheduler = new PacketScheduler(() => { }, null);
             if (!PacketScheduler.GeneratorInfos.Contains(IcmpPacketGenerator.Info)) PacketScheduler.GeneratorInfos.Add(IcmpPacketGenerator.Info);
-            this.akB = new SessionStore(Path.Combine(dataDirectory, "sessions.db"), this);
+            this.sessionStore = new SessionStore(Path.Combine(dataDirectory, "sessions.db"), this);
             this.settingsStore = new SettingsStore(Path.Combine(dataDirectory, "settings.json"));
             this.settings = this.settingsStore.Load();
         }
@@ -71,10 +71,10 @@ namespace AlertLogs
 
         private bool IsPersistenceInitialized()
         {
-            return this.akB != null;
+            return this.sessionStore != null;
         }
 
-        private SettingsStore d()
+        private SettingsStore GetSettingsStore()
         {
             return this.settingsStore;
         }
@@ -82,7 +82,7 @@ namespace AlertLogs
         /// <summary>
         /// Takes the saved settings into use and tells the column layouts.
         /// </summary>
-        private Task k()
+        private Task ApplySettingsAsync()
         {
             this.settings = this.settingsStore.Load();
             ColumnDefFactory.NotifyChanged();
@@ -94,7 +94,7 @@ namespace AlertLogs
         /// </summary>
         public Task<Collector> CreateSessionAsync(string target, IPAddress address, TimeSpan traceInterval, CollectorMode mode = CollectorMode.Local)
         {
-            long sessionID = this.akB.Create(target, address, traceInterval, mode == CollectorMode.Sentinel ? SessionPersistenceMode.AdHoc : SessionPersistenceMode.Stored);
+            long sessionID = this.sessionStore.Create(target, address, traceInterval, mode == CollectorMode.Sentinel ? SessionPersistenceMode.AdHoc : SessionPersistenceMode.Stored);
             Collector collector = this.Add(sessionID, target, address, traceInterval, mode, false);
             collector.Start();
             return Task.FromResult(collector);
@@ -105,9 +105,9 @@ namespace AlertLogs
             Collector collector = new Collector(sessionID.ToString(), sessionID, address, traceInterval, this.AlertSystem, this.scheduler);
             collector.SetTarget(target);
             collector.Mode = mode;
-            collector.Saving = record => this.akB.SaveAsync(sessionID, record);
-            (loaded ? this.aLD : this.aLc)[collector.GetID()] = collector;
-            this.aLd[collector.GetID()] = collector;
+            collector.Saving = record => this.sessionStore.SaveAsync(sessionID, record);
+            (loaded ? this.loadedCollectors : this.tracingCollectors)[collector.GetID()] = collector;
+            this.collectors[collector.GetID()] = collector;
             return collector;
         }
 
@@ -131,7 +131,7 @@ namespace AlertLogs
         /// </summary>
         public Task<string> GetCollectorIDBySessionIDAsync(string sessionID)
         {
-            return Task.FromResult(this.aLd.ContainsKey(sessionID) ? sessionID : null);
+            return Task.FromResult(this.collectors.ContainsKey(sessionID) ? sessionID : null);
         }
 
         async Task<ICollector> IPingServer.GetCollectorByIDAsync(string collectorID)
@@ -168,9 +168,9 @@ namespace AlertLogs
 
         public void Dispose()
         {
-            foreach (Collector collector in this.aLd.Values) collector.CloseAsync(false).Wait();
+            foreach (Collector collector in this.collectors.Values) collector.CloseAsync(false).Wait();
             this.scheduler.Dispose();
-            this.akB.Dispose();
+            this.sessionStore.Dispose();
         }
     }
 }

@@ -12,23 +12,23 @@ namespace AlertLogs
     {
         public async Task<long> GetFrameCountAsync(string sessionId, CancellationToken ct)
         {
-            return await akB.A(sessionId, ct);
+            return await sessionStore.CountFramesAsync(sessionId, ct);
         }
         
         private async Task<Collector> FindCollectorAsync(string key)
         {
             Collector collector;
-            if (!aLd.TryGetValue(key, out collector))
+            if (!collectors.TryGetValue(key, out collector))
             {
                 // Slow path: the key was not in the map, so take a per-key gate (one semaphore per
                 // key, created once and shared) and look again while holding it, so the lookup
                 // waits for any work that holds the same gate.
-                System.Threading.SemaphoreSlim gate = aLI.GetOrAdd(key, _ => new System.Threading.SemaphoreSlim(1, 1));
+                System.Threading.SemaphoreSlim gate = gates.GetOrAdd(key, _ => new System.Threading.SemaphoreSlim(1, 1));
                 await gate.WaitAsync();
                 try
                 {
                     // A miss here leaves collector null, and the method returns null.
-                    aLd.TryGetValue(key, out collector);
+                    collectors.TryGetValue(key, out collector);
                 }
                 finally
                 {
@@ -46,15 +46,15 @@ namespace AlertLogs
         
         private async System.Threading.Tasks.Task CloseCollectorAsync(string key, bool throwWhenMissing = false)
         {
-            // aLc is tried first and aLD only if aLc has no entry; a key found in both closes only
-            // the aLc collector.
-            if (aLc.TryGetValue(key, out Collector collector))
+            // tracingCollectors is tried first and loadedCollectors only if tracingCollectors has
+            // no entry; a key found in both closes only the tracing collector.
+            if (tracingCollectors.TryGetValue(key, out Collector collector))
             {
                 await collector.CloseAsync(false);
             }
             else
             {
-                if (aLD.TryGetValue(key, out Collector otherCollector))
+                if (loadedCollectors.TryGetValue(key, out Collector otherCollector))
                 {
                     await otherCollector.CloseAsync(false);
                 }
@@ -74,7 +74,7 @@ namespace AlertLogs
         {
             // The values are copied to a list first, so the loop does not walk the live collection
             // while awaiting each pause.
-            foreach (Collector collector in System.Linq.Enumerable.ToList(aLc.Values))
+            foreach (Collector collector in System.Linq.Enumerable.ToList(tracingCollectors.Values))
             {
                 // Only Running collectors are paused; null entries and collectors in any other
                 // status are skipped.
@@ -93,27 +93,27 @@ namespace AlertLogs
             }
             
             Collector collector;
-            if (aLd.TryGetValue(key, out collector))
+            if (collectors.TryGetValue(key, out collector))
             {
                 // A live collector for this key is closed before the store lookup, so the store is
                 // queried after that step.
                 await CloseCollectorAsync(collector.GetID(), false);
             }
             
-            return await akB.a(key);
+            return await sessionStore.LoadAsync(key);
         }
         
         private async System.Threading.Tasks.Task<Seldevel.Persistence.ISessionSnapshot> GetSessionSnapshotAsync(string sessionId)
         {
-            return await akB.D(sessionId);
+            return await sessionStore.GetSnapshotAsync(sessionId);
         }
         
         private async System.Threading.Tasks.Task<Seldevel.Persistence.ISessionSnapshot[]> GetAllSessionSnapshotsAsync()
         {
-            return await i();
+            return await ListSessionsAsync();
         }
         
-        public async System.Threading.Tasks.Task<Seldevel.Persistence.ISessionSnapshot[]> i()
+        public async System.Threading.Tasks.Task<Seldevel.Persistence.ISessionSnapshot[]> ListSessionsAsync()
         {
             if (!IsPersistenceInitialized())
             {
@@ -121,7 +121,7 @@ namespace AlertLogs
             }
             
             // Null snapshots from the store are dropped before states are filled in.
-            Seldevel.Persistence.ISessionSnapshot[] snapshots = (await akB.A()).Where(s => s != null).ToArray();
+            Seldevel.Persistence.ISessionSnapshot[] snapshots = (await sessionStore.GetSnapshotsAsync()).Where(s => s != null).ToArray();
             foreach (Seldevel.Persistence.ISessionSnapshot snapshot in snapshots)
             {
                 // Live status wins: Running maps to Active, Paused to Pause, and any other live
@@ -130,7 +130,7 @@ namespace AlertLogs
                 
                 // Check live state if active
                 Collector collector;
-                if (aLd.TryGetValue(snapshot.SessionID, out collector))
+                if (collectors.TryGetValue(snapshot.SessionID, out collector))
                 {
                     if (collector.Status == Seldevel.Controller.CollectorStatus.Running)
                     {
@@ -158,7 +158,7 @@ namespace AlertLogs
         
         private async System.Threading.Tasks.Task<bool> CheckStoreAsync()
         {
-            return await akB.a();
+            return await sessionStore.CheckAsync();
         }
         
         private async System.Threading.Tasks.Task RemoveSessionAsync(int sessionId, bool usePersistence)
@@ -170,23 +170,23 @@ namespace AlertLogs
             
             if (usePersistence)
             {
-                await akB.A(sessionId);
+                await sessionStore.DeleteAsync(sessionId);
             }
             else
             {
                 // This task is not awaited, so the method returns before removal finishes and any
                 // failure is not seen by the caller.
-                System.Threading.Tasks.Task.Run(async () => await akB.A(sessionId));
+                System.Threading.Tasks.Task.Run(async () => await sessionStore.DeleteAsync(sessionId));
             }
         }
         
         public async System.Threading.Tasks.Task SaveSettingsAsync(MetaUI.MetaSettings settings)
         {
             ServerSettings serverSettings = new ServerSettings();
-            // The settings are written into a new ServerSettings object and saved before k() runs.
+            // The settings are written into a new ServerSettings object and saved before ApplySettingsAsync() runs.
             settings.Save(serverSettings);
-            d().SaveServerSettings(serverSettings);
-            await k();
+            GetSettingsStore().SaveServerSettings(serverSettings);
+            await ApplySettingsAsync();
         }
     }
 }

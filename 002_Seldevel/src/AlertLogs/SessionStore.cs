@@ -66,7 +66,7 @@ namespace AlertLogs
         /// <summary>
         /// The number of sample sets (frames) stored for a session.
         /// </summary>
-        public Task<long> A(string sessionID, CancellationToken ct)
+        public Task<long> CountFramesAsync(string sessionID, CancellationToken ct)
         {
             lock (this.connection) return Task.FromResult((long)this.Command("SELECT COUNT(DISTINCT time) FROM sample WHERE session_id = $0", sessionID).ExecuteScalar());
         }
@@ -74,7 +74,7 @@ namespace AlertLogs
         /// <summary>
         /// Loads a stored session into a collector of the owner; null when the store has no such session.
         /// </summary>
-        public async Task<string> a(string key)
+        public async Task<string> LoadAsync(string key)
         {
             Collector collector;
             List<(long Time, IPAddress Address, float Latency)> hops = new List<(long, IPAddress, float)>();
@@ -97,12 +97,12 @@ namespace AlertLogs
             return collector.GetID();
         }
 
-        public async Task<ISessionSnapshot> D(string sessionID)
+        public async Task<ISessionSnapshot> GetSnapshotAsync(string sessionID)
         {
-            return (await this.A()).FirstOrDefault(snapshot => snapshot.SessionID == sessionID);
+            return (await this.GetSnapshotsAsync()).FirstOrDefault(snapshot => snapshot.SessionID == sessionID);
         }
 
-        public Task<IEnumerable<ISessionSnapshot>> A()
+        public Task<IEnumerable<ISessionSnapshot>> GetSnapshotsAsync()
         {
             List<ISessionSnapshot> snapshots = new List<ISessionSnapshot>();
             lock (this.connection)
@@ -118,12 +118,12 @@ namespace AlertLogs
         /// <summary>
         /// True when SQLite finds the store intact.
         /// </summary>
-        public Task<bool> a()
+        public Task<bool> CheckAsync()
         {
             lock (this.connection) return Task.FromResult((string)this.Command("PRAGMA quick_check").ExecuteScalar() == "ok");
         }
 
-        public Task A(int sessionID)
+        public Task DeleteAsync(int sessionID)
         {
             lock (this.connection)
             {

@@ -18,8 +18,8 @@ namespace PacketScheduling
             this.onError = onError;
         }
 
-        public Func<PacketInformation, Task> A() { return this.onResponse; }
+        public Func<PacketInformation, Task> GetResponseHandler() { return this.onResponse; }
 
-        public Action<Exception> a() { return this.onError; }
+        public Action<Exception> GetErrorHandler() { return this.onError; }
     }
 }

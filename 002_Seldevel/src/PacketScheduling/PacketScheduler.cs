@@ -139,28 +139,28 @@ namespace PacketScheduling
                 {
                     lock (this.scheduledSendsLock)
                     {
-                        var now = MonotonicClock.A();
+                        var now = MonotonicClock.Now();
                         // The list is kept sorted by due time, so the first entry is the earliest.
                         var bgQueue = this.scheduledSends.FirstOrDefault();
-                        if (bgQueue != null && bgQueue.A() <= now)
+                        if (bgQueue != null && bgQueue.GetDueTicks() <= now)
                         {
                             nextPacketsToSend = bgQueue;
                             // Sums every scheduled batch, including the one being released, to
                             // spread the smallest collector delay over all outstanding packets.
                             foreach (var scheduled in this.scheduledSends)
                             {
-                                nextPacketWaitAmount += scheduled.c();
-                                var ticks = scheduled.C().Ticks;
+                                nextPacketWaitAmount += scheduled.GetPacketCount();
+                                var ticks = scheduled.GetCollectorDelay().Ticks;
                                 if (ticks < minCollectorDelay)
                                 {
-                                    minCollectorDelay = scheduled.C().Ticks;
+                                    minCollectorDelay = scheduled.GetCollectorDelay().Ticks;
                                 }
                             }
 
                             this.scheduledSends.Remove(bgQueue);
                         }
 
-                        var key = this.scheduledSends.FirstOrDefault()?.A();
+                        var key = this.scheduledSends.FirstOrDefault()?.GetDueTicks();
                         if (key != null)
                         {
                             // Time until the next batch is due, used below as the sleep length.
@@ -187,7 +187,7 @@ namespace PacketScheduling
                                         nextAllowedPacketTime), MinSendInterval);
                         }
 
-                        await nextPacketsToSend.a(TimeSpan.FromTicks(nextAllowedPacketTime));
+                        await nextPacketsToSend.ReleaseAsync(TimeSpan.FromTicks(nextAllowedPacketTime));
                     }
                 }
 
@@ -195,13 +195,13 @@ namespace PacketScheduling
                 {
                     // Converts ticks to whole milliseconds but waits at least 1 ms, so a batch due
                     // within the millisecond does not cause a busy loop.
-                    await this.wakeSignal.A((int) Math.Max(1L, nextWaitTime.Value / TimeSpan.TicksPerMillisecond), cancellationToken);
+                    await this.wakeSignal.WaitAsync((int) Math.Max(1L, nextWaitTime.Value / TimeSpan.TicksPerMillisecond), cancellationToken);
                 }
                 else
                 {
                     // With nothing scheduled, sleeps up to 10 s unless ScheduleSend or the send
                     // loop signals.
-                    await this.wakeSignal.A(TimeSpan.FromMilliseconds(10000.0), cancellationToken);
+                    await this.wakeSignal.WaitAsync(TimeSpan.FromMilliseconds(10000.0), cancellationToken);
                 }
             }
         }
@@ -258,7 +258,7 @@ namespace PacketScheduling
                     var packet = await this.responses.Reader.ReadAsync(cancellationToken);
                     if (this.collectors.TryGetValue(packet.CollectorID, out var value))
                     {
-                        await value.A().Invoke(packet);
+                        await value.GetResponseHandler().Invoke(packet);
                     }
                 }
                 catch (OperationCanceledException)
@@ -309,8 +309,8 @@ namespace PacketScheduling
                         packetGenerator.ContextException += this.HandleContextException;
                         if (packetGenerator is IEventHandlerRegistry registry)
                         {
-                            registry.A(new PacketResponseHandler(this.HandlePacketResponse));
-                            registry.A(new GeneratorStateHandler(this.RemoveGenerator));
+                            registry.Register(new PacketResponseHandler(this.HandlePacketResponse));
+                            registry.Register(new GeneratorStateHandler(this.RemoveGenerator));
                         }
 
                         this.generators.Add(generatorId, packetGenerator);
@@ -344,7 +344,7 @@ namespace PacketScheduling
 
             if (this.collectors.TryGetValue(collectorId, out var value))
             {
-                value.a().Invoke(exception);
+                value.GetErrorHandler().Invoke(exception);
                 return;
             }
 
@@ -371,8 +371,8 @@ namespace PacketScheduling
             // Casts without a check, so a generator not implementing IEventHandlerRegistry throws
             // here.
             var registry = (IEventHandlerRegistry)generator;
-            registry.a(new GeneratorStateHandler(this.RemoveGenerator));
-            registry.a(new PacketResponseHandler(this.HandlePacketResponse));
+            registry.Unregister(new GeneratorStateHandler(this.RemoveGenerator));
+            registry.Unregister(new PacketResponseHandler(this.HandlePacketResponse));
         }
 
         /// <summary>
@@ -383,13 +383,13 @@ namespace PacketScheduling
         {
             lock (this.scheduledSendsLock)
             {
-                this.RemoveScheduledSend(scheduledSend.b());
+                this.RemoveScheduledSend(scheduledSend.GetSendID());
                 this.scheduledSends.Add(scheduledSend);
-                this.scheduledSends.Sort(static (left, right) => left.A().CompareTo(right.A()));
+                this.scheduledSends.Sort(static (left, right) => left.GetDueTicks().CompareTo(right.GetDueTicks()));
             }
 
             // Wakes the schedule loop so a batch due sooner than its current sleep is not delayed.
-            this.wakeSignal.A();
+            this.wakeSignal.Set();
         }
 
         private void RemoveScheduledSend(string sendId)
@@ -397,7 +397,7 @@ namespace PacketScheduling
             lock (this.scheduledSendsLock)
             {
                 ScheduledSend? byQueue = null;
-                foreach (var irQueue in this.scheduledSends.Where(irQueue => irQueue.b() == sendId))
+                foreach (var irQueue in this.scheduledSends.Where(irQueue => irQueue.GetSendID() == sendId))
                 {
                     byQueue = irQueue;
                     break;
@@ -438,7 +438,7 @@ namespace PacketScheduling
             {
                 lock (this.pendingPacketsLock)
                 {
-                    now = MonotonicClock.A();
+                    now = MonotonicClock.Now();
                     // spinTicks > 0 means the previous pass chose to spin; this pass checks the
                     // interval again.
                     if (this.lastSendTime + this.sendInterval <= now)
@@ -495,7 +495,7 @@ namespace PacketScheduling
                         }
 
                         // An emptied queue lets the schedule loop release the next batch.
-                        if (this.pendingPackets.Count == 0) this.wakeSignal.A();
+                        if (this.pendingPackets.Count == 0) this.wakeSignal.Set();
                     }
 
                     queueEmpty = this.pendingPackets.Count == 0;
@@ -606,7 +606,7 @@ namespace PacketScheduling
             }
             this.cancellation = new CancellationTokenSource();
             this.packetAvailable.Reset();
-            this.wakeSignal.A();
+            this.wakeSignal.Set();
             _ = Task.Factory.StartNew(this.RunSendLoop, TaskCreationOptions.LongRunning);
             _ = Task.Run(this.RunReadLoopAsync);
             _ = Task.Run(this.RunScheduleLoopAsync);
@@ -624,7 +624,7 @@ namespace PacketScheduling
 
             this.cancellation.Cancel();
             this.packetAvailable.Set();
-            this.wakeSignal.A(null);
+            this.wakeSignal.Set(null);
             try
             {
                 List<IPacketGenerator> list;

@@ -24,18 +24,18 @@ namespace PacketScheduling
             this.scheduler = scheduler;
         }
 
-        public long A() { return this.dueTicks; }
+        public long GetDueTicks() { return this.dueTicks; }
 
-        public long c() { return this.packets.Length; }
+        public long GetPacketCount() { return this.packets.Length; }
 
-        public TimeSpan C() { return this.collectorDelay; }
+        public TimeSpan GetCollectorDelay() { return this.collectorDelay; }
 
-        public string b() { return this.sendID; }
+        public string GetSendID() { return this.sendID; }
 
         /// <summary>
         /// Queues the packets, each to be followed by the given gap.
         /// </summary>
-        public Task a(TimeSpan interval)
+        public Task ReleaseAsync(TimeSpan interval)
         {
             foreach (PacketInformation packet in this.packets) packet.TimeToSend = interval;
             this.scheduler.EnqueuePackets(this.packets);

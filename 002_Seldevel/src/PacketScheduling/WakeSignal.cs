@@ -11,7 +11,7 @@ namespace PacketScheduling
     {
         private TaskCompletionSource signal = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
-        public void A()
+        public void Set()
         {
             Volatile.Read(ref this.signal).TrySetResult();
         }
@@ -19,20 +19,20 @@ namespace PacketScheduling
         /// <summary>
         /// Wakes the waiter; the reason only labels the call.
         /// </summary>
-        public void A(object reason)
+        public void Set(object reason)
         {
-            this.A();
+            this.Set();
         }
 
-        public Task A(int milliseconds, CancellationToken token)
+        public Task WaitAsync(int milliseconds, CancellationToken token)
         {
-            return this.A(TimeSpan.FromMilliseconds(milliseconds), token);
+            return this.WaitAsync(TimeSpan.FromMilliseconds(milliseconds), token);
         }
 
         /// <summary>
         /// Returns when set, timed out or cancelled.
         /// </summary>
-        public async Task A(TimeSpan timeout, CancellationToken token)
+        public async Task WaitAsync(TimeSpan timeout, CancellationToken token)
         {
             TaskCompletionSource current = Volatile.Read(ref this.signal);
             try

@@ -246,7 +246,7 @@ namespace Seldevel.Controller
                 TargetAddress = this.targetAddress,
             }).ToArray();
             lock (this.passes) this.passes[traceTime] = new Dictionary<int, PacketInformation>();
-            this.scheduler.ScheduleSend(new ScheduledSend(this.id, global::A.MonotonicClock.A(), packets, this.traceInterval, this.scheduler));
+            this.scheduler.ScheduleSend(new ScheduledSend(this.id, global::A.MonotonicClock.Now(), packets, this.traceInterval, this.scheduler));
         }
 
         /// <summary>

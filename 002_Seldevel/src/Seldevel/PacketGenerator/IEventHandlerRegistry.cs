@@ -1,13 +1,13 @@
 namespace Seldevel.PacketGenerator
 {
     /// <summary>
-    /// A generator that takes handlers by registration: A registers, a unregisters.
+    /// A generator that takes handlers by registration.
     /// </summary>
     public interface IEventHandlerRegistry
     {
-        void A(PacketResponseHandler handler);
-        void A(GeneratorStateHandler handler);
-        void a(PacketResponseHandler handler);
-        void a(GeneratorStateHandler handler);
+        void Register(PacketResponseHandler handler);
+        void Register(GeneratorStateHandler handler);
+        void Unregister(PacketResponseHandler handler);
+        void Unregister(GeneratorStateHandler handler);
     }
 }

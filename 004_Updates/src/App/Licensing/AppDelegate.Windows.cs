@@ -139,7 +139,7 @@ namespace App.Licensing
             if (summary == null)
             {
                 AlertLogs.CollectorService service = AlertLogs.CollectorService.Instance;
-                summary = service.CreateSummary((await service.i()).Select(session => session.SessionID).ToArray());
+                summary = service.CreateSummary((await service.ListSessionsAsync()).Select(session => session.SessionID).ToArray());
             }
             global::Updates.ISummaryWindow window = new global::Updates.ISummaryWindow(summary);
             window.SetClosedCallback(OnWindowClosed);
