@@ -17,8 +17,8 @@ namespace Dns.Interop
 
         public byte[] GetBytes(string name, bool throwIfMissing)
         {
-            // The FP.BJu reader is tried first, and Resources is only used when it returns null.
-            byte[] array = FP.BJu.ReadBytes(name) ?? Resources.GetBytes(name, false);
+            // The FileResources reader is tried first, and Resources is only used when it returns null.
+            byte[] array = FileResources.Reader.ReadBytes(name) ?? Resources.GetBytes(name, false);
             this.EnsureFound(throwIfMissing, array, name);
             return array;
         }
@@ -30,7 +30,7 @@ namespace Dns.Interop
 
         public Stream GetStream(string name, bool throwIfMissing)
         {
-            Stream stream = FP.BJu.OpenStream(name) ?? Resources.GetStream(name, false);
+            Stream stream = FileResources.Reader.OpenStream(name) ?? Resources.GetStream(name, false);
             this.EnsureFound(throwIfMissing, stream, name);
             return stream;
         }
@@ -42,7 +42,7 @@ namespace Dns.Interop
 
         public string GetString(string name, bool throwIfMissing)
         {
-            string text = FP.BJu.ReadText(name) ?? Resources.GetString(name, false);
+            string text = FileResources.Reader.ReadText(name) ?? Resources.GetString(name, false);
             this.EnsureFound(throwIfMissing, text, name);
             return text;
         }

@@ -35,7 +35,7 @@ namespace Configuration
             this.AddressBytes = address.GetAddressBytes();
             // Rejects any address that is not 16 bytes, such as IPv4.
             if (this.AddressBytes.Length != 16) throw new Exception(string.Format(ErrorMessages.In(), this.AddressBytes.Length, ErrorMessages.IO()));
-            this.ScopeId = bN.A((uint) address.ScopeId);
+            this.ScopeId = ByteOrder.HostToNetwork((uint) address.ScopeId);
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace Configuration
         /// </summary>
         public SockAddrIn6(IPEndPoint endPoint) : this(endPoint.Address)
         {
-            this.PortBytes = bN.A(endPoint.Port); // Port in network byte order
+            this.PortBytes = ByteOrder.PortToNetwork(endPoint.Port); // Port in network byte order
         }
 
         public IPAddress ToIPAddress()
@@ -113,7 +113,7 @@ namespace Configuration
         //  Constructor for initializing with the IPEndPoint object
         public SockAddrIn(IPEndPoint endPoint) : this(endPoint.Address)
         {
-            this.PortBytes = bN.A(endPoint.Port); // sin_port in network byte order
+            this.PortBytes = ByteOrder.PortToNetwork(endPoint.Port); // sin_port in network byte order
         }
 
         public IPAddress ToIPAddress()
@@ -149,12 +149,12 @@ namespace Configuration
             this.FlowInfo = default;
             this.AddressBytes = address.GetAddressBytes();
             if (this.AddressBytes.Length != 16) throw new Exception(string.Format(ErrorMessages.In(), this.AddressBytes.Length, ErrorMessages.Io()));
-            this.ScopeId = bN.A((uint) address.ScopeId);
+            this.ScopeId = ByteOrder.HostToNetwork((uint) address.ScopeId);
         }
 
         public SockAddrIn6Compact(IPEndPoint endPoint) : this(endPoint.Address)
         {
-            this.PortBytes = bN.A(endPoint.Port); // Port in network byte order
+            this.PortBytes = ByteOrder.PortToNetwork(endPoint.Port); // Port in network byte order
         }
 
         public IPAddress ToIPAddress()
@@ -191,7 +191,7 @@ namespace Configuration
 
         public SockAddrInCompact(IPEndPoint endPoint) : this(endPoint.Address)
         {
-            this.PortBytes = bN.A(endPoint.Port); // sin_port in network byte order
+            this.PortBytes = ByteOrder.PortToNetwork(endPoint.Port); // sin_port in network byte order
         }
 
         public IPAddress ToIPAddress()

@@ -43,7 +43,7 @@ namespace Packaging
             {
                 sourceName = name;
                 byte[] decoded;
-                decoded = global::A.F.B(data, ErrorMessages.BZ());
+                decoded = global::A.ArchiveCipher.Decode(data, ErrorMessages.BZ());
                 if (decoded == null) throw new Exception(ErrorMessages.Bz() + sourceName);
                 MemoryStream stream;
                 stream = new MemoryStream(decoded);
@@ -225,7 +225,7 @@ namespace Packaging
             string tempFile;
             tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ErrorMessages.bE());
             ZipFile.CreateFromDirectory(directory, tempFile, CompressionLevel.Optimal, false, new ForwardSlashUtf8Encoding());
-            global::A.F.A(tempFile, targetFile, ErrorMessages.BZ());
+            global::A.ArchiveCipher.EncodeFile(tempFile, targetFile, ErrorMessages.BZ());
             File.Delete(tempFile);
         }
 
@@ -242,7 +242,7 @@ namespace Packaging
                 string signatureFile;
                 using (ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
                 {
-                    D.DN.A(zip, directory, null);
+                    D.ZipDirectory.AddFiles(zip, directory, null);
                     // The archive has to be disposed before ToArray so the zip's central directory
                     // is in the stream. The stream stays usable because leaveOpen is true.
                     zip.Dispose();
@@ -251,7 +251,7 @@ namespace Packaging
                     File.Delete(signatureFile);
                     if (encode)
                     {
-                        byte[] encoded = global::A.F.A(packed, ErrorMessages.BZ());
+                        byte[] encoded = global::A.ArchiveCipher.Encode(packed, ErrorMessages.BZ());
                         return encoded;
                     }
                     else
@@ -306,7 +306,7 @@ namespace Packaging
         public int width;
         public int height;
         public int depth;
-        public BE kind;
+        public TraceEntryKind kind;
         public string label;
         public int flags;
 

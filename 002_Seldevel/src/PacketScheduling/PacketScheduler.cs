@@ -421,7 +421,7 @@ namespace PacketScheduling
         /// </summary>
         private void RunSendLoop()
         {
-            P.A(ErrorMessages.cu());
+            ThreadName.Set(ErrorMessages.cu());
 
             this.sendLoopStarted?.Invoke();
 

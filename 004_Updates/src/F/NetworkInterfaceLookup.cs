@@ -11,7 +11,7 @@ namespace F
         /// The interface whose route reaches the address: the one on its subnet, the loopback
         /// interface for a loopback address, else the one with a default gateway.
         /// </summary>
-        public static NetworkInterface A(IPAddress address)
+        public static NetworkInterface FindForAddress(IPAddress address)
         {
             NetworkInterface[] up = NetworkInterface.GetAllNetworkInterfaces().Where(candidate => candidate.OperationalStatus != OperationalStatus.Down).ToArray();
             NetworkInterface onSubnet = up.FirstOrDefault(candidate => candidate.GetIPProperties().UnicastAddresses.Any(unicast => OnSubnet(address, unicast)));

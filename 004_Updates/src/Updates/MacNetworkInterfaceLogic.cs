@@ -212,7 +212,7 @@ namespace Updates
                 ipAddress = System.Net.Dns.GetHostAddresses(target).FirstOrDefault();
             }
 
-            var networkInterface = NetworkInterfaceLookup.A(ipAddress);
+            var networkInterface = NetworkInterfaceLookup.FindForAddress(ipAddress);
             return networkInterface.Id;
         }
 

@@ -50,7 +50,7 @@ namespace Updates
         private void SendVerboseLogMessage(string message)
         {
             logger.Info(StringTable.en() + message);
-            serviceHost.B()?.SentinelClient?.SendAutoUpdateProgress(message);
+            serviceHost.GetAgent()?.SentinelClient?.SendAutoUpdateProgress(message);
         }
 
         public void InstallUpdate(UpdatePackage update)
@@ -61,13 +61,13 @@ namespace Updates
                 var updateGuid = Guid.NewGuid();
 
                 var updateFullPath = Path.Combine(updateFolder(),
-                    string.Format(StringTable.eQ(), update.A(), updateGuid));
+                    string.Format(StringTable.eQ(), update.GetVersion(), updateGuid));
                 var updateBundlePath = Path.Combine(updateFullPath,
-                    StringTable.eq() + (update.A() ?? StringTable.eR()) + StringTable.er());
+                    StringTable.eq() + (update.GetVersion() ?? StringTable.eR()) + StringTable.er());
                 Directory.CreateDirectory(updateFullPath);
 
-                File.WriteAllBytes(updateBundlePath, update.a());
-                SendVerboseLogMessage(StringTable.eS() + update.A() + StringTable.es() + updateBundlePath + StringTable.eT());  
+                File.WriteAllBytes(updateBundlePath, update.GetBundle());
+                SendVerboseLogMessage(StringTable.eS() + update.GetVersion() + StringTable.es() + updateBundlePath + StringTable.eT());  
                 var appBundle = UnzipUpdateBundle(updateBundlePath, updateFullPath);
 
                 if (appBundle == null)
@@ -76,9 +76,9 @@ namespace Updates
                     return;
                 }
 
-                SendVerboseLogMessage(StringTable.eU() + update.A() + StringTable.eu() + updateFullPath + StringTable.eT());
+                SendVerboseLogMessage(StringTable.eU() + update.GetVersion() + StringTable.eu() + updateFullPath + StringTable.eT());
 
-                if (CanRestartServiceForUpdate(update.A()) && 
+                if (CanRestartServiceForUpdate(update.GetVersion()) && 
                     File.Exists(StringTable.Dz()))
                 {
                     RestartServiceAfterUpdate(appBundle.FullName);
@@ -108,7 +108,7 @@ namespace Updates
                 SendVerboseLogMessage(StringTable.eX());
                 SendVerboseLogMessage(StringTable.ex());
 
-                PostUpdateAction.a();
+                PostUpdateAction.Relaunch();
             }
             catch (Exception ex) 
             {

@@ -8,7 +8,7 @@ namespace e
         /// <summary>
         /// Relaunches the replaced bundle and quits this instance.
         /// </summary>
-        public static void a()
+        public static void Relaunch()
         {
             NSWorkspace.SharedWorkspace.OpenUrl(NSUrl.CreateFileUrl(NSBundle.MainBundle.BundlePath, true, null));
             NSApplication.SharedApplication.Terminate(null);

@@ -14,12 +14,12 @@ namespace e
             this.bundle = bundle;
         }
 
-        public string A()
+        public string GetVersion()
         {
             return this.version;
         }
 
-        public byte[] a()
+        public byte[] GetBundle()
         {
             return this.bundle;
         }

@@ -23,7 +23,7 @@ namespace h
             this.agent.UpdateVersionHandler = msg => installer.InstallUpdate(new UpdatePackage(msg.Version, msg.Bundle));
         }
 
-        public MagHubService B()
+        public MagHubService GetAgent()
         {
             return this.agent;
         }

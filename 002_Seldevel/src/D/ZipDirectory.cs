@@ -4,13 +4,13 @@ using System.IO.Compression;
 
 namespace D
 {
-    internal static class DN
+    internal static class ZipDirectory
     {
         /// <summary>
         /// Adds every file below the directory to the zip under its relative path ('/' separated);
         /// a filter, when given, picks the files by full path.
         /// </summary>
-        internal static void A(ZipArchive zip, string directory, Func<string, bool> filter)
+        internal static void AddFiles(ZipArchive zip, string directory, Func<string, bool> filter)
         {
             foreach (string file in Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories))
             {

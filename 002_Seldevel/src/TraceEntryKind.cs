@@ -1,6 +1,6 @@
 /// <summary>
 /// The kind of a Packaging.TraceEntry.
 /// </summary>
-public enum BE
+public enum TraceEntryKind
 {
 }

@@ -8,14 +8,14 @@ namespace A
     /// <summary>
     /// Encodes and decodes archive bytes with a key (AES, the key's SHA-256 as key, the IV first).
     /// </summary>
-    internal static class F
+    internal static class ArchiveCipher
     {
-        internal static void A(string sourceFile, string targetFile, string key)
+        internal static void EncodeFile(string sourceFile, string targetFile, string key)
         {
-            File.WriteAllBytes(targetFile, A(File.ReadAllBytes(sourceFile), key));
+            File.WriteAllBytes(targetFile, Encode(File.ReadAllBytes(sourceFile), key));
         }
 
-        internal static byte[] A(byte[] data, string key)
+        internal static byte[] Encode(byte[] data, string key)
         {
             using (Aes aes = Create(key))
             {
@@ -31,7 +31,7 @@ namespace A
         /// <summary>
         /// Returns null when the data cannot be decoded with this key.
         /// </summary>
-        internal static byte[] B(byte[] data, string key)
+        internal static byte[] Decode(byte[] data, string key)
         {
             try
             {

@@ -2,12 +2,12 @@ using System.Threading;
 
 namespace D
 {
-    internal static class P
+    internal static class ThreadName
     {
         /// <summary>
         /// Names the current thread.
         /// </summary>
-        internal static void A(string name)
+        internal static void Set(string name)
         {
             Thread.CurrentThread.Name = name;
         }

@@ -5,9 +5,9 @@ using Dns.Interop;
 /// <summary>
 /// The resources kept as files in the Resources folder beside the program.
 /// </summary>
-internal static class FP
+internal static class FileResources
 {
-    internal static readonly IResourceReader BJu = new FolderResources(Path.Combine(AppContext.BaseDirectory, "Resources"));
+    internal static readonly IResourceReader Reader = new FolderResources(Path.Combine(AppContext.BaseDirectory, "Resources"));
 
     private class FolderResources : IResourceReader
     {

@@ -5,14 +5,14 @@ namespace baa
     /// <summary>
     /// Host to network byte order.
     /// </summary>
-    internal static class bN
+    internal static class ByteOrder
     {
-        internal static uint A(uint value)
+        internal static uint HostToNetwork(uint value)
         {
             return (uint)IPAddress.HostToNetworkOrder((int)value);
         }
 
-        internal static byte[] A(int port)
+        internal static byte[] PortToNetwork(int port)
         {
             return new byte[] { (byte)(port >> 8), (byte)port };
         }
