@@ -80,15 +80,14 @@ namespace Dns.Interop
         public void Dispose()
         {
             this.Release(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
         /// <param name="throwOnError">ما إذا كان سيتم طرح بعض الاستثناءات عند حدوث خطأ أم لا.</param>
         /// <returns>يعيد النتائج.</returns>
         public string[] GetNames(bool throwOnError)
         {
-            CFHostHandle.StreamError error;
-            error = default(CFHostHandle.StreamError);
+            CFHostHandle.StreamError error = default(CFHostHandle.StreamError);
             // The resolution runs synchronously, so this call blocks the calling thread until it
             // finishes or fails.
             bool resolved = CFHostHandle.CFHostStartInfoResolution(this.handle, CFHostHandle.InfoType.Names, ref error);
@@ -112,21 +111,19 @@ namespace Dns.Interop
                     }
                     return new string[0];
                 }
-                string[] result;
                 try
                 {
                     // The names array is borrowed from the host, so the wrapper retains it and
                     // releases it again when disposed.
                     using (CFArrayHandle names = new CFArrayHandle(CFHostHandle.CFHostGetNames(this.handle, ref resolved)))
                     {
-                        nint num = names.Count;
-                        string[] array = new string[(long)num];
-                        for (int i = 0; (long)i < num; i++)
+                        nint count = names.Count;
+                        string[] result = new string[count];
+                        for (int i = 0; i < count; i++)
                         {
-                            IntPtr value = names.ValueAt((nint)i);
-                            array[i] = (string)new CFString(value);
+                            result[i] = new CFString(names.ValueAt(i));
                         }
-                        result = array;
+                        return result;
                     }
                 }
                 finally
@@ -134,14 +131,12 @@ namespace Dns.Interop
                     // Cancelling here runs whether the conversion succeeds or throws.
                     CFHostHandle.CFHostCancelInfoResolution(this.handle, CFHostHandle.InfoType.Names);
                 }
-                return result;
             }
         }
 
         public IPAddress[] GetAddresses()
         {
-            CFHostHandle.StreamError error;
-            error = default(CFHostHandle.StreamError);
+            CFHostHandle.StreamError error = default(CFHostHandle.StreamError);
             bool resolved = CFHostHandle.CFHostStartInfoResolution(this.handle, CFHostHandle.InfoType.Addresses, ref error);
             if (error.ErrorCode != 0)
             {
@@ -151,49 +146,47 @@ namespace Dns.Interop
             {
                 throw new DnsException(Messages.b());
             }
-            IPAddress[] result;
             try
             {
                 using (CFArrayHandle addresses = new CFArrayHandle(CFHostHandle.CFHostGetAddressing(this.handle, ref resolved)))
                 {
-                    nint num = addresses.Count;
-                    IPAddress[] array = new IPAddress[(long)num];
-                    for (int i = 0; (long)i < num; i++)
+                    nint count = addresses.Count;
+                    IPAddress[] result = new IPAddress[count];
+                    for (int i = 0; i < count; i++)
                     {
-                        byte[] array2 = CFDataExtensions.ReadBytes(addresses.ValueAt((nint)i));
+                        byte[] sockAddr = CFDataExtensions.ReadBytes(addresses.ValueAt(i));
                         // Fewer than 8 bytes cannot hold the family byte and an IPv4 address at
                         // offset 4, so such input is rejected before any copy.
-                        if (array2.Length < 8)
+                        if (sockAddr.Length < 8)
                         {
-                            throw new DnsException(Messages.c() + BitConverter.ToString(array2));
+                            throw new DnsException(Messages.c() + BitConverter.ToString(sockAddr));
                         }
-                        byte[] array3;
+                        byte[] addressBytes;
                         // The family byte is read with the same layout as SocketAddressConverter:
                         // 2 means IPv4 at offset 4, and 30 means IPv6 at offset 8.
-                        if (array2[1] == 2)
+                        if (sockAddr[1] == 2)
                         {
-                            array3 = new byte[4];
-                            Buffer.BlockCopy(array2, 4, array3, 0, 4);
+                            addressBytes = new byte[4];
+                            Buffer.BlockCopy(sockAddr, 4, addressBytes, 0, 4);
                         }
                         else
                         {
-                            if (array2[1] != 30)
+                            if (sockAddr[1] != 30)
                             {
-                                throw new DnsException(Messages.D() + BitConverter.ToString(array2));
+                                throw new DnsException(Messages.D() + BitConverter.ToString(sockAddr));
                             }
-                            array3 = new byte[16];
-                            Buffer.BlockCopy(array2, 8, array3, 0, 16);
+                            addressBytes = new byte[16];
+                            Buffer.BlockCopy(sockAddr, 8, addressBytes, 0, 16);
                         }
-                        array[i] = new IPAddress(array3);
+                        result[i] = new IPAddress(addressBytes);
                     }
-                    result = array;
+                    return result;
                 }
             }
             finally
             {
                 CFHostHandle.CFHostCancelInfoResolution(this.handle, CFHostHandle.InfoType.Addresses);
             }
-            return result;
         }
 
         /// <summary>

@@ -68,20 +68,19 @@ namespace Dns.Interop
                 this.workers = new Task[WorkerCount];
                 for (int i = 0; i < WorkerCount; i++)
                 {
-                    this.workers[i] = Task.Run(new Func<Task>(this.StartWorker), this.cancellation.Token);
+                    this.workers[i] = Task.Run(this.StartWorker, this.cancellation.Token);
                 }
             }
             else
             {
                 this.workers = new Task[]
                 {
-                    Task.Run(new Func<Task>(this.StartSingleWorker), this.cancellation.Token)
+                    Task.Run(this.StartSingleWorker, this.cancellation.Token)
                 };
             }
-            object obj = DnsResolver.instanceLock;
             // Only the first resolver constructed becomes the shared instance; later ones keep
             // their own workers but are not registered.
-            lock (obj)
+            lock (DnsResolver.instanceLock)
             {
                 if (DnsResolver.instance == null)
                 {
@@ -98,31 +97,25 @@ namespace Dns.Interop
                 {
                     if (await this.requests.Reader.WaitToReadAsync(token))
                     {
-                        ValueTuple<IPAddress, TaskCompletionSource<string[]>> valueTuple;
+                        ValueTuple<IPAddress, TaskCompletionSource<string[]>> request;
                         // All queued items are drained before waiting again. Each item is
                         // completed exactly once, with a result or an exception, so its caller
                         // never hangs.
-                        while (this.requests.Reader.TryRead(out valueTuple))
+                        while (this.requests.Reader.TryRead(out request))
                         {
                             try {
                                 // GetNames(true) throws on resolution failure, and the catch below
                                 // carries that error to the waiting caller.
-                                CFHostHandle host = new CFHostHandle(valueTuple.Item1);
-                                try
+                                using (CFHostHandle host = new CFHostHandle(request.Item1))
                                 {
-                                    valueTuple.Item2.SetResult(host.GetNames(true));
-                                }
-                                finally
-                                {
-                                    if (host != null)
-                                        ((IDisposable)host).Dispose();
+                                    request.Item2.SetResult(host.GetNames(true));
                                 }
                             }
                             catch (Exception exception)
                             {
                                 // TrySetException is used because SetResult may already have
                                 // completed the source before a later Dispose threw.
-                                valueTuple.Item2.TrySetException(exception);
+                                request.Item2.TrySetException(exception);
                             }
                         }
                     }

@@ -141,7 +141,7 @@ namespace Dns.Interop
             }
         }
 
-        private CGColor color = new CGColor((nfloat)0, (nfloat)0, (nfloat)0);
+        private CGColor color = new CGColor(0, 0, 0);
 
         public FontMetrics(CTFont font)
         {
@@ -177,7 +177,7 @@ namespace Dns.Interop
 
         public double MeasureWidthAsDouble(string text)
         {
-            return (double)this.MeasureSize(text).Width;
+            return this.MeasureSize(text).Width;
         }
 
         public void DrawRightAligned(CGContext context, string text, nfloat x, nfloat y, CGColor color = null)
@@ -189,10 +189,10 @@ namespace Dns.Interop
 
         public void DrawRightAligned(CGContext context, string text, nfloat x, nfloat y, nfloat offset, CGColor color = null)
         {
-            nfloat nfloat = this.MeasureSize(text).Width;
+            nfloat width = this.MeasureSize(text).Width;
             // The measured width is subtracted from x so that the text ends at x. For example,
             // text 40 wide drawn at x = 100 starts at 60.
-            this.DrawTextWithOffset(context, text, x - nfloat, y, offset, color);
+            this.DrawTextWithOffset(context, text, x - width, y, offset, color);
         }
 
         public void DrawText(CGContext context, string text, nfloat x, nfloat y, CGColor color = null)
@@ -208,16 +208,15 @@ namespace Dns.Interop
             context.TranslateCTM(x, y + offset);
             // Flipping y turns the upside-down text of a y-down context upright; the text matrix
             // is then reset so that no earlier text transform carries over.
-            context.ScaleCTM((nfloat)1, -((nfloat)1));
+            context.ScaleCTM(1, -1);
             context.TextMatrix = CGAffineTransform.MakeIdentity();
             // This writes into the shared attributes, so the last color used stays in effect for
             // later MeasureSize calls too.
             this.attributes.ForegroundColor = (color ?? this.Color);
             NSAttributedString s = new NSAttributedString(text, this.attributes);
-            bool flag = FontMetrics.SmoothingEnabled;
             // The smoothing flags are only ever switched on, and RestoreState below undoes them
             // for the caller.
-            if (flag)
+            if (FontMetrics.SmoothingEnabled)
             {
                 context.SetAllowsAntialiasing(true);
                 context.SetShouldAntialias(true);

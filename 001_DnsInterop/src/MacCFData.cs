@@ -22,7 +22,7 @@ namespace Dns.Interop
             this.bytes = bytes;
             fixed (byte* pointer = bytes)
             {
-                this.data = NativeCFData.FromBytes((IntPtr)(void*)pointer, (nint)bytes.Length);
+                this.data = NativeCFData.FromBytes((IntPtr)pointer, bytes.Length);
             }
         }
 
@@ -44,7 +44,7 @@ namespace Dns.Interop
         public void Dispose()
         {
             this.Release(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
         public IntPtr NativeHandle
@@ -98,18 +98,18 @@ namespace Dns.Interop
                 if (buffer.ByteAt(1) == 30)
                 {
                     // The port is read big-endian, so bytes 0x1F, 0x90 give 31 × 256 + 144 = 8080.
-                    int port = ((int)buffer.ByteAt(2) << 8) + (int)buffer.ByteAt(3);
-                    byte[] array = new byte[16];
-                    Buffer.BlockCopy(buffer.Data, 8, array, 0, 16);
-                    return new IPEndPoint(new IPAddress(array), port);
+                    int port = (buffer.ByteAt(2) << 8) + buffer.ByteAt(3);
+                    byte[] address = new byte[16];
+                    Buffer.BlockCopy(buffer.Data, 8, address, 0, 16);
+                    return new IPEndPoint(new IPAddress(address), port);
                 }
                 // Family 2 is IPv4, and the 4 address bytes start at offset 4.
                 if (buffer.ByteAt(1) == 2)
                 {
-                    int port2 = ((int)buffer.ByteAt(2) << 8) + (int)buffer.ByteAt(3);
-                    byte[] array2 = new byte[4];
-                    Buffer.BlockCopy(buffer.Data, 4, array2, 0, 4);
-                    return new IPEndPoint(new IPAddress(array2), port2);
+                    int port = (buffer.ByteAt(2) << 8) + buffer.ByteAt(3);
+                    byte[] address = new byte[4];
+                    Buffer.BlockCopy(buffer.Data, 4, address, 0, 4);
+                    return new IPEndPoint(new IPAddress(address), port);
                 }
                 // Any other family is rejected. A buffer shorter than the offsets being read
                 // throws from ByteAt or BlockCopy instead.
@@ -125,27 +125,27 @@ namespace Dns.Interop
             }
             if (endPoint.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
             {
-                byte[] array = new byte[16];
+                byte[] sockAddr = new byte[16];
                 // 16 is the length of the IPv4 sockaddr and matches the size of the array.
-                array[0] = 16;
-                array[1] = 2;
+                sockAddr[0] = 16;
+                sockAddr[1] = 2;
                 // The port is written high byte first, so port 443 becomes 0x01, 0xBB.
-                array[2] = (byte)(endPoint.Port >> 8);
-                array[3] = (byte)(endPoint.Port & 255);
-                Buffer.BlockCopy(endPoint.Address.GetAddressBytes(), 0, array, 4, 4);
-                return array;
+                sockAddr[2] = (byte)(endPoint.Port >> 8);
+                sockAddr[3] = (byte)(endPoint.Port & 255);
+                Buffer.BlockCopy(endPoint.Address.GetAddressBytes(), 0, sockAddr, 4, 4);
+                return sockAddr;
             }
             if (endPoint.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
             {
-                byte[] array2 = new byte[28];
+                byte[] sockAddr = new byte[28];
                 // 28 is the IPv6 sockaddr length. Bytes 4–7 (flowinfo) and 24–27 (scope id) are
                 // left at zero.
-                array2[0] = 28;
-                array2[1] = 30;
-                array2[2] = (byte)(endPoint.Port >> 8);
-                array2[3] = (byte)(endPoint.Port & 255);
-                Buffer.BlockCopy(endPoint.Address.GetAddressBytes(), 0, array2, 8, 16);
-                return array2;
+                sockAddr[0] = 28;
+                sockAddr[1] = 30;
+                sockAddr[2] = (byte)(endPoint.Port >> 8);
+                sockAddr[3] = (byte)(endPoint.Port & 255);
+                Buffer.BlockCopy(endPoint.Address.GetAddressBytes(), 0, sockAddr, 8, 16);
+                return sockAddr;
             }
             throw new ArgumentException();
         }
@@ -207,7 +207,7 @@ namespace Dns.Interop
         public void Dispose()
         {
             this.Release(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
         protected virtual void Release(bool disposing)
@@ -251,7 +251,7 @@ namespace Dns.Interop
         public static byte[] ReadBytes(IntPtr data)
         {
             // Reads the bytes of a CFData the caller owns, without taking a retain of its own.
-            byte[] bytes = new byte[(long)CFDataExtensions.CFDataGetLength(data)];
+            byte[] bytes = new byte[CFDataExtensions.CFDataGetLength(data)];
             Marshal.Copy(CFDataExtensions.CFDataGetBytePtr(data), bytes, 0, bytes.Length);
             return bytes;
         }

@@ -59,7 +59,7 @@ namespace Dns.Interop
         public void Dispose()
         {
             this.ReleaseHandle(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace Dns.Interop
         {
             // The array length comes from the native length, so an empty CFData yields an empty
             // array and copies no bytes.
-            byte[] bytes = new byte[(long)this.Length];
+            byte[] bytes = new byte[this.Length];
             Marshal.Copy(NativeCFData.CFDataGetBytePtr(this.handle), bytes, 0, bytes.Length);
             return bytes;
         }

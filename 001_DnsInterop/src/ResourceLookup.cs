@@ -18,9 +18,9 @@ namespace Dns.Interop
         public byte[] GetBytes(string name, bool throwIfMissing)
         {
             // The FileResources reader is tried first, and Resources is only used when it returns null.
-            byte[] array = FileResources.Reader.ReadBytes(name) ?? Resources.GetBytes(name, false);
-            this.EnsureFound(throwIfMissing, array, name);
-            return array;
+            byte[] bytes = FileResources.Reader.ReadBytes(name) ?? Resources.GetBytes(name, false);
+            this.EnsureFound(throwIfMissing, bytes, name);
+            return bytes;
         }
 
         public Stream OpenStream(string name)
