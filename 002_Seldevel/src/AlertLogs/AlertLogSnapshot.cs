@@ -28,52 +28,41 @@ namespace AlertLogs
         {
             AlertLogSnapshot snapshot = new AlertLogSnapshot();
             IEnumerable<AlertLogEntry> logEntries = await alertSystem.GetAlertLogEntriesAsync();
-            Dictionary<string, ICollector> dictionary = new Dictionary<string, ICollector>();
+            Dictionary<string, ICollector> collectors = new Dictionary<string, ICollector>();
             foreach (AlertLogEntry alertLogEntry in logEntries)
             {
                 ICollector collector;
-                if (dictionary.ContainsKey(alertLogEntry.SessionID))
+                if (collectors.ContainsKey(alertLogEntry.SessionID))
                 {
-                    collector = dictionary[alertLogEntry.SessionID];
+                    collector = collectors[alertLogEntry.SessionID];
                 }
                 else
                 {
-                    string str = await pingServer.GetCollectorIDBySessionIDAsync(alertLogEntry.SessionID);
-                    collector = await pingServer.GetCollectorByIDAsync(str);
+                    string collectorID = await pingServer.GetCollectorIDBySessionIDAsync(alertLogEntry.SessionID);
+                    collector = await pingServer.GetCollectorByIDAsync(collectorID);
                     // A null collector means the session is not loaded; loading it yields a
                     // collector ID to retry the lookup once.
                     if (collector == null)
                     {
-                        str = await pingServer.LoadSessionAsync(alertLogEntry.SessionID);
-                        collector = await pingServer.GetCollectorByIDAsync(str);
+                        collectorID = await pingServer.LoadSessionAsync(alertLogEntry.SessionID);
+                        collector = await pingServer.GetCollectorByIDAsync(collectorID);
                     }
 
                     // A null collector is cached too, so a session that still cannot be resolved
                     // is not retried for later entries.
-                    dictionary.Add(alertLogEntry.SessionID, collector);
+                    collectors.Add(alertLogEntry.SessionID, collector);
                 }
 
-                AlertLogEntry alertData = alertLogEntry;
-                string str1;
-                if (collector == null)
-                {
-                    str1 = null;
-                }
-                else
-                {
-                    var targetHost = collector.TargetHost;
-                    str1 = targetHost != null ? targetHost.FullDisplayName : null;
-                }
+                string displayName = collector?.TargetHost?.FullDisplayName;
 
                 // When there is no collector or no target host, a fallback name is used so every
                 // entry has a non-null display name.
-                if (str1 == null)
+                if (displayName == null)
                 {
-                    str1 = baa.ErrorMessages.PL();
+                    displayName = baa.ErrorMessages.PL();
                 }
 
-                AlertLogEntryModel alertLogEntryModel = new AlertLogEntryModel(alertData, str1);
-                snapshot.entries.Add(alertLogEntryModel);
+                snapshot.entries.Add(new AlertLogEntryModel(alertLogEntry, displayName));
             }
 
             return snapshot;

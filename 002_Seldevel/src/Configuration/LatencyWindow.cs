@@ -20,38 +20,37 @@ namespace Configuration
         internal double Aggregate(c.SampleSeries series, Category host, DateTime triggerTimeStamp, DateTime engageWindow, DateTime loadStart, float overMS)
         {
             this.lastSampleTime = engageWindow;
-            int index1 = this.entries.Count;
+            int end = this.entries.Count;
             // Entries at or after the trigger time are removed and subtracted from the total, so
             // they are recomputed from the series below.
-            while (index1 > 0 && this.entries.GetValues()[index1 - 1].Timestamp >= triggerTimeStamp)
+            while (end > 0 && this.entries.GetValues()[end - 1].Timestamp >= triggerTimeStamp)
             {
-                --index1;
-                SampleEntry entry = this.entries.GetValues()[index1];
+                --end;
+                SampleEntry entry = this.entries.GetValues()[end];
                 this.totalOverSeconds -= entry.Value;
             }
-            if (index1 < this.entries.Count)
-                this.entries.RemoveRange(index1, this.entries.Count - index1);
+            if (end < this.entries.Count)
+                this.entries.RemoveRange(end, this.entries.Count - end);
             this.pending.Clear();
-            int a1 = series.IndexOf(engageWindow);
+            int last = series.IndexOf(engageWindow);
             // A negative search result is the complement of the insertion point; stepping back one
             // gives the last record at or before engageWindow.
-            if (a1 < 0)
-                a1 = ~a1 - 1;
-            for (int index2 = a1; index2 >= 0; --index2)
+            if (last < 0)
+                last = ~last - 1;
+            for (int index = last; index >= 0; --index)
             {
-                c.SampleRecord record = series.GetValues()[index2];
+                c.SampleRecord record = series.GetValues()[index];
                 // The scan walks backwards and stops at the window start or at the newest entry
                 // already counted, so no sample is counted twice.
                 if (record.GetDateTime() < loadStart || (this.entries.Count > 0 && this.entries.GetValues()[this.entries.Count - 1].Timestamp >= record.GetDateTime()))
                     break;
-                double num3;
+                double totalSeconds;
                 // A sample's duration is the gap to the previous record; the first record, or one
                 // flagged so, uses its own stored span.
-                if (!record.IsStartTrace() && index2 > 0)
-                    num3 = (record.GetDateTime() - series.GetValues()[index2 - 1].GetDateTime()).TotalSeconds;
+                if (!record.IsStartTrace() && index > 0)
+                    totalSeconds = (record.GetDateTime() - series.GetValues()[index - 1].GetDateTime()).TotalSeconds;
                 else
-                    num3 = record.GetTraceInterval().TotalSeconds;
-                double totalSeconds = num3;
+                    totalSeconds = record.GetTraceInterval().TotalSeconds;
                 float latency = record.GetLatency(host);
                 if (c.FloatChecks.IsNoReading(latency))
                 {
@@ -61,35 +60,34 @@ namespace Configuration
                 }
                 else
                 {
-                    double num4 = 0.0;
+                    double overSeconds = 0.0;
                     if (latency > overMS || c.FloatChecks.IsLost(latency))
                     {
-                        TimeSpan timeSpan = record.GetDateTime() - loadStart;
-                        double num5 = timeSpan.TotalSeconds;
+                        double secondsInWindow = (record.GetDateTime() - loadStart).TotalSeconds;
                         // Over-limit time is clipped to the part inside the window. A 10 s sample
                         // ending 4 s after loadStart counts 4 s.
-                        if (totalSeconds > num5)
-                            totalSeconds = num5;
+                        if (totalSeconds > secondsInWindow)
+                            totalSeconds = secondsInWindow;
                         if (totalSeconds > 0.0)
-                            num4 = totalSeconds;
+                            overSeconds = totalSeconds;
                     }
                     this.pending.Add(new SampleEntry() {
                         Timestamp = record.GetDateTime(),
-                        Value = num4
+                        Value = overSeconds
                     });
                 }
             }
-            int num6 = -1;
+            int lastExpired = -1;
             // Entries older than the (possibly extended) window start leave the front of the
             // window and the total.
-            while (num6 + 1 < this.entries.Count && this.entries.GetValues()[num6 + 1].Timestamp < loadStart)
+            while (lastExpired + 1 < this.entries.Count && this.entries.GetValues()[lastExpired + 1].Timestamp < loadStart)
             {
-                ++num6;
-                SampleEntry entry = this.entries.GetValues()[num6];
+                ++lastExpired;
+                SampleEntry entry = this.entries.GetValues()[lastExpired];
                 this.totalOverSeconds -= entry.Value;
             }
-            if (num6 >= 0)
-                this.entries.RemoveRange(0, num6 + 1);
+            if (lastExpired >= 0)
+                this.entries.RemoveRange(0, lastExpired + 1);
             // Pending entries were gathered newest first, so adding them in reverse inserts them
             // oldest first.
             for (int index = this.pending.Count - 1; index >= 0; --index)

@@ -13,9 +13,9 @@ namespace Measurements
             return count;
         }
 
-        public void SetCount(int f)
+        public void SetCount(int count)
         {
-            count = f;
+            this.count = count;
         }
 
         public float GetScale()
@@ -23,34 +23,34 @@ namespace Measurements
             return scale;
         }
 
-        public void SetScale(float f)
+        public void SetScale(float scale)
         {
-            scale = f;
+            this.scale = scale;
         }
-        public Reading(int f, float g)
+        public Reading(int count, float scale)
         {
-            this.SetCount(f);
-            this.SetScale(g);
+            this.SetCount(count);
+            this.SetScale(scale);
         }
 
         /// <summary>
         /// Two null readings count as equal and one null never matches. Counts must match exactly;
-        /// only scales are compared through FloatChecks.AreClose with tolerance h.
+        /// only scales are compared through FloatChecks.AreClose with the tolerance.
         /// </summary>
-        public static bool NearlyEqual(Reading f, Reading g, float h)
+        public static bool NearlyEqual(Reading left, Reading right, float tolerance)
         {
-            if (f == null && g == null)
+            if (left == null && right == null)
             {
                 return true;
             }
 
-            if (f == null || g == null)
+            if (left == null || right == null)
             {
                 return false;
             }
 
             // Count is compared first, so FloatChecks.AreClose runs only when the counts agree.
-            return f.GetCount() == g.GetCount() && FloatChecks.AreClose(f.GetScale(), g.GetScale(), h);
+            return left.GetCount() == right.GetCount() && FloatChecks.AreClose(left.GetScale(), right.GetScale(), tolerance);
         }
 
 

@@ -21,8 +21,7 @@ namespace Packaging
 
         public static FocusTimer Create(string key)
         {
-            FocusTimer timer;
-            timer = new FocusTimer();
+            FocusTimer timer = new FocusTimer();
             timer.SwitchTo(key);
             return timer;
         }
@@ -51,10 +50,9 @@ namespace Packaging
                 // Switching to the key that is already current does nothing, so its running
                 // interval keeps its original start time.
                 if (key == currentKey) return;
-                double now;
                 // This turns the tick count into seconds. For example, 3,000,000 ticks at a
                 // frequency of 10,000,000 gives 0.3 seconds.
-                now = (double)Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
+                double now = (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
                 double elapsed;
                 // The closed interval is added only for a real key that is still in the
                 // dictionary. After ClearAll, the interval of the current key is dropped.
@@ -90,8 +88,7 @@ namespace Packaging
                     double duration;
                     if (durations.TryGetValue(key, out duration) && duration > 0)
                     {
-                        string label;
-                        label = Regex.Replace(key, ErrorMessages.Bx(), ErrorMessages.F());
+                        string label = Regex.Replace(key, ErrorMessages.Bx(), ErrorMessages.F());
                         report.Append(key + ErrorMessages.BY() + label + ErrorMessages.By() + duration);
                     }
                 }

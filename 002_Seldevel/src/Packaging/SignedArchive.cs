@@ -42,11 +42,9 @@ namespace Packaging
             try
             {
                 sourceName = name;
-                byte[] decoded;
-                decoded = global::A.ArchiveCipher.Decode(data, ErrorMessages.BZ());
+                byte[] decoded = global::A.ArchiveCipher.Decode(data, ErrorMessages.BZ());
                 if (decoded == null) throw new Exception(ErrorMessages.Bz() + sourceName);
-                MemoryStream stream;
-                stream = new MemoryStream(decoded);
+                MemoryStream stream = new MemoryStream(decoded);
                 archive = new ZipArchive(stream);
                 // This throws if the archive has no signature entry, and then isLoaded stays
                 // false.
@@ -110,23 +108,19 @@ namespace Packaging
         private void LoadSignatures()
         {
             signatures.Clear();
-            Stream stream;
-            stream = OpenEntry(ErrorMessages.ba());
+            Stream stream = OpenEntry(ErrorMessages.ba());
             using (StreamReader reader = new StreamReader(stream))
             {
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
-                    int separator;
-                    separator = line.IndexOf('=');
+                    int separator = line.IndexOf('=');
                     // The line is split at the first '=', so base64 padding at the end of a
                     // signature is kept. Lines with no '=', or that start with one, are skipped.
                     if (separator > 0)
                     {
-                        string entryName;
-                        entryName = line.Substring(0, separator);
-                        string signature;
-                        signature = line.Substring(separator + 1);
+                        string entryName = line.Substring(0, separator);
+                        string signature = line.Substring(separator + 1);
                         // A name listed twice throws here.
                         signatures.Add(entryName, signature);
                     }
@@ -139,9 +133,8 @@ namespace Packaging
             string signature;
             if (signatures.TryGetValue(entryName, out signature))
             {
-                byte[] signatureBytes;
                 // Signature text that is not valid base64 throws here instead of returning false.
-                signatureBytes = Convert.FromBase64String(signature);
+                byte[] signatureBytes = Convert.FromBase64String(signature);
                 return RSAPublicKeyUtil.Verify(content, signatureBytes, publicKey, null);
             }
             else return false;
@@ -163,10 +156,8 @@ namespace Packaging
         /// </summary>
         public byte[] ReadVerified(string entryName)
         {
-            string upperName;
-            upperName = entryName.ToUpper();
-            string prefix;
-            prefix = ErrorMessages.bB() + sourceName.ToUpper() + ErrorMessages.bb();
+            string upperName = entryName.ToUpper();
+            string prefix = ErrorMessages.bB() + sourceName.ToUpper() + ErrorMessages.bb();
             if (upperName.StartsWith(prefix)) entryName = entryName.Substring(prefix.Length);
             using (var stream = OpenEntry(entryName))
             {
@@ -185,8 +176,7 @@ namespace Packaging
         public Stream OpenEntry(string entryName)
         {
             if (archive == null) throw new Exception(ErrorMessages.bc());
-            ZipArchiveEntry entry;
-            entry = archive.GetEntry(entryName);
+            ZipArchiveEntry entry = archive.GetEntry(entryName);
             if (entry == null) throw new Exception(ErrorMessages.bD() + entryName);
             return entry.Open();
         }
@@ -222,8 +212,7 @@ namespace Packaging
         {
             WriteSignatures(directory);
             File.Delete(targetFile);
-            string tempFile;
-            tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ErrorMessages.bE());
+            string tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ErrorMessages.bE());
             ZipFile.CreateFromDirectory(directory, tempFile, CompressionLevel.Optimal, false, new ForwardSlashUtf8Encoding());
             global::A.ArchiveCipher.EncodeFile(tempFile, targetFile, ErrorMessages.BZ());
             File.Delete(tempFile);
@@ -238,21 +227,18 @@ namespace Packaging
             if (PrivateKey != null) WriteSignatures(directory);
             using (MemoryStream stream = new MemoryStream())
             {
-                byte[] packed;
-                string signatureFile;
                 using (ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
                 {
                     D.ZipDirectory.AddFiles(zip, directory, null);
                     // The archive has to be disposed before ToArray so the zip's central directory
                     // is in the stream. The stream stays usable because leaveOpen is true.
                     zip.Dispose();
-                    packed = stream.ToArray();
-                    signatureFile = Path.Combine(directory, ErrorMessages.ba());
+                    byte[] packed = stream.ToArray();
+                    string signatureFile = Path.Combine(directory, ErrorMessages.ba());
                     File.Delete(signatureFile);
                     if (encode)
                     {
-                        byte[] encoded = global::A.ArchiveCipher.Encode(packed, ErrorMessages.BZ());
-                        return encoded;
+                        return global::A.ArchiveCipher.Encode(packed, ErrorMessages.BZ());
                     }
                     else
                     {
@@ -268,20 +254,15 @@ namespace Packaging
         /// </summary>
         private static void WriteSignatures(string directory)
         {
-            string root = directory;
-            Uri rootUri;
-            string signatureFile;
-            IEnumerable<string> files;
-            List<string> lines;
             char separator = Path.DirectorySeparatorChar;
             // The trailing separator makes MakeRelativeUri give paths below the root, instead of
             // paths relative to its parent.
-            rootUri = new Uri(root + separator.ToString(), UriKind.Absolute);
-            signatureFile = Path.Combine(directory, ErrorMessages.ba());
+            Uri rootUri = new Uri(directory + separator.ToString(), UriKind.Absolute);
+            string signatureFile = Path.Combine(directory, ErrorMessages.ba());
             // The old signature file is deleted first so it is not enumerated and signed itself.
             File.Delete(signatureFile);
-            files = Directory.EnumerateFiles(directory, ErrorMessages.be(), SearchOption.AllDirectories);
-            lines = new List<string>();
+            IEnumerable<string> files = Directory.EnumerateFiles(directory, ErrorMessages.be(), SearchOption.AllDirectories);
+            List<string> lines = new List<string>();
             foreach (string file in files)
             {
                 Uri fileUri = new Uri(file, UriKind.Absolute);

@@ -69,13 +69,13 @@ namespace PacketScheduling
         /// </summary>
         public void AddErrorHandler(ExceptionHandler handler)
         {
-            var sender = errorHandler;
+            var current = errorHandler;
             while (true)
             {
-                var sender2 = sender;
-                var sender3 = (ExceptionHandler?) Delegate.Combine(sender2, handler);
-                sender = Interlocked.CompareExchange(ref errorHandler, sender3, sender2);
-                if (ReferenceEquals(sender, sender2))
+                var expected = current;
+                var updated = (ExceptionHandler?) Delegate.Combine(expected, handler);
+                current = Interlocked.CompareExchange(ref errorHandler, updated, expected);
+                if (ReferenceEquals(current, expected))
                 {
                     break;
                 }
@@ -87,13 +87,13 @@ namespace PacketScheduling
         /// </summary>
         public void RemoveErrorHandler(ExceptionHandler handler)
         {
-            var sender = errorHandler;
+            var current = errorHandler;
             while (true)
             {
-                var sender2 = sender;
-                var sender3 = (ExceptionHandler?) Delegate.Remove(sender2, handler);
-                sender = Interlocked.CompareExchange(ref errorHandler, sender3, sender2);
-                if (ReferenceEquals(sender, sender2))
+                var expected = current;
+                var updated = (ExceptionHandler?) Delegate.Remove(expected, handler);
+                current = Interlocked.CompareExchange(ref errorHandler, updated, expected);
+                if (ReferenceEquals(current, expected))
                 {
                     break;
                 }
@@ -141,10 +141,10 @@ namespace PacketScheduling
                     {
                         var now = MonotonicClock.Now();
                         // The list is kept sorted by due time, so the first entry is the earliest.
-                        var bgQueue = this.scheduledSends.FirstOrDefault();
-                        if (bgQueue != null && bgQueue.GetDueTicks() <= now)
+                        var first = this.scheduledSends.FirstOrDefault();
+                        if (first != null && first.GetDueTicks() <= now)
                         {
-                            nextPacketsToSend = bgQueue;
+                            nextPacketsToSend = first;
                             // Sums every scheduled batch, including the one being released, to
                             // spread the smallest collector delay over all outstanding packets.
                             foreach (var scheduled in this.scheduledSends)
@@ -157,14 +157,14 @@ namespace PacketScheduling
                                 }
                             }
 
-                            this.scheduledSends.Remove(bgQueue);
+                            this.scheduledSends.Remove(first);
                         }
 
-                        var key = this.scheduledSends.FirstOrDefault()?.GetDueTicks();
-                        if (key != null)
+                        var nextDue = this.scheduledSends.FirstOrDefault()?.GetDueTicks();
+                        if (nextDue != null)
                         {
                             // Time until the next batch is due, used below as the sleep length.
-                            nextWaitTime = key - now;
+                            nextWaitTime = nextDue - now;
                         }
                         else
                         {
@@ -183,7 +183,7 @@ namespace PacketScheduling
                             nextAllowedPacketTime =
                                 Math.Max(
                                     Math.Min(
-                                        (int)((double)minCollectorDelay / 1.02 / nextPacketWaitAmount),
+                                        (int)(minCollectorDelay / 1.02 / nextPacketWaitAmount),
                                         nextAllowedPacketTime), MinSendInterval);
                         }
 
@@ -297,7 +297,7 @@ namespace PacketScheduling
             if (packetGenerator == null)
             {
                 var packetGenInfo = PacketScheduler.GeneratorInfos.FirstOrDefault(info => info.ID.Equals(generatorId, StringComparison.InvariantCultureIgnoreCase));
-                if (!Equals(packetGenInfo, null))
+                if (packetGenInfo != null)
                 {
                     lock (this.generators)
                     {
@@ -396,16 +396,16 @@ namespace PacketScheduling
         {
             lock (this.scheduledSendsLock)
             {
-                ScheduledSend? byQueue = null;
-                foreach (var irQueue in this.scheduledSends.Where(irQueue => irQueue.GetSendID() == sendId))
+                ScheduledSend? match = null;
+                foreach (var scheduled in this.scheduledSends.Where(candidate => candidate.GetSendID() == sendId))
                 {
-                    byQueue = irQueue;
+                    match = scheduled;
                     break;
                 }
 
-                if (byQueue != null)
+                if (match != null)
                 {
-                    this.scheduledSends.Remove(byQueue);
+                    this.scheduledSends.Remove(match);
                 }
             }
         }
@@ -427,7 +427,7 @@ namespace PacketScheduling
 
             PacketInformation? packetInformation = null;
             long now;
-            long numTimeToSend;
+            long ticksToWait;
             bool queueEmpty;
             long spinTicks = 0L;
             var overScheduledFlag = false;
@@ -450,10 +450,10 @@ namespace PacketScheduling
 
                             try
                             {
-                                IPacketGenerator iPacketGenerator;
+                                IPacketGenerator generator;
                                 try
                                 {
-                                    iPacketGenerator = this.GetOrCreateGenerator(packetInformation.PacketTypeID);
+                                    generator = this.GetOrCreateGenerator(packetInformation.PacketTypeID);
                                 }
                                 catch (ArgumentException ex)
                                 {
@@ -463,7 +463,7 @@ namespace PacketScheduling
                                     throw new Exception($"{ex.Message}{ErrorMessages.cV()}{packetInformation.CollectorID}", ex);
                                 }
 
-                                if (iPacketGenerator.IsOverScheduled)
+                                if (generator.IsOverScheduled)
                                 {
                                     if (!overScheduledFlag)
                                     {
@@ -532,18 +532,18 @@ namespace PacketScheduling
                 {
                     // While spinning, the time left is taken again, so the next pass spins until
                     // the interval elapses.
-                    numTimeToSend = this.lastSendTime + this.sendInterval - now;
+                    ticksToWait = this.lastSendTime + this.sendInterval - now;
                 }
                 else
                 {
-                    numTimeToSend = this.lastSendTime + this.sendInterval - now;
-                    if (numTimeToSend < 0L)
+                    ticksToWait = this.lastSendTime + this.sendInterval - now;
+                    if (ticksToWait < 0L)
                     {
-                        numTimeToSend = 0L;
+                        ticksToWait = 0L;
                     }
-                    else if (numTimeToSend > this.sendInterval)
+                    else if (ticksToWait > this.sendInterval)
                     {
-                        numTimeToSend = this.sendInterval;
+                        ticksToWait = this.sendInterval;
                     }
                 }
 
@@ -554,15 +554,15 @@ namespace PacketScheduling
                     // packetAvailable.
                     manualResetEvent.Wait(1);
                 }
-                else if (numTimeToSend > 0L)
+                else if (ticksToWait > 0L)
                 {
-                    if (numTimeToSend < 10000L)
+                    if (ticksToWait < TimeSpan.TicksPerMillisecond)
                     {
-                        spinTicks = numTimeToSend;
+                        spinTicks = ticksToWait;
                     }
                     else
                     {
-                        var waitMilliseconds = (int) (numTimeToSend / 10000L);
+                        var waitMilliseconds = (int) (ticksToWait / TimeSpan.TicksPerMillisecond);
                         WaitHandle.WaitAny(new WaitHandle[] { cancellationToken.WaitHandle, this.packetAvailable }, waitMilliseconds > 0 ? waitMilliseconds : 0);
                     }
                 }
@@ -633,11 +633,11 @@ namespace PacketScheduling
                     list = this.generators.Select(pair => pair.Value).ToList();
                 }
 
-                foreach (var iPacketGenerator in list.ToList())
+                foreach (var generator in list.ToList())
                 {
                     try
                     {
-                        iPacketGenerator.Stop();
+                        generator.Stop();
                     }
                     catch
                     {

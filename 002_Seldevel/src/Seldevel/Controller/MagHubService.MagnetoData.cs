@@ -47,7 +47,7 @@ namespace Seldevel.Controller
                             // Magneto mode.
                             if (existingHost.GetHubHostID() == 0 && collector.Mode == CollectorMode.Magneto)
                             {
-                                existingHost.SetHubHostID((long) hostMessage.HostID);
+                                existingHost.SetHubHostID(hostMessage.HostID);
                                 if (existingHost.HostID != 1)
                                 {
                                     Console.WriteLine(
@@ -81,7 +81,7 @@ namespace Seldevel.Controller
                         {
                             var newHost = new Category(hostMessage.HostID, hostMessage.Hostname, hostAddress, hostMessage.Alias);
                             newHost.SetObjectID(hostMessage.ObjectID);
-                            newHost.SetHubHostID((long) hostMessage.HostID);
+                            newHost.SetHubHostID(hostMessage.HostID);
                             collector.GetHosts().AddHostWithKnownID(newHost);
                             stopwatch.Stop();
                             if (stopwatch.Elapsed.TotalMilliseconds > 150)
@@ -108,8 +108,8 @@ namespace Seldevel.Controller
                             collector.GetData().GetRoutes().Add(route);
                         }
 
-                        var batchy = getBatchForCollector(collector);
-                        batchy.hasRouteChange = true;
+                        var batch = getBatchForCollector(collector);
+                        batch.hasRouteChange = true;
                         results++;
                     }
                     else if (msg is SampleSetMessageData sampleSetMessage)
@@ -196,10 +196,9 @@ namespace Seldevel.Controller
 
                         using (await collector.GetData().LockAsync("AssignNewSampleSet"))
                         {
-                            var flag = collector.GetData().GetSeries().TryAdd(sampleSet);
                             // A refused sample set leaves early without counting. The finally
                             // block still closes a top-level batch, using the count so far.
-                            if (!flag) return results;
+                            if (!collector.GetData().GetSeries().TryAdd(sampleSet)) return results;
                         }
 
                         await collector.GetTimeline().NewSampleSetAsync(sampleSet.GetDateTime());
@@ -240,24 +239,24 @@ namespace Seldevel.Controller
                         // IDs, then sample sets, which look up their route, then comments and
                         // error bundles.
                         if (batchMessage.HostUpdates != null)
-                            foreach (var message2 in batchMessage.HostUpdates)
-                                results += await MagnetoMessageDataHandlerAsync(collector, message2, false);
+                            foreach (var part in batchMessage.HostUpdates)
+                                results += await MagnetoMessageDataHandlerAsync(collector, part, false);
 
                         if (batchMessage.NewRoutes != null)
-                            foreach (var message3 in batchMessage.NewRoutes)
-                                results += await MagnetoMessageDataHandlerAsync(collector, message3, false);
+                            foreach (var part in batchMessage.NewRoutes)
+                                results += await MagnetoMessageDataHandlerAsync(collector, part, false);
 
                         if (batchMessage.NewSampleSets != null)
-                            foreach (var message4 in batchMessage.NewSampleSets)
-                                results += await MagnetoMessageDataHandlerAsync(collector, message4, false);
+                            foreach (var part in batchMessage.NewSampleSets)
+                                results += await MagnetoMessageDataHandlerAsync(collector, part, false);
 
                         if (batchMessage.CommentUpdates != null)
-                            foreach (var message5 in batchMessage.CommentUpdates)
-                                results += await MagnetoMessageDataHandlerAsync(collector, message5, false);
+                            foreach (var part in batchMessage.CommentUpdates)
+                                results += await MagnetoMessageDataHandlerAsync(collector, part, false);
 
                         if (batchMessage.ExceptionBundles != null)
-                            foreach (var message6 in batchMessage.ExceptionBundles)
-                                results += await MagnetoMessageDataHandlerAsync(collector, message6, false);
+                            foreach (var part in batchMessage.ExceptionBundles)
+                                results += await MagnetoMessageDataHandlerAsync(collector, part, false);
                     }
                     else
                     {

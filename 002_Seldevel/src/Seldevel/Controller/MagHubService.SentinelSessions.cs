@@ -255,8 +255,7 @@ namespace Seldevel.Controller
                     {
                         // Other failures are wrapped with the session unique ID so the context
                         // handler can tell which collector failed to push.
-                        Exception ie2 = new Exception(ErrorMessages.NetSyncStatePushErrorException + cltr.SessionUniqueID + ErrorMessages.NewLineMessage + ie.Message, ie);
-                        contextExceptionHandlers?.Invoke(ie2);
+                        contextExceptionHandlers?.Invoke(new Exception(ErrorMessages.NetSyncStatePushErrorException + cltr.SessionUniqueID + ErrorMessages.NewLineMessage + ie.Message, ie));
                     }
                 });
             }

@@ -20,21 +20,21 @@ namespace Seldevel.Alerts.Conditions
 
     public override string TypeName => baa.ErrorMessages.PM();
 
-    [Setting((object) 600)]
+    [Setting(600)]
     public double SecondsToExamine
     {
       get => this.secondsToExamine;
       set => this.secondsToExamine = value;
     }
 
-    [Setting((object) 250)]
+    [Setting(250)]
     public float OverMS
     {
       get => this.overMS;
       set => this.overMS = value;
     }
 
-    [Setting((object) 5)]
+    [Setting(5)]
     public float PercentOver
     {
       get => this.percentOver;
@@ -70,14 +70,10 @@ namespace Seldevel.Alerts.Conditions
       DateTime loadStart = engageWindow - duration;
       // Loading reaches back a margin before the window start: the larger of 30 s and the
       // collector timeout plus 3 s. With a 60 s timeout the margin is 63 s.
-      TimeSpan timeout1 = TimeSpan.FromSeconds(30.0);
-      double totalSeconds = timeout1.TotalSeconds;
-      timeout1 = this.Collector.GetOptions().Timeout;
-      double totalSeconds1 = timeout1.TotalSeconds + 3.0;
-      TimeSpan timeout = TimeSpan.FromSeconds(Math.Max(totalSeconds, totalSeconds1));
+      TimeSpan timeout = TimeSpan.FromSeconds(Math.Max(30.0, this.Collector.GetOptions().Timeout.TotalSeconds + 3.0));
       await this.Collector.EnsureSampleRangeLoadedAsync(loadStart - timeout, engageWindow, 2, -1);
-      double valueOver1;
-      using (await this.Collector.GetData().LockAsync(baa.ErrorMessages.qS(), (object) triggerTimeStamp))
+      double secondsOver;
+      using (await this.Collector.GetData().LockAsync(baa.ErrorMessages.qS(), triggerTimeStamp))
       {
         // Every 1000 evaluations the window is rebuilt from scratch, so drift in the running total
         // from repeated subtractions does not build up.
@@ -86,9 +82,9 @@ namespace Seldevel.Alerts.Conditions
           this.accumulatorAgeInCycles = 0;
           this.aggregator = new LatencyWindow();
         }
-        valueOver1 = this.aggregator.Aggregate(this.Collector.GetData().GetSeries(), this.Host, triggerTimeStamp, engageWindow, loadStart, this.OverMS);
+        secondsOver = this.aggregator.Aggregate(this.Collector.GetData().GetSeries(), this.Host, triggerTimeStamp, engageWindow, loadStart, this.OverMS);
       }
-      this.CurrentConditionState = valueOver1 >= duration.TotalSeconds * ((double) this.PercentOver / 100.0) ? d.ConditionState.Engaged : d.ConditionState.NotEngaged;
+      this.CurrentConditionState = secondsOver >= duration.TotalSeconds * (this.PercentOver / 100.0) ? d.ConditionState.Engaged : d.ConditionState.NotEngaged;
     }
   }
 }

@@ -17,21 +17,21 @@ namespace Seldevel.Alerts.Conditions
 
     public override string TypeName => baa.ErrorMessages.PN();
 
-    [Setting((object) 10)]
+    [Setting(10)]
     public int SamplesToExamine
     {
       get => this.samplesToExamine;
       set => this.samplesToExamine = value;
     }
 
-    [Setting((object) 5)]
+    [Setting(5)]
     public int SamplesOver
     {
       get => this.samplesOver;
       set => this.samplesOver = value;
     }
 
-    [Setting((object) 100.0f)]
+    [Setting(100.0f)]
     public float OverMS
     {
       get => this.overMS;
@@ -45,18 +45,16 @@ namespace Seldevel.Alerts.Conditions
     public override async Task NewSampleAsync(float sample, DateTime timeStamp)
     {
       DateTime engageWindow = timeStamp;
-      TimeSpan timeSpan = this.Collector.GetTraceInterval();
+      TimeSpan interval = this.Collector.GetTraceInterval();
       // The load range spans one interval more than the samples needed, clamped to where data
       // starts. With 10 samples at 5 s intervals it reaches 55 s back.
-      DateTime dateTime1 = engageWindow - TimeSpan.FromSeconds((double) (this.SamplesToExamine + 1) * timeSpan.TotalSeconds);
-      if (dateTime1 < (await this.Collector.GetDataTemporalsAsync()).Start)
+      DateTime loadStart = engageWindow - TimeSpan.FromSeconds((this.SamplesToExamine + 1) * interval.TotalSeconds);
+      if (loadStart < (await this.Collector.GetDataTemporalsAsync()).Start)
       {
-        IDateTimeRange dataTemporalsAsync = await this.Collector.GetDataTemporalsAsync();
-        dateTime1 = dataTemporalsAsync.Start;
+        loadStart = (await this.Collector.GetDataTemporalsAsync()).Start;
       }
-      DateTime loadStart = dateTime1;
       await this.Collector.EnsureSampleRangeLoadedAsync(loadStart, engageWindow, this.SamplesToExamine, -1);
-      using (await this.Collector.GetData().LockAsync(baa.ErrorMessages.qs(), (object) timeStamp))
+      using (await this.Collector.GetData().LockAsync(baa.ErrorMessages.qs(), timeStamp))
       {
         int count = 0;
         int overCount = 0;
@@ -65,9 +63,9 @@ namespace Seldevel.Alerts.Conditions
         {
           record = this.Collector.GetData().GetSeries().GetValues()[index];
           float latency = record.GetLatency(this.Host);
-          // Only readings above -1 or matching the special float check count toward the sample
+          // Only readings above FloatChecks.NoReading or lost probes count toward the sample
           // total, so empty readings do not use up the count.
-          if (latency > -1f || c.FloatChecks.IsLost(latency))
+          if (latency > c.FloatChecks.NoReading || c.FloatChecks.IsLost(latency))
             ++count;
           if (latency > this.OverMS || c.FloatChecks.IsLost(latency))
             ++overCount;
