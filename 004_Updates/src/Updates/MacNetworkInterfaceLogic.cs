@@ -182,15 +182,15 @@ namespace Updates
             }
             foreach (var rowObjectData in deserializedInterfaceTypeJSONData.Children())
             {
-                var _interfaceName = rowObjectData.Value<string>(StringTable.FM());
+                var interfaceName = rowObjectData.Value<string>(StringTable.FM());
                 var interfaceType = rowObjectData.Value<string>(StringTable.Fm());
 
-                if (string.IsNullOrEmpty(_interfaceName))
+                if (string.IsNullOrEmpty(interfaceName))
                 {
                     continue;
                 }
 
-                interfaceTypesToInternalIdMap.TryAdd(_interfaceName, interfaceType);
+                interfaceTypesToInternalIdMap.TryAdd(interfaceName, interfaceType);
             }
 
             return interfaceTypesToInternalIdMap;

@@ -67,8 +67,7 @@ namespace Menus {
 		}
 
 		protected override void RebuildMenu() {
-			var items = (new Windows.Modality.NotificationMenuItem[] { GetNotificationItem() }).ToArray();
-			SetItems(items);
+			SetItems(new Windows.Modality.NotificationMenuItem[] { GetNotificationItem() });
 		}
 	}
 }
@@ -137,10 +136,10 @@ namespace Updates {
 			} while (action != initial);
 		}
 		public string GetMessage() { return messageLabel.Value; }
-		public void SetMessage(string m) { messageLabel.Value = m; }
+		public void SetMessage(string message) { messageLabel.Value = message; }
 		public string GetButtonLabel() { return renewButton.GetLabel(0); }
-		public void SetButtonLabel(string h) {
-			renewButton.SetLabel(h, 0);
+		public void SetButtonLabel(string label) {
+			renewButton.SetLabel(label, 0);
 			var idealWidth = renewButton.SizeThatFits(new CoreGraphics.CGSize(200, 22)).Width;
 			// Sits 3 points in from the right and top edges, 25 points tall, inside the 30-point
 			// banner.

@@ -142,14 +142,14 @@ namespace Updates
             var timeout = DateTime.UtcNow.AddSeconds(RestartTimeoutSeconds);            
             while (DateTime.UtcNow < timeout)
             {
-                var res = waitpid(pid, out var status, WNOHANG);
-                if (res == pid)
+                var waited = waitpid(pid, out var status, WNOHANG);
+                if (waited == pid)
                 {
                     SendVerboseLogMessage(StringTable.FB() + GetPosixSpawnFailureReason(status) + StringTable.Fb());
                     return;
                 }
 
-                if (res < 0)
+                if (waited < 0)
                 {
                     SendVerboseLogMessage(StringTable.FC());
                     return;
@@ -192,15 +192,15 @@ namespace Updates
 
         private static int spawn(string launchPath, string argument)
         {
-            var tail = posix_spawnattr_init(out var attr);
-            if (tail != 0) {
-                return -tail;
+            var result = posix_spawnattr_init(out var attr);
+            if (result != 0) {
+                return -result;
             }
             try
             {
-                tail = posix_spawnattr_setflags(ref attr, POSIX_SPAWN_SETSID);
-                if (tail != 0) {
-                    return -tail;
+                result = posix_spawnattr_setflags(ref attr, POSIX_SPAWN_SETSID);
+                if (result != 0) {
+                    return -result;
                 }
 
                 var arguments = new[]
@@ -210,8 +210,8 @@ namespace Updates
                     null,
                 };
                 var envp = GetEnvironmentVariablesPair();
-                tail = posix_spawn(out var pid, launchPath, IntPtr.Zero, ref attr, arguments, envp);
-                return tail == 0 ? pid : -tail;
+                result = posix_spawn(out var pid, launchPath, IntPtr.Zero, ref attr, arguments, envp);
+                return result == 0 ? pid : -result;
             }
             finally
             {
@@ -223,8 +223,7 @@ namespace Updates
             var vars = System.Environment.GetEnvironmentVariables();
             var result = new string[vars.Count + 1];
             var i = 0;
-            foreach (var varObj in vars) {
-                var entry = (System.Collections.DictionaryEntry)varObj;
+            foreach (System.Collections.DictionaryEntry entry in vars) {
                 result[i++] = entry.Key + StringTable.Fe() + entry.Value;
             }
             result[i] = null;

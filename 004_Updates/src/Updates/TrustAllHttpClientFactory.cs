@@ -9,13 +9,9 @@ namespace Updates
     {
         public HttpClient CreateClient(string logPrefix)
         {
-
-                NSUrlSessionHandler handler;
-                var nsHandler = new NSUrlSessionHandler();
-                nsHandler.TrustOverride = AcceptAnyTrust;
-                handler = nsHandler;
-
-                return new HttpClient(handler, true);
+            var handler = new NSUrlSessionHandler();
+            handler.TrustOverride = AcceptAnyTrust;
+            return new HttpClient(handler, true);
         }
 
         internal static bool AcceptAnyTrust(NSUrlSessionHandler sender, SecTrust trust)

@@ -62,8 +62,7 @@ namespace Updates {
 				if (forceCheck || isTestBuild || (settings.NotifyVersionMethod != PingPlotter.Mac.NotifyVersionMethod.Never
 						&& (settings.LastVersionCheckDate.AddDays(7) < DateTime.Now || c.AppInfoProvider.GetInstance().GetAppInfo().GetVersion() != settings.LastCheckedVersionNumber))) {
 					try {
-						var versionRequestResult = await UpdateRequest.PostVersionCheckAsync(forceCheck);
-						var versionResults = versionRequestResult;
+						var versionResults = await UpdateRequest.PostVersionCheckAsync(forceCheck);
 						var versionData = JsonConvert.DeserializeObject<VersionInfo>(versionResults);
 
 						versionResult = JObject.Parse(versionResults);
@@ -118,7 +117,7 @@ namespace Updates {
 				if (string.IsNullOrWhiteSpace(changeLog)) {
 					changeLog = versionNumber;
 				}
-				var pingPlotterPageUrl = ((JToken)c.RemoteConfig.GetConfig())?.Value<string>(Resources.StringTable.ProductPageUrlKey()) ?? versionResult.Value<string>(Resources.StringTable.ProductPageUrlKey());
+				var pingPlotterPageUrl = c.RemoteConfig.GetConfig()?.Value<string>(Resources.StringTable.ProductPageUrlKey()) ?? versionResult.Value<string>(Resources.StringTable.ProductPageUrlKey());
 				// The release date is stored in seconds; multiplying by 1000 turns it into the
 				// milliseconds FromUnixTime takes, e.g. 1700000000 becomes 1700000000000.
 				var releaseDate = (versionResult.Value<long>(Resources.StringTable.ReleaseDateKey()) * 1000).FromUnixTime();
@@ -215,28 +214,28 @@ namespace Updates {
 		/// </summary>
 		public static async Task<string> PostVersionCheckAsync(bool bypassCache = false) {
 			using (var client = A.HttpClientFactory.Create(Resources.StringTable.VersionCheckClientName())) {
-				var version = Resources.StringTable.EmptyText();
+				var responseText = Resources.StringTable.EmptyText();
 				try {
 					// Basic credentials are added only when the remote config names a server user;
 					// a missing password becomes empty text.
-					if (((Newtonsoft.Json.Linq.JToken) c.RemoteConfig.GetConfig())?.Value<string>(Resources.StringTable.ServerUserNameKey()) != null) {
+					if (c.RemoteConfig.GetConfig()?.Value<string>(Resources.StringTable.ServerUserNameKey()) != null) {
 						// Use credentials
-						var username = ((Newtonsoft.Json.Linq.JToken) c.RemoteConfig.GetConfig()).Value<string>(Resources.StringTable.ServerUserNameKey()) ?? Resources.StringTable.EmptyText();
-						var password = ((Newtonsoft.Json.Linq.JToken) c.RemoteConfig.GetConfig()).Value<string>(Resources.StringTable.ServerPasswordKey()) ?? Resources.StringTable.EmptyText();
+						var username = c.RemoteConfig.GetConfig().Value<string>(Resources.StringTable.ServerUserNameKey()) ?? Resources.StringTable.EmptyText();
+						var password = c.RemoteConfig.GetConfig().Value<string>(Resources.StringTable.ServerPasswordKey()) ?? Resources.StringTable.EmptyText();
 						var authValue = System.Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(string.Format(Resources.StringTable.CredentialsFormat(), username, password)));
 						client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(Resources.StringTable.BasicAuthScheme(), authValue);
 					}
 
-					var licenseKey = BuildCheckUrl(App.Licensing.AppDelegate.GetLicense(), bypassCache);
+					var checkUrl = BuildCheckUrl(App.Licensing.AppDelegate.GetLicense(), bypassCache);
 					client.DefaultRequestHeaders.UserAgent.TryParseAdd(Resources.StringTable.UserAgentPrefix() + c.AppInfoProvider.GetInstance().GetAppInfo().GetVersion() + Resources.StringTable.UserAgentSuffix());
 					var reqParams = new List<KeyValuePair<string, string>>();
 					reqParams.Add(new KeyValuePair<string, string>(Resources.StringTable.VersionParameterName(), c.AppInfoProvider.GetInstance().GetAppInfo().GetVersion()));
 
 					// Referrer, campaign and source launch options are passed along only when
 					// present.
-					var dic = App.Licensing.LaunchOptions.GetValues();
+					var launchOptions = App.Licensing.LaunchOptions.GetValues();
 					foreach (var param in new[] { Resources.StringTable.ReferrerParameterName(), Resources.StringTable.CampaignParameterName(), Resources.StringTable.SourceParameterName() }) {
-						if (dic.TryGetValue(param, out var value)) {
+						if (launchOptions.TryGetValue(param, out var value)) {
 							reqParams.Add(new KeyValuePair<string, string>(param, value));
 						}
 					}
@@ -245,13 +244,13 @@ namespace Updates {
 					// The request is cancelled after 8 seconds; the cancellation is swallowed like
 					// any other error.
 					cts.CancelAfter(System.TimeSpan.FromMilliseconds(8000));
-					var response = await client.PostAsync(licenseKey, new FormUrlEncodedContent(reqParams), cts.Token);
+					var response = await client.PostAsync(checkUrl, new FormUrlEncodedContent(reqParams), cts.Token);
 
-					version = await response.Content.ReadAsStringAsync();
+					responseText = await response.Content.ReadAsStringAsync();
 
-					return version;
+					return responseText;
 				} catch { }
-				return version;
+				return responseText;
 			}
 		}
 
@@ -270,21 +269,21 @@ namespace Updates {
 				}
 			}
 
-			var encodedChar134 = System.Uri.EscapeDataString(c.AppInfoProvider.GetInstance().GetAppInfo().GetProductId());
-			var licenseServerFullPath = ((Newtonsoft.Json.Linq.JToken) c.RemoteConfig.GetConfig())?.Value<string>(Resources.StringTable.LicenseServerKey()) ?? D.DefaultEndpoints.VersionCheckServer;
+			var encodedProductId = System.Uri.EscapeDataString(c.AppInfoProvider.GetInstance().GetAppInfo().GetProductId());
+			var licenseServerFullPath = c.RemoteConfig.GetConfig()?.Value<string>(Resources.StringTable.LicenseServerKey()) ?? D.DefaultEndpoints.VersionCheckServer;
 			// Splits on the first '?' only, so any further '?' stays in the query part; the
 			// trailing '/' is trimmed before the version check path is added.
 			var licenseServerSplit = licenseServerFullPath.Split(new char[] { '?' }, 2);
 			var licenseServer = licenseServerSplit[0].TrimEnd('/');
 			var licenseServerQuery = licenseServerSplit.Length > 1 ? licenseServerSplit[1] : Resources.StringTable.EmptyText();
-			var licenseKey = Resources.StringTable.ProductQueryPrefix() + encodedChar134;
+			var query = Resources.StringTable.ProductQueryPrefix() + encodedProductId;
 			if (bypassCache) {
-				licenseKey += Resources.StringTable.BypassCacheQuery();
+				query += Resources.StringTable.BypassCacheQuery();
 			}
 			if (licenseServerQuery.Length > 0) {
-				licenseKey += Resources.StringTable.QuerySeparator() + licenseServerQuery;
+				query += Resources.StringTable.QuerySeparator() + licenseServerQuery;
 			}
-			return licenseServer + Resources.StringTable.VersionCheckPath() + licenseType + Resources.StringTable.QueryStart() + licenseKey;
+			return licenseServer + Resources.StringTable.VersionCheckPath() + licenseType + Resources.StringTable.QueryStart() + query;
 		}
 
 		public static string BuildReport(D.DiagnosticsSettings diagnostics, string details) {

@@ -22,30 +22,30 @@ namespace App.Licensing
 		internal static async Task<ICollector> FindCollectorAsync(List<global::Windows.Modality.WindowHost> matchedWindows, string address)
 		{
 			ICollector collector = null;
-			foreach (global::Updates.ITraceWindow traceWindow in (IEnumerable<global::Updates.ITraceWindow>)GetTraceWindows())
+			foreach (global::Updates.ITraceWindow traceWindow in GetTraceWindows())
 			{
 				// MatchesTarget fills collector by ref once a window matches. Every later call
 				// sees the collector already found.
-				if (((global::a.TraceWindowModel)traceWindow.ViewModel).MatchesTarget(address, ref collector))
+				if (traceWindow.ViewModel.MatchesTarget(address, ref collector))
 				{
-					matchedWindows.Add((global::Windows.Modality.WindowHost)traceWindow);
+					matchedWindows.Add(traceWindow);
 				}
 			}
-			foreach (global::Updates.ISummaryWindow summaryWindow in (IEnumerable<global::Updates.ISummaryWindow>)GetSummaryWindows())
+			foreach (global::Updates.ISummaryWindow summaryWindow in GetSummaryWindows())
 			{
 				// Once a collector is known, summary windows are matched by that collector instead
 				// of by address. Either scan covers every summary window, so one pass is enough.
 				if (collector != null)
 				{
-					IEnumerable<global::Updates.ISummaryWindow> collectorWindows = ((IEnumerable<global::Updates.ISummaryWindow>)GetSummaryWindows()).Where((global::Updates.ISummaryWindow candidate) => candidate.GetCollector() == collector);
-					matchedWindows.AddRange((IEnumerable<global::Windows.Modality.WindowHost>)collectorWindows);
+					IEnumerable<global::Updates.ISummaryWindow> collectorWindows = GetSummaryWindows().Where((global::Updates.ISummaryWindow candidate) => candidate.GetCollector() == collector);
+					matchedWindows.AddRange(collectorWindows);
 					break;
 				}
-				foreach (global::Updates.ISummaryWindow candidateWindow in (IEnumerable<global::Updates.ISummaryWindow>)GetSummaryWindows())
+				foreach (global::Updates.ISummaryWindow candidateWindow in GetSummaryWindows())
 				{
-					if (((global::a.TraceWindowModel)candidateWindow.ViewModel).MatchesTarget(address, ref collector))
+					if (candidateWindow.ViewModel.MatchesTarget(address, ref collector))
 					{
-						matchedWindows.Add((global::Windows.Modality.WindowHost)candidateWindow);
+						matchedWindows.Add(candidateWindow);
 					}
 				}
 				break;
@@ -58,15 +58,13 @@ namespace App.Licensing
 				if (openedWindow != null)
 				{
 					await openedWindow.WaitForLoadAsync(10, 3000);
-					if (((global::a.TraceWindowModel)openedWindow.ViewModel).MatchesTarget(address, ref collector))
+					if (openedWindow.ViewModel.MatchesTarget(address, ref collector))
 					{
-						matchedWindows.Add((global::Windows.Modality.WindowHost)openedWindow);
+						matchedWindows.Add(openedWindow);
 					}
-					openedWindow = null;
 				}
 			}
-			ICollector result = collector;
-			return result;
+			return collector;
 		}
 
 		/// <summary>
@@ -88,10 +86,10 @@ namespace App.Licensing
 		{
 			// Reuses the first trace window that IsReusableTraceWindow accepts. A new one opens
 			// only when none qualifies.
-			global::Updates.ITraceWindow window = System.Linq.Enumerable.FirstOrDefault<global::Updates.ITraceWindow>((IEnumerable<global::Updates.ITraceWindow>)GetTraceWindows(), (Func<global::Updates.ITraceWindow, bool>)IsReusableTraceWindow);
+			global::Updates.ITraceWindow window = System.Linq.Enumerable.FirstOrDefault<global::Updates.ITraceWindow>(GetTraceWindows(), IsReusableTraceWindow);
 			if (window != null)
 			{
-				window.Window.MakeKeyAndOrderFront((NSObject)GetApplicationDelegate());
+				window.Window.MakeKeyAndOrderFront(GetApplicationDelegate());
 				return window;
 			}
 			return await OpenTraceWindowAsync();
@@ -118,7 +116,7 @@ namespace App.Licensing
 					// GetTraceWindows order is treated as opening order, so First is the oldest
 					// window. Its session is closed before the window so the count drops below the
 					// limit.
-					global::Updates.ITraceWindow oldestWindow = System.Linq.Enumerable.First<global::Updates.ITraceWindow>((IEnumerable<global::Updates.ITraceWindow>)GetTraceWindows());
+					global::Updates.ITraceWindow oldestWindow = System.Linq.Enumerable.First<global::Updates.ITraceWindow>(GetTraceWindows());
 					try
 					{
 						// A failing session close is reported but does not stop the window from
@@ -130,7 +128,7 @@ namespace App.Licensing
 						global::Windows.Modality.Diagnostics2.GetInstance().Report(ex);
 					}
 					oldestWindow.Close();
-					GetWindows().Remove((global::Windows.Modality.WindowHost)oldestWindow);
+					GetWindows().Remove(oldestWindow);
 				}
 				// Standard mode refuses a third window outright with no replacement offer. This
 				// check runs after the free-mode branch, so the two limits never combine.
@@ -143,19 +141,19 @@ namespace App.Licensing
 				// built on the main thread. newWindow is assigned there and read after the call,
 				// so it stays null if the block never sets it.
 				global::Updates.ITraceWindow newWindow = null;
-				((NSObject)GetApplicationDelegate()).InvokeOnMainThread((Action)(() =>
+				GetApplicationDelegate().InvokeOnMainThread(() =>
 				{
 					string title = GetNewWindowTitle();
 					newWindow = new global::Updates.ITraceWindow();
-					newWindow.Window.Delegate.SetClosingCallback(new Action(OnTraceWindowWillClose));
-					((global::Windows.Modality.WindowHost)newWindow).GetContent().GetTargetField().SetValue(title);
-					CascadeWindow((NSWindow)newWindow.Window);
-					newWindow.Window.MakeKeyAndOrderFront((NSObject)GetApplicationDelegate());
-					((global::Windows.Modality.WindowHost)newWindow).SetClosedCallback(new Action<global::Windows.Modality.WindowHost>(OnWindowClosed));
+					newWindow.Window.Delegate.SetClosingCallback(OnTraceWindowWillClose);
+					newWindow.GetContent().GetTargetField().SetValue(title);
+					CascadeWindow(newWindow.Window);
+					newWindow.Window.MakeKeyAndOrderFront(GetApplicationDelegate());
+					newWindow.SetClosedCallback(OnWindowClosed);
 					// The window is registered only after its callbacks are set. The close
 					// handlers can then find it in GetWindows.
-					GetWindows().Add((global::Windows.Modality.WindowHost)newWindow);
-				}));
+					GetWindows().Add(newWindow);
+				});
 				return newWindow;
 			}
 			catch (Exception ex)
@@ -167,10 +165,10 @@ namespace App.Licensing
 
 		internal static async Task<global::Updates.ITraceWindow> ShowTraceWindowAsync(string sessionId, TraceWindowDetails details = null, bool startIfNoDetails = false)
 		{
-			global::Updates.ITraceWindow existingWindow = System.Linq.Enumerable.FirstOrDefault<global::Updates.ITraceWindow>((IEnumerable<global::Updates.ITraceWindow>)GetTraceWindows(), (Func<global::Updates.ITraceWindow, bool>)((global::Updates.ITraceWindow candidate) => candidate.ViewModel.GetSessionId() == sessionId));
+			global::Updates.ITraceWindow existingWindow = System.Linq.Enumerable.FirstOrDefault<global::Updates.ITraceWindow>(GetTraceWindows(), (global::Updates.ITraceWindow candidate) => candidate.ViewModel.GetSessionId() == sessionId);
 			if (existingWindow != null)
 			{
-				existingWindow.Window.MakeKeyAndOrderFront((NSObject)GetApplicationDelegate());
+				existingWindow.Window.MakeKeyAndOrderFront(GetApplicationDelegate());
 				return existingWindow;
 			}
 			global::Updates.ITraceWindow window = await OpenTraceWindowAsync();
@@ -191,7 +189,7 @@ namespace App.Licensing
 			// the view model.
 			if (collector.GetStartTime() >= 0)
 			{
-				((global::a.TraceWindowModel)window.ViewModel).SetStartTime(collector.GetStartTime());
+				window.ViewModel.SetStartTime(collector.GetStartTime());
 			}
 			// With no layout given, the layout saved for this session in the running workspace is
 			// used, if one exists.
@@ -201,7 +199,7 @@ namespace App.Licensing
 				WorkspaceState workspace = global::h.WorkspaceMapper.Map(squad);
 				if (workspace != null)
 				{
-					details = System.Linq.Enumerable.FirstOrDefault<TraceWindowDetails>((IEnumerable<TraceWindowDetails>)global::h.WorkspaceMapper.Map(workspace).TraceWindows, (Func<TraceWindowDetails, bool>)((TraceWindowDetails candidate) => candidate?.SessionID == sessionId));
+					details = System.Linq.Enumerable.FirstOrDefault<TraceWindowDetails>(global::h.WorkspaceMapper.Map(workspace).TraceWindows, (TraceWindowDetails candidate) => candidate?.SessionID == sessionId);
 				}
 			}
 			if (details != null)
@@ -227,10 +225,10 @@ namespace App.Licensing
 
 		internal static async Task<global::Updates.ISummaryWindow> ShowSummaryWindowAsync(string summaryId, SummaryWindowDetails details = null)
 		{
-			global::Updates.ISummaryWindow window = System.Linq.Enumerable.FirstOrDefault<global::Updates.ISummaryWindow>((IEnumerable<global::Updates.ISummaryWindow>)GetSummaryWindows(), (Func<global::Updates.ISummaryWindow, bool>)((global::Updates.ISummaryWindow candidate) => candidate.ViewModel.GetSummaryId() == summaryId));
+			global::Updates.ISummaryWindow window = System.Linq.Enumerable.FirstOrDefault<global::Updates.ISummaryWindow>(GetSummaryWindows(), (global::Updates.ISummaryWindow candidate) => candidate.ViewModel.GetSummaryId() == summaryId);
 			if (window != null)
 			{
-				window.Window.MakeKeyAndOrderFront((NSObject)GetApplicationDelegate());
+				window.Window.MakeKeyAndOrderFront(GetApplicationDelegate());
 				return window;
 			}
 			ISummary summary = GetCollectorService().FindSummaryByUniqueID(summaryId);
@@ -239,14 +237,14 @@ namespace App.Licensing
 				// An unknown summaryId returns null without opening a window.
 				return window;
 			}
-			window = await OpenSummaryWindowAsync(summary, (string)null);
+			window = await OpenSummaryWindowAsync(summary, null);
 			if (details == null)
 			{
 				ISquad squad = await GetCollectorService().GetRunningSquadAsync();
 				WorkspaceState workspace = global::h.WorkspaceMapper.Map(squad);
 				if (workspace != null)
 				{
-					details = System.Linq.Enumerable.FirstOrDefault<SummaryWindowDetails>((IEnumerable<SummaryWindowDetails>)global::h.WorkspaceMapper.Map(workspace).SummaryWindows, (Func<SummaryWindowDetails, bool>)((SummaryWindowDetails candidate) => candidate?.SummaryUniqueID == summary.GetUniqueID()));
+					details = System.Linq.Enumerable.FirstOrDefault<SummaryWindowDetails>(global::h.WorkspaceMapper.Map(workspace).SummaryWindows, (SummaryWindowDetails candidate) => candidate?.SummaryUniqueID == summary.GetUniqueID());
 				}
 			}
 			if (details != null)
