@@ -1,8 +1,7 @@
 #region
 
-using I_Comment = Seldevel.Model.IComment;
-using AAction = Seldevel.Model.CommentAction;
 using System;
+using Seldevel.Model;
 
 #endregion
 
@@ -17,9 +16,9 @@ namespace Seldevel.Controller {
 
         #region Comment
 
-        private I_Comment _comment;
+        private IComment _comment;
 
-        public I_Comment Comment {
+        public IComment Comment {
             get {
                 return this._comment;
             }
@@ -35,9 +34,9 @@ namespace Seldevel.Controller {
         /// Says whether the comment was added, changed or removed; it holds the enum's zero value
         /// until set.
         /// </summary>
-        private AAction _action;
+        private CommentAction _action;
 
-        public AAction Action {
+        public CommentAction Action {
             get {
                 return this._action;
             }
