@@ -299,7 +299,7 @@ namespace Seldevel.Controller
                 if (routeRecord == null || !routeRecord.GetHosts().SequenceEqual(route))
                 {
                     routeRecord = new c.RouteRecord(route);
-                    routeRecord.SetObjectID((long)this.data.GetRoutes().Count + 1);
+                    routeRecord.SetObjectID(this.data.GetRoutes().Count + 1);
                     this.data.GetRoutes().Add(routeRecord);
                 }
                 record = new c.SampleRecord(this.data.GetSeries().Count == 0, traceTime, this.traceInterval, routeRecord);
