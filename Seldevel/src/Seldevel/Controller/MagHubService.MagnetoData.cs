@@ -130,11 +130,11 @@ namespace Seldevel.Controller
                             }
                         }
 
-                        // Intervals over ten minutes are divided by 10,000. For example,
-                        // 600,000,000 becomes 60,000 ms, which is one minute.
+                        // Intervals over ten minutes are read as ticks and turned into milliseconds.
+                        // For example, 600,000,000 becomes 60,000 ms, which is one minute.
                         var traceInterval = TimeSpan.FromMilliseconds(sampleSetMessage.TraceInterval);
                         if (traceInterval.TotalMinutes > 10.0)
-                            traceInterval = TimeSpan.FromMilliseconds(sampleSetMessage.TraceInterval / 10000);
+                            traceInterval = TimeSpan.FromMilliseconds(sampleSetMessage.TraceInterval / TimeSpan.TicksPerMillisecond);
 
                         // Latencies are raw bytes with four per float, so 12 bytes give 3 floats.
                         // The count is compared with the number of hosts on the route before
